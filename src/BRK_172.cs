@@ -6,7 +6,7 @@ using WASimCommander.CLI.Client;
 using Microsoft.FlightSimulator.SimConnect;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using static RenneRia.DeviceHandler;
+using RenneRia.DeviceHandler;
 using static RenneRia.MainWindow;
 
 namespace RenneRia

@@ -58,6 +58,7 @@ namespace RenneRia
         public static event Action<string> XFDENTCalibration;
         public static event Action<string> XFDVersionSelection;
         public static event Action<int> IGP152Switch;
+        public static event Action<string> IGP152SwitchCommand;
         public static event Action<int> HobbsMeterStatusSwitch;
         public static event Action<int> AudioPanelLightSwitch;
         public static event Action<int> CircuitBreakerPanelLightSwitch;
@@ -455,6 +456,11 @@ namespace RenneRia
         public static void IGP152SwitchSend(int command)
         {
             IGP152Switch?.Invoke(command);
+        }
+
+        public static void IGP152SwitchCommandSend(string switchName)
+        {
+            IGP152SwitchCommand?.Invoke(switchName);
         }
 
         public static void XFDVersionSelectionSend(string command)

@@ -125,7 +125,15 @@ namespace RenneRia
             // A card with a missing or non-string Tag is ignored rather than falling through to
             // the message box.
             if (tag == null) return;
+            OpenCalibrationPage(tag);
+        }
 
+        /// <summary>
+        /// Opens the ClassSettings calibration page of a device card. FactoryCalibration opens its
+        /// cards through here as well.
+        /// </summary>
+        internal static void OpenCalibrationPage(string tag)
+        {
             // Tags must match the Tag strings on the device cards in the XAML exactly, including
             // spaces and case.
             switch (tag)
@@ -160,6 +168,12 @@ namespace RenneRia
                     break;
                 case "Circuit Breaker Panel":
                     new CircuitBreakerCalibration().Show();
+                    break;
+                case "Hobbs Meter":
+                    new HobbsCalibration().Show();
+                    break;
+                case "Switch Panel":
+                    new SwitchPanelCalibration().Show();
                     break;
                 default:
                     // Device cards without a dedicated settings window just show a message.

@@ -210,7 +210,7 @@ namespace RenneRia
             CommandBridge.YokeCalibrationSend("YokeCalibrationHasStarted");
             new YokeCalibration().Show();
             this.Hide();
-            new YokeInFlightCalibrationOverlay().Show();
+            new ClassSettings.YokeInFlightCalibrationOverlay().Show();
         }
 
         // ─── G1000 ───────────────────────────────────────────────────────────────

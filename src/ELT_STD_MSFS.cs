@@ -9,7 +9,6 @@ using System.Windows;
 using Newtonsoft.Json.Linq;
 using RenneRia;
 using System.IO.Ports;
-using RenneRia.Speech;
 using System.Windows.Threading;
 using System.Text.Json;
 using RenneRia.DataHandler;

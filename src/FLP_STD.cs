@@ -1,5 +1,4 @@
 using RenneRia.DeviceHandler;
-using RenneRia.Speech;
 using WASimCommander.CLI;
 using WASimCommander.CLI.Client;
 using WASimCommander.CLI.Structs;

@@ -11,7 +11,6 @@ using System.Windows;
 using System.IO.Ports;
 using Newtonsoft.Json.Linq;
 using RenneRia;
-using RenneRia.Speech;
 using RenneRia.DataHandler;
 
 namespace RenneRia

@@ -3,7 +3,6 @@ namespace RenneRia
     using Newtonsoft.Json.Linq;
     using RenneRia.DataHandler;
     using RenneRia.DeviceHandler;
-    using RenneRia.Overlay;
     using System.IO.Pipes;
     using System.Text.Json;
     using System.Text.Json.Serialization;

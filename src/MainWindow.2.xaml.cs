@@ -917,7 +917,7 @@ namespace RenneRia
         private void Rectangle_MouseLeftButtonDown_5(object sender, WpfMouseButtonEventArgs e)
         {
             Properties.Settings.Default.FlightChecklistIsOpen = 1;
-            FlightChecklistSection flightChecklistSection = new FlightChecklistSection();
+            FlightChecklistSetting flightChecklistSection = new FlightChecklistSetting();
             flightChecklistSection.Show();
         }
 

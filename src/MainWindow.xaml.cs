@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Microsoft.FlightSimulator.SimConnect;
-using RenneRia.FlightControl;
 using SharpDX.DirectInput;
 using WASimCommander.CLI;
 using WASimCommander.CLI.Enums;

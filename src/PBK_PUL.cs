@@ -3,7 +3,6 @@ namespace RenneRia
     using Newtonsoft.Json;
     using Newtonsoft.Json.Linq;
     using RenneRia.DeviceHandler;
-    using RenneRia.Overlay;
     using System;
     using System.Diagnostics;
     using System.IO.Pipes;

@@ -280,7 +280,7 @@ namespace RenneRia
             StopAllTimers();
             // The window is only hidden, not closed, so its bridge subscriptions stay active while
             // the next step is open.
-            var nextOverlay = new YokeInFlightCalibrationOverlay();
+            var nextOverlay = new ClassSettings.YokeInFlightCalibrationOverlay();
             nextOverlay.Show();
             this.Hide();
         }

@@ -8,8 +8,6 @@ using System.Windows.Threading;
 using System.Windows.Media;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using static FlightSimAircraft;
-using static SimConnectManager;
 using System.Windows.Controls.Primitives;
 using Microsoft.FlightSimulator.SimConnect;
 using Newtonsoft.Json;

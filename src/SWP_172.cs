@@ -274,7 +274,7 @@ namespace RenneRia
 
 
             // The percentage is echoed to the panel over the serial port.
-            SendToPort([XValue[2]]);
+            SendToPort(new[] { XValue[2] });
 
         }
 
@@ -299,7 +299,7 @@ namespace RenneRia
                    "l0 4 (>K:2:LIGHT_POTENTIOMETER_SET)");
             }
 
-            SendToPort([YValue[2]]);
+            SendToPort(new[] { YValue[2] });
         }
 
 
@@ -330,7 +330,7 @@ namespace RenneRia
 
 
 
-            SendToPort([ZValue[2]]);
+            SendToPort(new[] { ZValue[2] });
         }
 
 
@@ -429,7 +429,7 @@ namespace RenneRia
                     if (direction2 == "On")
                     {
                     // The state is echoed to the panel as 1 or 0.
-                    SendToPort([1]);
+                    SendToPort(new[] { 1 });
         
                         if (flightSim == "2020")
                         {
@@ -450,7 +450,7 @@ namespace RenneRia
 
                     if (direction2 == "Off")
                     {
-                    SendToPort([0]);
+                    SendToPort(new[] { 0 });
                     if (flightSim == "2020")
                         {
    

@@ -10,6 +10,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using RenneRia.Properties;
 using Color = System.Windows.Media.Color;
+using static RenneRia.VisualTreeSearch;
 
 namespace RenneRia
 { 

@@ -7,6 +7,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Media.Animation;
+using static RenneRia.VisualTreeSearch;
 
 namespace RenneRia.ClassSettings
 {

@@ -9,6 +9,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
+using static RenneRia.VisualTreeSearch;
 
 namespace RenneRia.ClassSettings
 {

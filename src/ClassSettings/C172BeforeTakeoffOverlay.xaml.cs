@@ -11,6 +11,7 @@ using System.Windows.Shapes;
 using WASimCommander.CLI.Enums;
 using WASimCommander.CLI.Structs;
 using Forms = System.Windows.Forms;
+using static RenneRia.VisualTreeSearch;
 
 namespace RenneRia.ClassSettings
 {

@@ -7,6 +7,7 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Input;
 using System.Windows.Shapes;
+using static RenneRia.VisualTreeSearch;
 
 namespace RenneRia.ClassSettings
 {
@@ -726,7 +727,7 @@ namespace RenneRia.ClassSettings
             Close();
         }
 
-        private void BackButton_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        private void BackButton_Click(object sender, RoutedEventArgs e)
         {
             // Reuses an open main window rather than creating a second one.
             var existing = Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();

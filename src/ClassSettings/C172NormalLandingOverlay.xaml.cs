@@ -7,6 +7,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using System.Windows.Controls;
 using System.Windows.Input;
+using static RenneRia.VisualTreeSearch;
 
 namespace RenneRia.ClassSettings
 {

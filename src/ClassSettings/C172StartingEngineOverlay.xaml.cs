@@ -1,4 +1,3 @@
-using RenneRia.CommandRouter;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -9,6 +8,7 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using RenneRia;
+using static RenneRia.VisualTreeSearch;
 
 namespace RenneRia.ClassSettings;
 

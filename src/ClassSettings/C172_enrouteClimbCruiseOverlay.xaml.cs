@@ -7,6 +7,7 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using System.Linq;
+using static RenneRia.VisualTreeSearch;
 
 namespace RenneRia.ClassSettings
 {
@@ -439,7 +440,7 @@ namespace RenneRia.ClassSettings
 
         private void NextButton_Click(object sender, RoutedEventArgs e)
         {
-            C172NormalCruiseDescentOverlay nextOverlay = new C172NormalCruiseDescentOverlay();
+            CruisingFlightCalibrationOverlay nextOverlay = new CruisingFlightCalibrationOverlay();
             nextOverlay.Show();
             Close();
         }

@@ -8,7 +8,6 @@ using System.Windows.Ink;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
 
-using WindCalculator;
 
 namespace RenneRia.ClassSettings
 {

@@ -12,10 +12,8 @@ using System.Windows.Ink;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
 
-using WindCalculator;
 using Microsoft.FlightSimulator.SimConnect;
 using System.Windows.Media.Media3D;
-using static DaldatroSimConnect.SimConnect_MobiFlight;
 using System.Text.Json;
 using Microsoft.Win32;
 using static System.Windows.Forms.VisualStyles.VisualStyleElement.TrackBar;

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using Microsoft.FlightSimulator.SimConnect;
-using RenneRia.ViewModels;
 using System.Windows.Threading;
 
 namespace RenneRia.DataHandler
