@@ -618,6 +618,7 @@ namespace RenneRia
             // The saved setting is an integer, where 0 is CircuitBreaker and 1 is IgnitionPanel.
             // The string sent to the device is separate: "CircuitBreakerMode".
             RenneRia.Properties.Settings.Default.BreakerPanelMode = 0; // 0 = CircuitBreaker
+            RenneRia.Properties.Settings.Default.Save();
             CommandBridge.BreakerModeSend("CircuitBreakerMode");
 
             InstructionTitle.Text = "CIRCUIT BREAKER MODE";
@@ -641,6 +642,7 @@ namespace RenneRia
 
             _selectedBreakerMode = "IgnitionPanel";
             RenneRia.Properties.Settings.Default.BreakerPanelMode = 1; // 1 = IgnitionPanel
+            RenneRia.Properties.Settings.Default.Save();
             CommandBridge.BreakerModeSend("IgnitionPanelMode");
 
             InstructionTitle.Text = "IGNITION PANEL MODE";

@@ -201,7 +201,9 @@ namespace RenneRia
         // ── In-Flight Calibration ─────────────────────────────
         private void InFlightCalibration_Click(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            // This opens without a gate check and without tracking.
+            // This opens without a gate check and without tracking. The checklists run in
+            // calibration mode, with the flight calibration overlays between them.
+            Properties.Settings.Default.FlightChecklistIsOpen = 0;
             var w = new RenneRia.ClassSettings.C172CockpitPreflightOverlay();
             w.Show();
         }

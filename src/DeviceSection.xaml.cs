@@ -74,6 +74,7 @@ namespace RenneRia
                 CBPCardImage.Width = 250;
                 CBPCardImage.Height = 100;
                 CBPCardLabel.Text = "Circuit Breaker Panel";
+                _overlayToPID["CircuitBreakerOverlay"] = "DECE";
             }
             else
             {
@@ -83,6 +84,7 @@ namespace RenneRia
                 CBPCardImage.Width = 200;
                 CBPCardImage.Height = 80;
                 CBPCardLabel.Text = "Ignition Panel";
+                _overlayToPID["CircuitBreakerOverlay"] = "DEC0";
             }
         }
 
@@ -237,8 +239,9 @@ namespace RenneRia
         // ─── Circuit Breaker ─────────────────────────────────────────────────────
         private void CBK_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            var dlg = new BreakerPanelCalibrationOverlay();
-            dlg.Closed += (s, args) => RefreshCBPCardImage();
+            // In ignition-panel mode the card stands for the ignition panel.
+            Window dlg = Settings.Default.BreakerPanelMode == 0 ? new BreakerPanelCalibrationOverlay() : new IgnitionPanelOverlay();
+            dlg.Closed += (s, args) => { RefreshCBPCardImage(); RefreshAllConnectionColors(); };
             dlg.Show();
         }
 
@@ -252,14 +255,14 @@ namespace RenneRia
 
         // ─── Parking Brake ───────────────────────────────────────────────────────
         private void PBK_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
-        => new FlapsOverlay().Show();
+        => new ParkingBrakeOverlay().Show();
 
         // ─── ELT ─────────────────────────────────────────────────────────────────
         private void ELT_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         => new ELTOverlay().Show();
 
-        // ─── MIP (no overlay yet) ────────────────────────────────────────────────
+        // ─── MIP ─────────────────────────────────────────────────────────────────
         private void MIP_MouseLeftButtonDown_1(object sender, MouseButtonEventArgs e)
-        { }
+        => new MIPOverlay().Show();
     }
 }

@@ -107,6 +107,8 @@ namespace RenneRia
                 // Only index 1 of these two-element arrays is ever used.
                 Button_Name[1] = data["ButtonName"]?.ToString();
                 Button_State[1] = data["ButtonState"]?.ToString();
+                // IgnitionPanelOverlay lights its indicator for each switch that reports.
+                if (Button_Name[1] != null) CommandBridge.IGP152SwitchCommandSend(Button_Name[1]);
                 Handle(Button_Name[1], Button_State[1]);
             }
             catch (JsonReaderException)

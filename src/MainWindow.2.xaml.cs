@@ -220,6 +220,10 @@ namespace RenneRia
         private void LoadProfiles()
         {
             List<string> profiles = ProfileSettings.GetProfiles();
+            ProfileComboBox.ItemsSource = profiles;
+            // Selecting the active profile runs ProfileComboBox_SelectionChanged, which shows it.
+            string active = ProfileSettings.GetActiveProfile();
+            ProfileComboBox.SelectedItem = profiles.FirstOrDefault(p => p.Equals(active, StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>
@@ -283,8 +287,26 @@ namespace RenneRia
             CalibrationProfileStateStore.ResetCurrentProfile();
         }
 
+        /// <summary>
+        /// The placeholder is the input's own text, shown greyed while the box is empty and has no
+        /// focus, which is why AddProfileFromInput refuses it as a name.
+        /// </summary>
         private void SetupProfileInputPlaceholder()
         {
+            NewProfileInput.Text = ProfileInputPlaceholder;
+            NewProfileInput.Foreground = WinMedia.Brushes.Gray;
+            NewProfileInput.GotFocus += (s, e) =>
+            {
+                if (NewProfileInput.Text != ProfileInputPlaceholder) return;
+                NewProfileInput.Text = "";
+                NewProfileInput.ClearValue(ForegroundProperty);
+            };
+            NewProfileInput.LostFocus += (s, e) =>
+            {
+                if (!string.IsNullOrEmpty(NewProfileInput.Text)) return;
+                NewProfileInput.Text = ProfileInputPlaceholder;
+                NewProfileInput.Foreground = WinMedia.Brushes.Gray;
+            };
         }
 
         private void DetectGameTime()
@@ -435,6 +457,7 @@ namespace RenneRia
                 {
                     MSFSManager.Instance.InitializeMSFS();
                     WASim.Instance.InitializeWASim();
+                    DetectGameTime();
                     // InitializeDevices runs before the simulator check, so handlers exist even
                     // when the method later reports that no simulator is running. In that case
                     // ConnectedToSim stays false.
