@@ -124,6 +124,7 @@ namespace RenneRia
         private void OnDeviceConnected(string comPort)
         {
             ReinitializePort(comPort);
+            CommandBridge.DeviceConnectionStatusSend("BRK-STD", true);
             SendCommandToPort("Acquire");
 
             CommandBridge.BreakerCalibration += OnBreakerCalibration;
@@ -282,6 +283,7 @@ namespace RenneRia
 
         private void OnDeviceDisconnected()
         {
+            CommandBridge.DeviceConnectionStatusSend("BRK-STD", false);
             try
             {
                 // Errors from closing are only logged, so a disconnect never throws to the event
@@ -364,7 +366,7 @@ namespace RenneRia
 
         /// <summary>
         /// Each update handler stores the simulator value, then lights the matching panel bit.
-        /// Value 0 clears the bit. Value 1 flips it. Any other value makes SendCommand reset the
+        /// Value 0 clears the bit. Value 1 sets it. Any other value makes SendCommand reset the
         /// whole pattern to 0.
         /// </summary>
         private void WarnUpdate(int value)
@@ -548,8 +550,8 @@ namespace RenneRia
                 }
                 else if (state == 1)
                 {
-                    // Toggle the bit
-                    result = number ^ (1u << (position - 1));
+                    // Set the bit
+                    result = number | (1u << (position - 1));
                 }
 
                 number = result;

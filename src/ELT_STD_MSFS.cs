@@ -54,6 +54,7 @@ namespace RenneRia
         private void OnDeviceConnected(string comPort)
         {
             ReinitializePort(comPort);
+            CommandBridge.DeviceConnectionStatusSend("ELT-STD", true);
             SendToPort(new { command = "Acquire" });
             // Subscribe to ELT and plane crash updates from centralized bus
             WASim.Instance.OnELTChanged += CheckELT;
@@ -81,6 +82,7 @@ namespace RenneRia
             // Unsubscribe from OnTempEvent in MSFSManager
             MSFSManager.Instance.OnTempEventTriggered -= HandleTempEvent;
 
+            CommandBridge.DeviceConnectionStatusSend("ELT-STD", false);
             ClosePort();
         }
         private void flightSimCheck(string fsdata)
@@ -148,6 +150,8 @@ namespace RenneRia
 
         private void CheckPlaneCrash(int message)
         {
+            // ELTOverlay follows the simulator's crash state through the bridge.
+            CommandBridge.CrashStateChecker(message);
             if (message != 0)
             {
                 // Crash drives the same panel command as an activated ELT; the array layout is
@@ -165,6 +169,7 @@ namespace RenneRia
 
         private void CheckELT(int obj)
         {
+            CommandBridge.ELTStateChecker(obj);
             if (obj == 1)
             {
                 //It has been ACTIVATED!

@@ -127,15 +127,19 @@ namespace RenneRia
         {
             try
             {
-                // Find the FuelTankSelectOverlay instance
-                foreach (Window window in Application.Current.Windows)
+                // Serial data arrives off the UI thread, and the window list may only be read on it.
+                Application.Current?.Dispatcher.Invoke(() =>
                 {
-                    if (window is FuelTankSelectOverlay overlay && window.IsVisible)
+                    // Find the FuelTankSelectOverlay instance
+                    foreach (Window window in Application.Current.Windows)
                     {
-                        overlay.OnTankSelected(tankSelection);
-                        break;
+                        if (window is FuelTankSelectOverlay overlay && window.IsVisible)
+                        {
+                            overlay.OnTankSelected(tankSelection);
+                            break;
+                        }
                     }
-                }
+                });
             }
             catch (Exception ex)
             {

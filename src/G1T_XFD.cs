@@ -76,6 +76,7 @@ namespace RenneRia
         {
             // Reconfigure serial port to use the new COM port.
             ReinitializePort(comPort);
+            CommandBridge.DeviceConnectionStatusSend("G1T-XFD", true);
 
             CommandBridge.G1000Calibration2 += OnG1000Calibration;
             if (_isSubscribed)
@@ -106,6 +107,7 @@ namespace RenneRia
                 _isSubscribed = true;
                 _isSubscribed2 = true;
             }
+            CommandBridge.DeviceConnectionStatusSend("G1T-XFD", false);
             // Close the current port.
             ClosePort();
         }

@@ -51,7 +51,7 @@ namespace RenneRia
         }
 
         /// <summary>
-        /// Stores the simulator name; CheckHBMState acts only while this holds "MSFS".
+        /// Stores the simulator version; CheckHBMState acts only while this holds "2020" or "2024".
         /// </summary>
         public void ReceiveCommand(string sim)
         {
@@ -68,6 +68,7 @@ namespace RenneRia
             
             // Reinitialize serial port when device connects
             ReinitializePort(comPort);
+            CommandBridge.DeviceConnectionStatusSend("HBM-STD", true);
             // The port is reinitialized before anything is sent, so Acquire and the state pushes
             // below go to the new port.
             SendCommandToPort("Acquire");
@@ -90,6 +91,7 @@ namespace RenneRia
         private void OnDeviceDisconnected()
         {
             
+            CommandBridge.DeviceConnectionStatusSend("HBM-STD", false);
             // Close the serial port when the device disconnects
             ClosePort();
         }
@@ -106,7 +108,7 @@ namespace RenneRia
         /// </summary>
         public void CheckHBMState(int state)
         {
-            if (activeFlightSim == "MSFS")
+            if (activeFlightSim == "2020" || activeFlightSim == "2024")
             {
                 if (lastState == state)
                 {

@@ -162,7 +162,6 @@ namespace RenneRia
                 CommandBridge.SWPCalibrationValueSend("Y");
                 CommandBridge.SWPCalibrationValueSend("Z");
                 CommandBridge.SWPCalibrationValueSend("W");
-                CommandBridge.SWPButtonStateSend(Button_Name[1], Button_State[5]);
 
                 // Each axis handler runs only when its key is present in this message.
                 if (data["X"] != null)
@@ -183,8 +182,8 @@ namespace RenneRia
                 {
                     Handle_W_Axis(Button_State[4]);
                 }
-                // Runs for every message. When ButtonName is absent, no branch in Handle matches
-                // and only the button state report is sent.
+                // Runs for every message and sends the button state report. When ButtonName is
+                // absent, no branch in Handle matches and only that report is sent.
                 Handle(Button_Name[1], Button_State[5]);
                 
             }
@@ -688,7 +687,7 @@ namespace RenneRia
                     if (flightSim == "2020")
                         WASim.Instance.WASimClient.executeCalculatorCode(
                    "1 s0 (A:GENERAL ENG FUEL PUMP SWITCH EX1:1, Enum) != if{ \r\n" +
-                        "   l0 (>K:ELECT_FUEL_PUMP1_SET)"
+                        "   l0 (>K:ELECT_FUEL_PUMP1_SET) }"
                     );
                     else if (flightSim == "2024")
                         WASim.Instance.WASimClient.executeCalculatorCode(
@@ -701,7 +700,7 @@ namespace RenneRia
                     if (flightSim == "2020")
                         WASim.Instance.WASimClient.executeCalculatorCode(
                    "0 s0 (A:GENERAL ENG FUEL PUMP SWITCH EX1:1, Enum) != if{ \r\n" +
-                        "   l0 (>K:ELECT_FUEL_PUMP1_SET)"
+                        "   l0 (>K:ELECT_FUEL_PUMP1_SET) }"
                       );
                     else if (flightSim == "2024")
                         WASim.Instance.WASimClient.executeCalculatorCode(

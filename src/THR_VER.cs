@@ -115,18 +115,21 @@ namespace RenneRia
                 CommandBridge.THRCalibrationValueSend("throttle", (int)XValue[0]);
             }
 
-            if (Settings.Default.ThrottleMin != 0 && Settings.Default.ThrottleMax != 0)
+            // ThrottleMin and ThrottleMax are the raw lever readings at idle and full power, as
+            // ThrottleInFlightCalibrationOverlay saves them. Uncalibrated, raw 4095 is idle and 0 full.
+            if (Settings.Default.ThrottleMin != Settings.Default.ThrottleMax)
             {
                 thrMinValue = Settings.Default.ThrottleMin;
                 thrMaxValue = Settings.Default.ThrottleMax;
             }
             else
             {
-                thrMinValue = 0;
-                thrMaxValue = 100;
+                thrMinValue = 4095;
+                thrMaxValue = 0;
             }
 
-            CommandBridge.MSFSCommandSend("throttle", (uint)MapRange(thrValue, thrMaxValue, thrMinValue, -16383, 16383));
+            // Through int: a negative double cast straight to uint is 0 on some platforms.
+            CommandBridge.MSFSCommandSend("throttle", (uint)(int)MapRange(XValue[0], thrMinValue, thrMaxValue, -16383, 16383));
 
         }
 
@@ -144,7 +147,19 @@ namespace RenneRia
                 CommandBridge.THRCalibrationValueSend("mixture", (int)YValue[0]);
             }
 
-            CommandBridge.MSFSCommandSend("mix", (uint)MapRange(YValue[0], 4096, 0, -16383, 16383));
+            // MixtureMin and MixtureMax are the raw lever readings at full lean and full rich.
+            if (Settings.Default.MixtureMin != Settings.Default.MixtureMax)
+            {
+                mixMinValue = Settings.Default.MixtureMin;
+                mixMaxValue = Settings.Default.MixtureMax;
+            }
+            else
+            {
+                mixMinValue = 4096;
+                mixMaxValue = 0;
+            }
+
+            CommandBridge.MSFSCommandSend("mix", (uint)(int)MapRange(YValue[0], mixMinValue, mixMaxValue, -16383, 16383));
         }
 
         public float GetCsvValue(string requestedKey)

@@ -903,7 +903,7 @@ namespace RenneRia
                     OnAvionicsBrightnessChanged20?.Invoke(val);
                 }
                 // Controller acquisition is edge-triggered on simulation time. The first record
-                // seen after time exceeds 5 sends "acquire" once. A later reading below 5 clears
+                // seen after time exceeds 5 sends "Acquire" once. A later reading below 5 clears
                 // the flag so the next run past 5 acquires again. For example, readings 3, 6, 7
                 // send once at 6; then 2, 8 send again at 8. A reading of exactly 5 neither sends
                 // nor clears.
@@ -911,7 +911,7 @@ namespace RenneRia
                 {
                     // The flag is set after the send. If AcquireControllerStateSend throws, the
                     // flag stays false and the send is retried on the next record.
-                    CommandBridge.AcquireControllerStateSend("acquire");
+                    CommandBridge.AcquireControllerStateSend("Acquire");
                     System.Diagnostics.Debug.WriteLine("Game Time: " + _latestGameTimeValue);
                     _hasAcquiredController = true;
                 }

@@ -350,7 +350,7 @@ namespace RenneRia.DataHandler
             simconnect.AddToDataDefinition(RequestType.PerFrameData, "TRAILING EDGE FLAPS LEFT PERCENT", null, SIMCONNECT_DATATYPE.FLOAT32, 0, SimConnect.SIMCONNECT_UNUSED);
             simconnect.AddToDataDefinition(RequestType.PerFrameData, "GENERAL ENG COMBUSTION:1", null, SIMCONNECT_DATATYPE.FLOAT32, 0, SimConnect.SIMCONNECT_UNUSED);
             simconnect.AddToDataDefinition(RequestType.PerFrameData, "AUTOPILOT ALTITUDE LOCK VAR", null, SIMCONNECT_DATATYPE.FLOAT32, 0, SimConnect.SIMCONNECT_UNUSED);
-            simconnect.AddToDataDefinition(RequestType.PerFrameData, "ELT_ACTIVE", null, SIMCONNECT_DATATYPE.FLOAT32, 0, SimConnect.SIMCONNECT_UNUSED);
+            simconnect.AddToDataDefinition(RequestType.PerFrameData, "ELT ACTIVATED", null, SIMCONNECT_DATATYPE.FLOAT32, 0, SimConnect.SIMCONNECT_UNUSED);
 
             simconnect.RegisterDataDefineStruct<SimVars>(RequestType.PerFrameData);
             // SIM_FRAME delivers a new data block every simulator frame for the user aircraft.

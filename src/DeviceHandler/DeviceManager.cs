@@ -146,27 +146,31 @@ namespace RenneRia.DeviceHandler
 
                         if (pid == "DED5")
                         {
-                            // Any later DED5 arrival overwrites the MFD port, because checker
-                            // never goes back to false.
+                            // A DED5 arrival fills "DED5" when it is free, else the MFD port.
                             if (e.NewEvent.ClassPath.ClassName == "__InstanceCreationEvent")
                             {
                                 AddOrUpdateXFDDevice(comPort);
                             }
                             else if (e.NewEvent.ClassPath.ClassName == "__InstanceDeletionEvent")
                             {
-                                // The "DED5" entry is disconnected whichever DED5 unit was
-                                // unplugged. If an MFD unit is still attached, its port moves over
-                                // to "DED5".
-                                _devices[pid].HandleDisconnect();
-                                
-                                // MFD's COMPort starts as "" and not null, so an MFD that was
-                                // never connected still passes this check and is disconnected with
-                                // an empty port.
-                                if (_devices["MFD"].COMPort != null)
+                                // Only the unit on the unplugged port is disconnected. When the
+                                // "DED5" unit goes, an MFD unit still attached moves over to
+                                // "DED5", and the next DED5 plugged in becomes the MFD again.
+                                if (comPort == _devices["MFD"].COMPort)
                                 {
-                                    comPort = _devices["MFD"].COMPort;
                                     _devices["MFD"].HandleDisconnect();
-                                    _devices["DED5"].UpdateCOMPort(comPort);
+                                }
+                                else
+                                {
+                                    RemoveXFDDevice(comPort);
+                                    checker = false;
+
+                                    if (!string.IsNullOrEmpty(_devices["MFD"].COMPort))
+                                    {
+                                        comPort = _devices["MFD"].COMPort;
+                                        _devices["MFD"].HandleDisconnect();
+                                        AddOrUpdateXFDDevice(comPort);
+                                    }
                                 }
                             }
                         }
@@ -202,8 +206,8 @@ namespace RenneRia.DeviceHandler
             {
                 checker = true;
                 _devices["DED5"].UpdateCOMPort(comPort);
-                // Added only once, because checker stays true for the life of the manager.
-                _xfdDevices.Add(_devices["DED5"]);
+                // Added again after RemoveXFDDevice took it out.
+                if (!_xfdDevices.Contains(_devices["DED5"])) _xfdDevices.Add(_devices["DED5"]);
             }
             else
             {

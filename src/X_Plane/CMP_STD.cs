@@ -169,7 +169,6 @@ namespace RenneRia.X_Plane
             // or the MFD.
             if (!_calibrationActive)
             {
-                CommandBridge.SendCommand7((int)Compass_Value2);
                 CommandBridge.SendCommand8((int)Compass_Value);
                 CommandBridge.CompassHeadingSend(Compass_Value);
             }
@@ -211,7 +210,6 @@ namespace RenneRia.X_Plane
             if (!_calibrationActive)
             {
                 // Send heading update to simulator and MFD
-                CommandBridge.SendCommand7((int)Compass_Value2);
                 CommandBridge.SendCommand8((int)Compass_Value);
                 CommandBridge.CompassHeadingSend(Compass_Value);
                 CommandBridge.SendCommand27("COMPASS_MOVE", direction == 0 ? "RIGHT" : "LEFT");
@@ -274,7 +272,6 @@ namespace RenneRia.X_Plane
                     if (!_calibrationActive)
                     {
                         // Send heading update to simulator and MFD
-                        CommandBridge.SendCommand7((int)Compass_Value2);
                         CommandBridge.SendCommand8((int)Compass_Value);
                         CommandBridge.CompassHeadingSend(Compass_Value);
                     }

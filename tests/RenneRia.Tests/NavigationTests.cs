@@ -18,8 +18,9 @@ namespace RenneRia.Tests
             CommandBridge.IGP152SwitchCommand += Record;
             try
             {
-                using var sim = new Simulator("2024");
+                using var sim = new Simulator();
                 using var panel = new Panel("IGP", "DEC0", d => new IGP_152(d, null));
+                sim.Runs("2024");
 
                 panel.Port.WriteLine("{\"ButtonName\":\"FLAP\",\"ButtonState\":\"Off\"}");
                 Assert.True(PseudoTerminal.WaitUntil(() => { lock (switches) return switches.Contains("FLAP"); }));

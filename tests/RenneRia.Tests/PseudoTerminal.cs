@@ -12,7 +12,7 @@ namespace RenneRia.Tests
     /// A pseudo-terminal pair standing in for a panel's USB serial line: the handler opens SlavePath
     /// as its COM port, the test writes and reads the panel's side through the master.
     /// </summary>
-    public sealed class PseudoTerminal : IDisposable
+    public sealed class PseudoTerminal
     {
         [DllImport("libc", SetLastError = true)]
         private static extern int openpty(out int master, out int slave, IntPtr name, IntPtr termp, IntPtr winp);
@@ -51,6 +51,12 @@ namespace RenneRia.Tests
             get { lock (_received) return _received.ToString(); }
         }
 
+        /// <summary>Forgets what was received so far.</summary>
+        public void Clear()
+        {
+            lock (_received) _received.Clear();
+        }
+
         private void ReadLoop()
         {
             byte[] buffer = new byte[4096];
@@ -61,13 +67,6 @@ namespace RenneRia.Tests
                     lock (_received) _received.Append(Encoding.ASCII.GetString(buffer, 0, n));
             }
             catch (IOException) { }
-            catch (ObjectDisposedException) { }
-        }
-
-        public void Dispose()
-        {
-            _master.Dispose();
-            _slave.Dispose();
         }
 
         /// <summary>Polls until the condition holds, or fails the caller after a few seconds.</summary>

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using RenneRia.DataHandler;
 using RenneRia.DeviceHandler;
 using WASimCommander.CLI.Client;
 
@@ -23,11 +26,12 @@ namespace RenneRia.Tests
             Device.UpdateCOMPort(Port.SlavePath);
         }
 
-        public void Dispose()
-        {
-            Device.HandleDisconnect();
-            Port.Dispose();
-        }
+        /// <summary>
+        /// Unplugs the panel. The handler stays subscribed to the program's bridges, as every
+        /// handler does, and may reopen its port name; the pseudo-terminal therefore stays open
+        /// and read for the whole run, so no later panel is given that name.
+        /// </summary>
+        public void Dispose() => Device.HandleDisconnect();
     }
 
     /// <summary>
@@ -38,11 +42,16 @@ namespace RenneRia.Tests
     {
         private readonly List<(string Command, uint Value)> _events = new List<(string, uint)>();
 
-        public Simulator(string version)
+        public Simulator()
         {
+            // MSFSManager polls SimConnect on a WPF DispatcherTimer, which needs a Windows message
+            // window; handlers that only subscribe to it get an instance without that timer.
+            var instance = typeof(MSFSManager).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static);
+            if (instance.GetValue(null) == null)
+                instance.SetValue(null, RuntimeHelpers.GetUninitializedObject(typeof(MSFSManager)));
+
             WASim.Instance.InitializeWASim();
             CommandBridge.MSFSCommand += Record;
-            CommandBridge.flightSimChecker(version);
         }
 
         public WASimClient Client => WASim.Instance.WASimClient;
@@ -57,11 +66,38 @@ namespace RenneRia.Tests
             get { lock (_events) return _events.ToList(); }
         }
 
+        /// <summary>The simulator version MainWindow reports once it has found the simulator.</summary>
+        public void Runs(string version) => CommandBridge.flightSimChecker(version);
+
+        /// <summary>A value the simulator reports for one of WASim's data requests.</summary>
+        public void Reports(uint requestId, object value) => Client.SimulateData(requestId, value);
+
         private void Record(string command, uint value)
         {
             lock (_events) _events.Add((command, value));
         }
 
         public void Dispose() => CommandBridge.MSFSCommand -= Record;
+    }
+
+    /// <summary>Keeps what a CommandBridge event carries while the recorder lives.</summary>
+    public sealed class Recorder<T> : IDisposable
+    {
+        private readonly List<T> _seen = new List<T>();
+        private readonly Action _detach;
+
+        public Recorder(Action<Action<T>> attach, Action<Action<T>> detach)
+        {
+            Action<T> handler = value => { lock (_seen) _seen.Add(value); };
+            attach(handler);
+            _detach = () => detach(handler);
+        }
+
+        public List<T> Seen
+        {
+            get { lock (_seen) return _seen.ToList(); }
+        }
+
+        public void Dispose() => _detach();
     }
 }

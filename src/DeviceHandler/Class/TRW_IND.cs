@@ -71,10 +71,15 @@ namespace RenneRia.DeviceHandler.Class
             // This subscribes again on every connect, and Cleanup never removes it. After repeated
             // reconnects, each servo command is sent once per subscription.
             CommandBridge.MoveTrimServo += moveTrimIndicator2;
+            // The indicator servo follows the simulator's elevator trim.
+            WASim.Instance.OnTrimIndicatorChanged += moveTrimIndicator;
+            CommandBridge.DeviceConnectionStatusSend("TRW-STD", true);
         }
 
         private void OnDeviceDisconnected()
         {
+            WASim.Instance.OnTrimIndicatorChanged -= moveTrimIndicator;
+            CommandBridge.DeviceConnectionStatusSend("TRW-STD", false);
             ClosePort();
         }
 
