@@ -245,6 +245,8 @@ namespace RenneRia
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
             ((Storyboard)Resources["FadeIn"]).Begin(this);
+            // The rudder sends its raw values while in calibration mode; OnClosed ends it.
+            CommandBridge.RudderCalibrationSend("RudderCalibrationHasStarted");
             _sbYawL = (Storyboard)Resources["AnimYawLeft"];
             _sbYawR = (Storyboard)Resources["AnimYawRight"];
             _sbToeL = (Storyboard)Resources["AnimToeLeft"];
@@ -1009,7 +1011,12 @@ namespace RenneRia
 
         private void CloseButton_Click(object sender, RoutedEventArgs e) { Cleanup(); Close(); }
 
-        protected override void OnClosed(EventArgs e) { Cleanup(); base.OnClosed(e); }
+        protected override void OnClosed(EventArgs e)
+        {
+            Cleanup();
+            CommandBridge.RudderCalibrationSend("RudderCalibrationHasEnded");
+            base.OnClosed(e);
+        }
 
         /// <summary>
         /// This is linear interpolation with no clamping, and it divides by zero when i0 equals i1.

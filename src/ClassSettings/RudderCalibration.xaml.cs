@@ -551,7 +551,7 @@ namespace RenneRia.ClassSettings
         // ── Window lifecycle ──────────────────────────────────────────────────
 
         private void Window_Closing(object sender, CancelEventArgs e)
-            => CommandBridge.RudderCalibrationSend("RudderCalibrationHasExited");
+            => CommandBridge.RudderCalibrationSend("RudderCalibrationHasEnded");
 
         private void DeviceBackButtonOverlay_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {

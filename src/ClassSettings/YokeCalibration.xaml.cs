@@ -549,6 +549,9 @@ namespace RenneRia.ClassSettings
             win.Show();
         }
 
+        private void Window_Closing(object sender, CancelEventArgs e)
+            => CommandBridge.YokeCalibrationSend("YokeCalibrationHasEnded");
+
         // Home button closes this window
         private void DeviceBackButtonOverlay_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {

@@ -168,6 +168,8 @@ namespace RenneRia.ClassSettings
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
             ((Storyboard)Resources["FadeIn"]).Begin(this);
+            // The yoke sends its raw values while in calibration mode; OnClosed ends it.
+            CommandBridge.YokeCalibrationSend("YokeCalibrationHasStarted");
             _sbRollL     = (Storyboard)Resources["AnimRollLeft"];
             _sbRollR     = (Storyboard)Resources["AnimRollRight"];
             _sbPitchFwd  = (Storyboard)Resources["AnimPitchForward"];
@@ -984,7 +986,12 @@ namespace RenneRia.ClassSettings
 
         private void Window_MouseLeftButtonDown(object sender, MouseButtonEventArgs e) => DragMove();
         private void CloseButton_Click(object sender, RoutedEventArgs e) { Cleanup(); Close(); }
-        protected override void OnClosed(EventArgs e) { Cleanup(); base.OnClosed(e); }
+        protected override void OnClosed(EventArgs e)
+        {
+            Cleanup();
+            CommandBridge.YokeCalibrationSend("YokeCalibrationHasEnded");
+            base.OnClosed(e);
+        }
 
         /// <summary>
         /// CommandBridge events are static, so the handlers must be removed or the closed window
