@@ -78,6 +78,10 @@ namespace RenneRia
                 isCalibrating = true;
                 Debug.WriteLine("Calibration started");
             }
+            else if (state == "ThrottleCalibrationHasEnded")
+            {
+                isCalibrating = false;
+            }
         }
 
         protected override void ProcessMessage(string message)
