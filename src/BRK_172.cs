@@ -618,7 +618,7 @@ namespace RenneRia
                 case "ALT_STAT":
                     if (direction2 == "On")
                     {
-                        CommandBridge.ChecklistCommandSend("CHECKLIST:SET:Alt Static Air");
+                        CommandBridge.ChecklistCommandSend("CHECKLIST:SET:Alternate Static Air");
 
                         // 2024 sets the alternate static state directly. 2020 only has a toggle,
                         // so it is sent only when altValue shows the simulator is not yet in the
@@ -631,7 +631,7 @@ namespace RenneRia
                     }
                     else
                     {
-                        CommandBridge.ChecklistCommandSend("CHECKLIST:UNSET:Alt Static Air");
+                        CommandBridge.ChecklistCommandSend("CHECKLIST:UNSET:Alternate Static Air");
                         
                         if (flightSim == "2024")
                             WASim.Instance.WASimClient.executeCalculatorCode("1 (>B:SAFETY_ALTERNATE_STATIC_AIR_ON)");

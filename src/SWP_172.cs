@@ -374,7 +374,7 @@ namespace RenneRia
                   
                     if (direction2 == "On")
                     {
-                    CommandBridge.ChecklistCommandSend("CHECKLIST:SET:STBY BATT Switch");
+                    CommandBridge.ChecklistCommandSend("CHECKLIST:SET:Standby Battery");
                     CommandBridge.HobbsMeterSwitchSend(1);
                         if (flightSim == "2020")
                         {
@@ -395,7 +395,7 @@ namespace RenneRia
 
                     if (direction2 == "Off")
                     {
-                    CommandBridge.ChecklistCommandSend("CHECKLIST:UNSET:STBY BATT Switch");
+                    CommandBridge.ChecklistCommandSend("CHECKLIST:UNSET:Standby Battery");
                     CommandBridge.HobbsMeterSwitchSend(0);
                         if (flightSim == "2020")
                         {
@@ -540,8 +540,8 @@ namespace RenneRia
                 _avnBus1 = direction2 == "Off";
                 if (direction2 == "Off")
                 {
-                    CommandBridge.ChecklistCommandSend("CHECKLIST:SET:Avionics BUS1 ON");
-                    CommandBridge.ChecklistCommandSend("CHECKLIST:UNSET:Avionics BUS1 OFF");
+                    CommandBridge.ChecklistCommandSend("CHECKLIST:SET:Avionics BUS 1 ON");
+                    CommandBridge.ChecklistCommandSend("CHECKLIST:UNSET:Avionics BUS 1 OFF");
                     Button_Value[4] = "On";
                     if (flightSim == "2020")
                         WASim.Instance.WASimClient.executeCalculatorCode(
@@ -557,8 +557,8 @@ namespace RenneRia
 
                 if (direction2 == "On")
                 {
-                CommandBridge.ChecklistCommandSend("CHECKLIST:SET:Avionics BUS1 OFF");
-                CommandBridge.ChecklistCommandSend("CHECKLIST:UNSET:Avionics BUS1 ON");
+                CommandBridge.ChecklistCommandSend("CHECKLIST:SET:Avionics BUS 1 OFF");
+                CommandBridge.ChecklistCommandSend("CHECKLIST:UNSET:Avionics BUS 1 ON");
                 Button_Value[4] = "Off";
                     if (flightSim == "2020")
                         WASim.Instance.WASimClient.executeCalculatorCode(
@@ -584,8 +584,8 @@ namespace RenneRia
                 _avnBus2 = direction2 == "Off";
                 if (direction2 == "Off")
                 {
-                    CommandBridge.ChecklistCommandSend("CHECKLIST:SET:Avionics BUS2 ON");
-                    CommandBridge.ChecklistCommandSend("CHECKLIST:UNSET:Avionics BUS2 OFF");
+                    CommandBridge.ChecklistCommandSend("CHECKLIST:SET:Avionics BUS 2 ON");
+                    CommandBridge.ChecklistCommandSend("CHECKLIST:UNSET:Avionics BUS 2 OFF");
 
                     Button_Value[5] = "On";
                     if (flightSim == "2020")
@@ -601,8 +601,8 @@ namespace RenneRia
 
                 if (direction2 == "On")
                 {
-                    CommandBridge.ChecklistCommandSend("CHECKLIST:UNSET:Avionics BUS2 ON");
-                    CommandBridge.ChecklistCommandSend("CHECKLIST:SET:Avionics BUS2 OFF");
+                    CommandBridge.ChecklistCommandSend("CHECKLIST:UNSET:Avionics BUS 2 ON");
+                    CommandBridge.ChecklistCommandSend("CHECKLIST:SET:Avionics BUS 2 OFF");
 
                     Button_Value[5] = "Off";
                     if (flightSim == "2020")

@@ -543,6 +543,8 @@ namespace RenneRia
                 DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             RenneRia.Properties.Settings.Default.ActiveTimeLapse = "";
             RenneRia.Properties.Settings.Default.Save();
+            // The summary shows the session snapshot, so it is rebuilt from the values just stored.
+            SessionData.MigrateFromLegacy();
 
             // Close the time lapse overlay
             try { _timeLapse?.Close(); } catch { }

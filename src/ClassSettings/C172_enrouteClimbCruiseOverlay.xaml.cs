@@ -440,7 +440,11 @@ namespace RenneRia.ClassSettings
 
         private void NextButton_Click(object sender, RoutedEventArgs e)
         {
-            CruisingFlightCalibrationOverlay nextOverlay = new CruisingFlightCalibrationOverlay();
+            // The cruise calibration sits between this phase and Before Landing, except in the
+            // flight checklist alone.
+            Window nextOverlay = Properties.Settings.Default.FlightChecklistIsOpen == 1
+                ? new C172BeforeLandingOverlay(null)
+                : new CruisingFlightCalibrationOverlay();
             nextOverlay.Show();
             Close();
         }

@@ -79,6 +79,8 @@ namespace RenneRia.ClassSettings
             DataContext = this;
             _sequence = sequence;
             _callerTakeoff = callerTakeoff;
+            // Back returns to the takeoff checklist that opened this calibration.
+            _previousOverlay = callerTakeoff;
             // Uses the Width and Height already set by the XAML, so it has to follow
             // InitializeComponent.
             PositionOverlay();
@@ -575,8 +577,8 @@ namespace RenneRia.ClassSettings
         // ================================================================
         private void BackButton_Click(object sender, RoutedEventArgs e)
         {
-            // Only the Window constructor sets a previous overlay; the other constructors leave it
-            // null.
+            // The Window constructor and the takeoff checklist set a previous overlay; otherwise it
+            // is null.
             if (_previousOverlay != null)
             {
                 // Came from the Yoke section — re-show it
@@ -595,6 +597,14 @@ namespace RenneRia.ClassSettings
 
         private void NextButton_Click(object sender, RoutedEventArgs e)
         {
+            // Opened from the takeoff checklist, the calibration hands back to it.
+            if (_callerTakeoff != null)
+            {
+                _callerTakeoff.OnYokeCalibrationComplete();
+                Close();
+                return;
+            }
+
             // This overlay is hidden rather than closed so the next section can show it again.
             var rudderSection = new RudderInFlightCalibrationOverlay(this);
             rudderSection.Show();

@@ -235,9 +235,10 @@ namespace RenneRia.ClassSettings
             UpdateProgress();
             ApplyLockVisuals();
             PersistProgress();
-            // Stamping this item hides the overlay and opens yoke calibration. The window comes
-            // back through OnYokeCalibrationComplete. Progress is persisted first.
-            if (key == "Elevator Nosewheel TO") OpenYokeOverlay();
+            // In in-flight calibration, stamping this item hides the overlay and opens yoke
+            // calibration. The window comes back through OnYokeCalibrationComplete. Progress is
+            // persisted first. The flight checklist alone runs without calibration overlays.
+            if (key == "Elevator Nosewheel TO" && RenneRia.Properties.Settings.Default.FlightChecklistIsOpen != 1) OpenYokeOverlay();
         }
 
         private void ToggleActivation(Border border, string key)

@@ -19,6 +19,9 @@ namespace RenneRia.Tests
         [DllImport("libc", SetLastError = true)]
         private static extern IntPtr ttyname(int fd);
 
+        /// <summary>Every pair stays referenced, so no finalizer closes one and frees its name.</summary>
+        private static readonly System.Collections.Generic.List<PseudoTerminal> All = new System.Collections.Generic.List<PseudoTerminal>();
+
         private readonly FileStream _master;
         private readonly SafeFileHandle _slave;
         private readonly StringBuilder _received = new StringBuilder();
@@ -35,6 +38,7 @@ namespace RenneRia.Tests
             _slave = new SafeFileHandle((IntPtr)slave, true);
             _master = new FileStream(new SafeFileHandle((IntPtr)master, true), FileAccess.ReadWrite, 1);
             new Thread(ReadLoop) { IsBackground = true }.Start();
+            lock (All) All.Add(this);
         }
 
         /// <summary>Writes one line as the panel writes it, newline-ended.</summary>
