@@ -5,6 +5,7 @@ using RenneRia.DeviceHandler.Class;
 using RenneRia.Properties;
 using RenneRia.X_Plane;
 using Xunit;
+using static RenneRia.Tests.PseudoTerminal;
 
 namespace RenneRia.Tests
 {
@@ -14,8 +15,6 @@ namespace RenneRia.Tests
     /// </summary>
     public class PanelRuleTests
     {
-        private static bool Soon(Func<bool> condition) => PseudoTerminal.WaitUntil(condition);
-
         [Fact]
         public void SimulatorRestartAsksThePanelsToResend()
         {
@@ -25,7 +24,7 @@ namespace RenneRia.Tests
             panel.Port.Clear();
 
             sim.Reports(64, 10);
-            Assert.True(Soon(() => panel.Port.Received.Contains("{\"command\":\"Acquire\"}")));
+            Assert.True(WaitUntil(() => panel.Port.Received.Contains("{\"command\":\"Acquire\"}")));
         }
 
         [Fact]
@@ -64,11 +63,11 @@ namespace RenneRia.Tests
             sim.Runs("2020");
             panel.Port.Clear();
             CommandBridge.HBMStateChecker(1);
-            Assert.True(Soon(() => panel.Port.Received.Contains("{\"Hobbs\":\"On\"}")));
+            Assert.True(WaitUntil(() => panel.Port.Received.Contains("{\"Hobbs\":\"On\"}")));
 
             sim.Runs("2024");
             CommandBridge.HBMStateChecker(0);
-            Assert.True(Soon(() => panel.Port.Received.Contains("{\"Hobbs\":\"Off\"}")));
+            Assert.True(WaitUntil(() => panel.Port.Received.Contains("{\"Hobbs\":\"Off\"}")));
         }
 
         [Fact]
@@ -96,7 +95,7 @@ namespace RenneRia.Tests
 
             // The lower half of the lever gives a negative axis value.
             panel.Port.WriteLine("{\"Y\":\"3000\",\"X\":\"0\"}");
-            Assert.True(Soon(() => sim.Events.Contains(("throttle", unchecked((uint)-7621)))));
+            Assert.True(WaitUntil(() => sim.Events.Contains(("throttle", unchecked((uint)-7621)))));
 
             // Calibrated: raw 3500 is idle and 500 full; mixture raw 3000 is lean and 1000 rich.
             Settings.Default.ThrottleMin = 3500;
@@ -104,7 +103,7 @@ namespace RenneRia.Tests
             Settings.Default.MixtureMin = 3000;
             Settings.Default.MixtureMax = 1000;
             panel.Port.WriteLine("{\"Y\":\"500\",\"X\":\"3000\"}");
-            Assert.True(Soon(() => sim.Events.Contains(("throttle", 16383u)) && sim.Events.Contains(("mix", unchecked((uint)-16383)))));
+            Assert.True(WaitUntil(() => sim.Events.Contains(("throttle", 16383u)) && sim.Events.Contains(("mix", unchecked((uint)-16383)))));
 
             Settings.Default.ThrottleMin = Settings.Default.ThrottleMax = 0;
             Settings.Default.MixtureMin = Settings.Default.MixtureMax = 0;
@@ -123,7 +122,7 @@ namespace RenneRia.Tests
                 sim.Runs("2020");
 
                 panel.Port.WriteLine("{\"ButtonName\":\"B5\",\"ButtonState\":\"On\"}");
-                Assert.True(Soon(() => sim.Code.Any(c => c.EndsWith("(>K:ELECT_FUEL_PUMP1_SET) }"))));
+                Assert.True(WaitUntil(() => sim.Code.Any(c => c.EndsWith("(>K:ELECT_FUEL_PUMP1_SET) }"))));
                 System.Threading.Thread.Sleep(100);
                 lock (presses) Assert.Single(presses, p => p == ("B5", "On"));
             }
@@ -147,7 +146,7 @@ namespace RenneRia.Tests
             compass.Port.Clear();
             sim.Reports(51, 0);
             compass.Port.WriteLine("{\"heading\":0}");
-            Assert.True(Soon(() => compass.Port.Received.Contains("\"MOVE\":")));
+            Assert.True(WaitUntil(() => compass.Port.Received.Contains("\"MOVE\":")));
             System.Threading.Thread.Sleep(100);
             Assert.Equal(1, Settings.Default.XFDSwapValue);
             CommandBridge.SendCommand7(0);

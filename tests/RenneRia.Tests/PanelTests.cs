@@ -4,6 +4,7 @@ using RenneRia.DeviceHandler.Class;
 using RenneRia.Properties;
 using RenneRia.X_Plane;
 using Xunit;
+using static RenneRia.Tests.PseudoTerminal;
 
 namespace RenneRia.Tests
 {
@@ -13,8 +14,6 @@ namespace RenneRia.Tests
     /// </summary>
     public class PanelTests
     {
-        private static bool Soon(Func<bool> condition) => PseudoTerminal.WaitUntil(condition);
-
         [Fact]
         public void EltSwitchAndSimulatorState()
         {
@@ -24,10 +23,10 @@ namespace RenneRia.Tests
             sim.Runs("2024");
 
             panel.Port.WriteLine("{\"Status\":\"On\"}");
-            Assert.True(Soon(() => sim.Code.Contains("1 (>B:SAFETY_ELT_1_ON)")));
+            Assert.True(WaitUntil(() => sim.Code.Contains("1 (>B:SAFETY_ELT_1_ON)")));
 
             sim.Reports(5, 1);
-            Assert.True(Soon(() => panel.Port.Received.Contains("{\"command\":[1,1,150,0]}")));
+            Assert.True(WaitUntil(() => panel.Port.Received.Contains("{\"command\":[1,1,150,0]}")));
             Assert.Contains(1, elt.Seen);
         }
 
@@ -39,7 +38,7 @@ namespace RenneRia.Tests
             panel.Port.Clear();
 
             sim.Reports(3, 1);
-            Assert.True(Soon(() => panel.Port.Received.Contains("{\"Hobbs\":\"On\"}")));
+            Assert.True(WaitUntil(() => panel.Port.Received.Contains("{\"Hobbs\":\"On\"}")));
         }
 
         [Fact]
@@ -50,11 +49,11 @@ namespace RenneRia.Tests
             sim.Runs("2024");
 
             panel.Port.WriteLine("{\"ButtonName\":\"PARKING_BRAKE\",\"ButtonState\":\"On\"}");
-            Assert.True(Soon(() => sim.Code.Contains("1 (>B:LANDING_GEAR_PARKINGBRAKE_Set)")));
+            Assert.True(WaitUntil(() => sim.Code.Contains("1 (>B:LANDING_GEAR_PARKINGBRAKE_Set)")));
 
             sim.Runs("2020");
             panel.Port.WriteLine("{\"ButtonName\":\"PARKING_BRAKE\",\"ButtonState\":\"Off\"}");
-            Assert.True(Soon(() => sim.Events.Contains(("parking_brake", 0u))));
+            Assert.True(WaitUntil(() => sim.Events.Contains(("parking_brake", 0u))));
         }
 
         [Fact]
@@ -66,7 +65,7 @@ namespace RenneRia.Tests
             sim.Runs("2024");
 
             panel.Port.WriteLine("{\"Selected\":\"Both\"}");
-            Assert.True(Soon(() => sim.Code.Contains("1 (>B:FUEL_SELECTOR_1_SET)")));
+            Assert.True(WaitUntil(() => sim.Code.Contains("1 (>B:FUEL_SELECTOR_1_SET)")));
             Assert.Contains("CHECKLIST:SET:Fuel Selector", checklist.Seen);
         }
 
@@ -79,7 +78,7 @@ namespace RenneRia.Tests
             using var panel = new Panel("THR", "DEC7", d => new THR_VER(d, null));
 
             panel.Port.WriteLine("{\"Y\":\"0\",\"X\":\"4096\"}");
-            Assert.True(Soon(() => sim.Events.Contains(("throttle", 16383u)) && sim.Events.Contains(("mix", unchecked((uint)-16383)))));
+            Assert.True(WaitUntil(() => sim.Events.Contains(("throttle", 16383u)) && sim.Events.Contains(("mix", unchecked((uint)-16383)))));
         }
 
         [Fact]
@@ -91,11 +90,11 @@ namespace RenneRia.Tests
             panel.Port.Clear();
 
             panel.Port.WriteLine("{\"ButtonName\":\"B5\",\"ButtonState\":\"On\"}");
-            Assert.True(Soon(() => sim.Code.Contains("0 (>B:FUEL_PUMP_1_ON)")));
+            Assert.True(WaitUntil(() => sim.Code.Contains("0 (>B:FUEL_PUMP_1_ON)")));
 
             panel.Port.WriteLine("{\"X\":\"4095\"}");
-            Assert.True(Soon(() => sim.Code.Contains("100 (>B:LIGHTING_PEDESTRAL_1_Set)")));
-            Assert.True(Soon(() => panel.Port.Received.Contains("[100.0]")));
+            Assert.True(WaitUntil(() => sim.Code.Contains("100 (>B:LIGHTING_PEDESTRAL_1_Set)")));
+            Assert.True(WaitUntil(() => panel.Port.Received.Contains("[100.0]")));
         }
 
         [Fact]
@@ -106,10 +105,10 @@ namespace RenneRia.Tests
             panel.Port.Clear();
 
             panel.Port.WriteLine("{\"Direction\":\"Up\"}");
-            Assert.True(Soon(() => sim.Code.Any(c => c.EndsWith(" (>K:ELEVATOR_TRIM_SET)"))));
+            Assert.True(WaitUntil(() => sim.Code.Any(c => c.EndsWith(" (>K:ELEVATOR_TRIM_SET)"))));
 
             sim.Reports(1, 0);
-            Assert.True(Soon(() => panel.Port.Received.Contains("{\"TargetValue\":855}")));
+            Assert.True(WaitUntil(() => panel.Port.Received.Contains("{\"TargetValue\":855}")));
         }
 
         [Fact]
@@ -119,7 +118,7 @@ namespace RenneRia.Tests
             using var panel = new Panel("ADP", "DED6", d => new G1T_ADP(d, null));
 
             panel.Port.WriteLine("{\"ButtonName\":\"COM1_MIC_SW\",\"ButtonState\":\"On\"}");
-            Assert.True(Soon(() => sim.Code.Contains("0 (>K:PILOT_TRANSMITTER_SET)")));
+            Assert.True(WaitUntil(() => sim.Code.Contains("0 (>K:PILOT_TRANSMITTER_SET)")));
         }
 
         [Fact]
@@ -131,7 +130,7 @@ namespace RenneRia.Tests
 
             panel.Port.WriteLine("{\"ButtonName\":\"NAV_VOL\",\"ButtonState\":\"Right\"}");
             panel.Port.WriteLine("{\"ButtonName\":\"NAV_VOL\",\"ButtonState\":\"Right\"}");
-            Assert.True(Soon(() => sim.Code.Contains("(>H:AS1000_PFD_VOL_1_INC)")));
+            Assert.True(WaitUntil(() => sim.Code.Contains("(>H:AS1000_PFD_VOL_1_INC)")));
         }
 
         [Fact]
@@ -144,7 +143,7 @@ namespace RenneRia.Tests
             using var panel = new Panel("RUD", "DECC", d => new RUD_STD(d, null));
 
             panel.Port.WriteLine("{\"X\":\"4095\"}");
-            Assert.True(Soon(() => sim.Events.Contains(("right_brake", 16383u))));
+            Assert.True(WaitUntil(() => sim.Events.Contains(("right_brake", 16383u))));
         }
 
         [Fact]
@@ -159,10 +158,10 @@ namespace RenneRia.Tests
             using var panel = new Panel("YOK", "DECB", d => new YOK_STD(d, null));
 
             panel.Port.WriteLine("{\"X\":\"4095\"}");
-            Assert.True(Soon(() => sim.Events.Contains(("roll", 16383u))));
+            Assert.True(WaitUntil(() => sim.Events.Contains(("roll", 16383u))));
 
             panel.Port.WriteLine("{\"ButtonName\":\"PushtoTalk\",\"ButtonState\":\"On\"}");
-            Assert.True(Soon(() => skip.Seen.Contains("Skip")));
+            Assert.True(WaitUntil(() => skip.Seen.Contains("Skip")));
         }
 
         [Fact]
@@ -174,10 +173,10 @@ namespace RenneRia.Tests
             panel.Port.Clear();
 
             panel.Port.WriteLine("{\"Position\":\"Ten\"}");
-            Assert.True(Soon(() => sim.Events.Contains(("flp", 4095u))));
+            Assert.True(WaitUntil(() => sim.Events.Contains(("flp", 4095u))));
 
             CommandBridge.FlapStateChecker(1f);
-            Assert.True(Soon(() => panel.Port.Received.Contains("{\"data\":715.0}")));
+            Assert.True(WaitUntil(() => panel.Port.Received.Contains("{\"data\":715.0}")));
         }
 
         [Fact]
@@ -187,7 +186,7 @@ namespace RenneRia.Tests
             using var panel = new Panel("MIP", "DED7", d => new MIP_172D(d, null));
 
             panel.Port.WriteLine("{\"ButtonName\":\"ALTEN\",\"ButtonState\":\"Left\"}");
-            Assert.True(Soon(() => sim.Code.Contains("2 (>K:KOHLSMAN_INC)")));
+            Assert.True(WaitUntil(() => sim.Code.Contains("2 (>K:KOHLSMAN_INC)")));
         }
 
         [Fact]
@@ -199,10 +198,10 @@ namespace RenneRia.Tests
             panel.Port.Clear();
 
             sim.Reports(51, 90);
-            Assert.True(Soon(() => panel.Port.Received.Contains("\"MOVE\":")));
+            Assert.True(WaitUntil(() => panel.Port.Received.Contains("\"MOVE\":")));
 
             panel.Port.WriteLine("{\"heading\":180}");
-            Assert.True(Soon(() => heading.Seen.Contains(180f)));
+            Assert.True(WaitUntil(() => heading.Seen.Contains(180f)));
         }
 
         [Fact]
@@ -213,7 +212,7 @@ namespace RenneRia.Tests
             sim.Runs("2024");
 
             panel.Port.WriteLine("{\"ButtonName\":\"ALT_STAT\",\"ButtonState\":\"On\"}");
-            Assert.True(Soon(() => sim.Code.Contains("1 (>B:SAFETY_ALTERNATE_STATIC_AIR_OFF)")));
+            Assert.True(WaitUntil(() => sim.Code.Contains("1 (>B:SAFETY_ALTERNATE_STATIC_AIR_OFF)")));
         }
     }
 }
