@@ -145,7 +145,7 @@ namespace RenneRia
             lastFrameTime = now;
 
             // Speed Factor
-            double speed = deltaTime * 25;
+            double speed = Math.Min(deltaTime * 25, 1.0);
 
             // Smooth Interpolation
             AIRotation.Angle = Lerp(AIRotation.Angle, targetAngle, speed);
