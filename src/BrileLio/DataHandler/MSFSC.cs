@@ -27,7 +27,7 @@ namespace BrileLio.DataHandler
             simconnect = null;
             // The handle is read once, here, and is later passed to SimConnect as the target for
             // its user messages.
-            windowHandle = new WindowInteropHelper(this).Handle;
+            windowHandle = new WindowInteropHelper(this).EnsureHandle();
         }
 
         public static MSFSC Instance
@@ -67,9 +67,10 @@ namespace BrileLio.DataHandler
 
             if (simconnect != null)
             {
-                // Disposing leaves the field non-null, so a later Connect call will not create a
-                // new session.
+                // Clearing the field after disposing lets a later Connect call create a new
+                // session.
                 simconnect.Dispose();
+                simconnect = null;
             }
         }
         private static readonly object _lock = new object();
