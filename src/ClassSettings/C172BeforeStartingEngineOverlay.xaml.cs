@@ -127,10 +127,11 @@ namespace RenneRia.ClassSettings
                 if (!s.Primary) { screen = s; break; }
 
             var wa = screen.WorkingArea;
+            var dpi = VisualTreeHelper.GetDpi(this);
             // Anchors the window 20 px in from the bottom-right of the working area, e.g. right
             // edge 1920 with width 380 gives Left = 1520.
-            Left = wa.Right - Width - 20;
-            Top = wa.Bottom - Height - 20;
+            Left = wa.Right / dpi.DpiScaleX - Width - 20;
+            Top = wa.Bottom / dpi.DpiScaleY - Height - 20;
         }
         // -------------------------------------------------------------------------------------------------
 
