@@ -86,7 +86,7 @@ namespace RenneRia.ClassSettings
             {
                 if (IntroPanel.Visibility == Visibility.Visible)
                 {
-                    StartButton_Click(null, null);
+                    if (StartBtn.IsEnabled) StartButton_Click(null, null);
                     return;
                 }
 
