@@ -146,10 +146,11 @@ namespace RenneRia.ClassSettings
                 if (!scr.Primary) { screen = scr; break; }
 
             var area = screen.WorkingArea;
+            var dpi = VisualTreeHelper.GetDpi(this);
             // For example, a working area whose right edge is at 1920 with a 400-wide window gives
             // Left = 1500.
-            Left = area.Right - this.Width - 20;
-            Top = area.Bottom - this.Height - 20;
+            Left = area.Right / dpi.DpiScaleX - this.Width - 20;
+            Top = area.Bottom / dpi.DpiScaleY - this.Height - 20;
         }
 
         // Takes saved progress and restores it, so when it's reloaded it doesnt start from the beginning
