@@ -123,10 +123,11 @@ public partial class C172StartingEngineOverlay : Window
             if (!s.Primary) { screen = s; break; }
 
         // WorkingArea is in device pixels while Left, Top, Width and Height are WPF units, so the
-        // 20 px inset shifts on screens not at 96 DPI.
+        // working area edges are divided by the DPI scale first.
         var wa = screen!.WorkingArea;
-        Left = wa.Right - Width - 20;
-        Top = wa.Bottom - Height - 20;
+        var dpi = VisualTreeHelper.GetDpi(this);
+        Left = wa.Right / dpi.DpiScaleX - Width - 20;
+        Top = wa.Bottom / dpi.DpiScaleY - Height - 20;
     }
 
     private void Window_Loaded(object sender, RoutedEventArgs e)
