@@ -281,16 +281,16 @@ namespace RenneRia.ClassSettings
                 if (cdzFrac > 0)
                 {
                     // On the bipolar graph the full width spans two units (-1..+1), so each side's
-                    // deadzone band is cdzFrac*w/2. This rectangle uses cdzFrac*w per side, which
-                    // makes it twice as wide as that band.
-                    double cdzPx = cdzFrac * w;
+                    // deadzone band is cdzFrac*w/2. This rectangle uses that width on each side of
+                    // the centre.
+                    double cdzPx = cdzFrac * w / 2.0;
                     var rect = new Rectangle { Width = cdzPx * 2, Height = h, Fill = fill };
                     canvas.Children.Add(rect);
                     Canvas.SetLeft(rect, w / 2.0 - cdzPx);
                 }
                 if (edzFrac > 0)
                 {
-                    double edzPx = edzFrac * w;
+                    double edzPx = edzFrac * w / 2.0;
                     var left = new Rectangle { Width = edzPx, Height = h, Fill = fill };
                     canvas.Children.Add(left);
                     Canvas.SetLeft(left, 0);
