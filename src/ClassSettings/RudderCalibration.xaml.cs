@@ -225,10 +225,10 @@ namespace RenneRia.ClassSettings
             // ── Saved flight values ──────────────────────────────────────────
             var s = Properties.Settings.Default;
 
-            // Saved flight values are applied only when all five are nonzero. A single zero keeps
-            // the XAML defaults of 100 for the limits and sets the trim to 50.
+            // Saved flight values are applied only when the three limits are nonzero; a trim may
+            // be 0. A zero limit keeps the XAML defaults of 100 for the limits and sets the trim to 50.
             if (s.GLMaxLeftRudder != 0 && s.GLMaxRightRudder != 0 &&
-                s.GLRudderTrim != 0 && s.ALMaxLnR != 0 && s.ALRudderTrim != 0)
+                s.ALMaxLnR != 0)
             {
                 // Settings values are clamped to the sliders' 0–100 range before being assigned.
                 GLMaxleft.Value = Math.Max(0, Math.Min(100, s.GLMaxLeftRudder));
@@ -461,13 +461,13 @@ namespace RenneRia.ClassSettings
 
             var s = Properties.Settings.Default;
 
-            // Yaw center: the last effective position seen
-            s.YawCenter = _yawEffectiveCenter;
+            // Yaw center: the last effective position seen, or the middle of the raw range if none
+            s.YawCenter = _yawEffectiveLargest == int.MinValue ? 4095 / 2 : _yawEffectiveCenter;
 
             // YawLeftRaw  = smallest effective value (far left)
             // YawRightRaw = largest effective value (far right)
-            s.YawLeftRaw = _yawEffectiveSmallest;
-            s.YawRightRaw = _yawEffectiveLargest;
+            s.YawLeftRaw = _yawEffectiveSmallest == int.MaxValue ? 0 : _yawEffectiveSmallest;
+            s.YawRightRaw = _yawEffectiveLargest == int.MinValue ? 4095 : _yawEffectiveLargest;
 
             // Also write the generic YawMin / YawMax
             s.YawMin = s.YawLeftRaw;
