@@ -311,15 +311,17 @@ namespace RenneRia.ClassSettings
         #endregion
         private bool isLocked = false;
         private DateTime _lastCalibUIUpdate = DateTime.MinValue;
+        private DateTime _lastRollCalibUIUpdate = DateTime.MinValue;
 
         private void CalibrationControlValue(string control, int value)
         {
             var now = DateTime.UtcNow;
-            // Throttles input to one UI update per 32 ms; a value arriving inside the window is
+            // Throttles input to one UI update per 32 ms per axis; a value arriving inside the window is
             // dropped rather than queued, so the display shows the next value that arrives after
             // the interval, not the latest value received.
-            if ((now - _lastCalibUIUpdate).TotalMilliseconds < CALIB_UI_INTERVAL_MS) return;
-            _lastCalibUIUpdate = now;
+            var last = control == "rollValue" ? _lastRollCalibUIUpdate : _lastCalibUIUpdate;
+            if ((now - last).TotalMilliseconds < CALIB_UI_INTERVAL_MS) return;
+            if (control == "rollValue") _lastRollCalibUIUpdate = now; else _lastCalibUIUpdate = now;
 
             // Input arrives through CommandBridge, so all control and property updates are
             // marshalled onto the UI dispatcher; BeginInvoke queues the work without blocking the
@@ -390,11 +392,11 @@ namespace RenneRia.ClassSettings
                     if (effectiveRoll < _rollEffectiveSmallest) _rollEffectiveSmallest = effectiveRoll;
                     _rollEffectiveCenter = RawToEffectiveRoll(_getCenterR);
 
-                    // GetLargestR feeds the minimum and GetSmallestRMIN feeds the maximum because
+                    // GetLargestR feeds the minimum and GetSmallestRMAX feeds the maximum because
                     // the display inverts with 100 minus the value; a control value of 80 shows as
                     // 20.
                     rollCalibratedMin = GetLargestR(_rollControlValue);
-                    rollCalibratedMax = GetSmallestRMIN(_rollControlValue);
+                    rollCalibratedMax = GetSmallestRMAX(_rollControlValue);
 
                     RollMinValue = 100 - rollCalibratedMin;
                     RollMaxValue = 100 - rollCalibratedMax;
@@ -486,24 +488,26 @@ namespace RenneRia.ClassSettings
 
             var s = Properties.Settings.Default;
 
-            // Raw controller values
-            s.LargestRoll    = _getLargestR;
-            s.LargestPitch   = _getLargestP;
-            s.SmallestRoll   = _getSmallestR;
-            s.SmallestPitch  = _getSmallestP;
+            // Raw controller values. An axis with no reading since the page opened or since its
+            // swap keeps its saved values, so the start values of the trackers are never stored.
+            bool hasRoll = _getLargestR >= _getSmallestR, hasPitch = _getLargestP >= _getSmallestP;
+            s.LargestRoll    = hasRoll ? _getLargestR : s.LargestRoll;
+            s.LargestPitch   = hasPitch ? _getLargestP : s.LargestPitch;
+            s.SmallestRoll   = hasRoll ? _getSmallestR : s.SmallestRoll;
+            s.SmallestPitch  = hasPitch ? _getSmallestP : s.SmallestPitch;
 
             // Centers and extents in effective space
-            s.CenterRoll     = _rollEffectiveCenter; // effective space — consistent with min/max
-            s.RollLeftRaw    = _rollEffectiveSmallest;
-            s.RollRightRaw   = _rollEffectiveLargest;
+            s.CenterRoll     = hasRoll ? _rollEffectiveCenter : s.CenterRoll; // effective space — consistent with min/max
+            s.RollLeftRaw    = hasRoll ? _rollEffectiveSmallest : s.RollLeftRaw;
+            s.RollRightRaw   = hasRoll ? _rollEffectiveLargest : s.RollRightRaw;
             s.RollCenter     = rollCalibratedCenter;
-        s.CenterPitch    = _pitchEffectiveCenter; // effective space — consistent with min/max
-            s.PitchForwardRaw = _pitchEffectiveSmallest;
-            s.PitchBackRaw    = _pitchEffectiveLargest;
+        s.CenterPitch    = hasPitch ? _pitchEffectiveCenter : s.CenterPitch; // effective space — consistent with min/max
+            s.PitchForwardRaw = hasPitch ? _pitchEffectiveSmallest : s.PitchForwardRaw;
+            s.PitchBackRaw    = hasPitch ? _pitchEffectiveLargest : s.PitchBackRaw;
 
             // Percentage values — 0-100 scale
-            s.PitchMin       = (int)Math.Round(_pitchEffectiveSmallest * 100.0 / 4096.0);
-            s.PitchMax       = (int)Math.Round(_pitchEffectiveLargest  * 100.0 / 4096.0);
+            s.PitchMin       = hasPitch ? (int)Math.Round(_pitchEffectiveSmallest * 100.0 / 4096.0) : s.PitchMin;
+            s.PitchMax       = hasPitch ? (int)Math.Round(_pitchEffectiveLargest  * 100.0 / 4096.0) : s.PitchMax;
             s.RollMin        = (int)Math.Round(RollMinValue); // already 0-100 scale from display slider
             s.RollMax        = (int)Math.Round(RollMaxValue);
 
