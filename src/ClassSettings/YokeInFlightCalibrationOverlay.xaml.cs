@@ -159,8 +159,9 @@ namespace RenneRia.ClassSettings
             var screen = Screen.PrimaryScreen;
             foreach (var s in Screen.AllScreens) { if (!s.Primary) { screen = s; break; } }
             var area = screen!.WorkingArea;
-            Left = area.Right  - Width  - 20;
-            Top  = area.Bottom - Height - 20;
+            var dpi  = System.Windows.Media.VisualTreeHelper.GetDpi(this);
+            Left = area.Right  / dpi.DpiScaleX - Width  - 20;
+            Top  = area.Bottom / dpi.DpiScaleY - Height - 20;
         }
 
         // ── Window_Loaded ─────────────────────────────────────────────────────
