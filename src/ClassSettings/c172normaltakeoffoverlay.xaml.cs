@@ -71,12 +71,13 @@ namespace RenneRia.ClassSettings
                         if (border == null) return;
                         _stampedItems.Add(nextTag);
                         _currentIndex++;
-                        // Unlike the Skip button and StampAndActivate, this path does not call
+                        // Like the Skip button and StampAndActivate, this path calls
                         // PersistProgress.
                         ShowCheckmarkOverlay(border);
                         SetActivation(border, nextTag, true);
                         UpdateProgress();
                         ApplyLockVisuals();
+                        PersistProgress();
                     }
                 });
             }
