@@ -159,13 +159,13 @@ namespace RenneRia
         private void BackButton_Click(object sender, RoutedEventArgs e)
         {
             StopAllTimers();
-            UnsubscribeEvents();
             // The previous overlay is shown and activated before this window closes, so focus
             // moves to it rather than to whatever lies behind.
             if (_previousOverlay != null)
             {
                 _previousOverlay.Show();
                 _previousOverlay.Activate();
+                UnsubscribeEvents();
                 Close();
             }
             else
@@ -177,6 +177,7 @@ namespace RenneRia
                     ShowIntroPanel();
                     return;
                 }
+                UnsubscribeEvents();
                 Close();
             }
         }
