@@ -322,6 +322,7 @@ namespace RenneRia.DataHandler
             if (data.dwRequestID == (uint)RequestType.PerFrameData)
             {
                 simvars = (SimVars)data.dwData[0];
+                current_altitude_ap = (int)simvars.AltitudeAP;
             }
         }
 
