@@ -88,9 +88,9 @@ namespace RenneRia
             lastFrameTime = current;
 
             // At 60 frames per second deltaS is about 0.0167, giving a factor near 0.42 per frame.
-            // A stall longer than 0.04 s pushes the factor above 1, and the needle overshoots the
+            // A stall longer than 0.04 s caps the factor at 1, and the needle moves straight to the
             // target.
-            double factor = deltaS * 25; // Dictate the speed of the animation
+            double factor = Math.Min(deltaS * 25, 1.0); // Dictate the speed of the animation
             // The engine gauge ignores frame time. It closes 0.7 percent of the remaining gap per
             // frame, so its speed depends on the frame rate.
             double divisor = 0.007f; // Dictate the speed of the engine gauge movment
