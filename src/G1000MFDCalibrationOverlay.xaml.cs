@@ -162,6 +162,12 @@ namespace RenneRia
             };
             resetTimer.Start();
 
+            if (_calibrationActive)
+            {
+                CommandBridge.G1000MFDCalibrationSend2("CalibrationHasEnded");
+                CommandBridge.G1000CalibrationSend2("CalibrationHasEnded");
+            }
+
             var g1000CalibWindow = new G1000CalibrationOverlay(_previousOverlay);
             g1000CalibWindow.Show();
             Close();
