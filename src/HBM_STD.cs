@@ -59,9 +59,8 @@ namespace RenneRia
         }
 
         /// <summary>
-        /// Each connect adds these event subscriptions again and disconnect removes none, so a
-        /// device that reconnects gets every handler once more per connect and sends duplicate
-        /// messages.
+        /// Each connect removes these event subscriptions before adding them again, so a device
+        /// that reconnects keeps every handler only once.
         /// </summary>
         private void OnDeviceConnected(string comPort)
         {
@@ -73,18 +72,23 @@ namespace RenneRia
             // below go to the new port.
             SendCommandToPort("Acquire");
 
+            WASim.Instance.OnEngineChanged -= CheckEngineStatus;
             WASim.Instance.OnEngineChanged += CheckEngineStatus;
+            WASim.Instance.OnCrashChanged -= CheckPlaneCrash;
             WASim.Instance.OnCrashChanged += CheckPlaneCrash;
 
+            MSFSManager.Instance.OnSimulationPausedChanged -= CheckPause;
             MSFSManager.Instance.OnSimulationPausedChanged += CheckPause;
             //flight sim has already started, update status immediately
             CheckPause(MSFSManager.Instance.LastPauseState);
 
+            CommandBridge.HBMState -= CheckHBMState;
             CommandBridge.HBMState += CheckHBMState;
 
             // Retrigger all events
             WASim.Instance.RetriggerEvents();
 
+            CommandBridge.HobbsMeterStatusSwitch -= HobbsMeterSwitch;
             CommandBridge.HobbsMeterStatusSwitch += HobbsMeterSwitch;
         }
 
@@ -185,7 +189,7 @@ namespace RenneRia
         }
 
         /// <summary>
-        /// Unpausing always sends On, whatever the engine or crash state is.
+        /// Unpausing replays the last engine status, which stays held back while crashed.
         /// </summary>
         private void CheckPause(bool mesage)
         {
@@ -196,7 +200,7 @@ namespace RenneRia
             }
             else
             {
-                SendToPort(new { Hobbs = "On" });
+                CheckEngineStatus(lastEngComValue);
             }
         }
     }
