@@ -471,10 +471,11 @@ namespace RenneRia
 
         /// <summary>
         /// This can be reached more than once, from the bar finishing and from later connection or
-        /// ready events. Each call restarts the countdown at 3.
+        /// ready events. Only the first call in a run starts the countdown at 3.
         /// </summary>
         private void OnDeviceLinked()
         {
+            if (_calibrationComplete) return;
             _calibrationComplete = true;
             SetIndicatorState(IndicatorState.SignalFound);
             SetInstructionText("SYNCING METER", "Engine signal detected. Synchronizing runtime counters...");
