@@ -59,7 +59,11 @@ namespace RenneRia
 
             // With no title bar, a left-button drag anywhere on the window moves it. DragMove must
             // be called while the left button is down, which this event guarantees.
-            dialog.MouseLeftButtonDown += (s, e) => dialog.DragMove();
+            dialog.MouseLeftButtonDown += (s, e) =>
+            {
+                if (dialog.IsVisible)
+                    dialog.DragMove();
+            };
 
             var root = new Grid();
             // Row 0 holds the header and row 1 the menu body. Both rows are Auto, so the height is
