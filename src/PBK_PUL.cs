@@ -55,8 +55,8 @@ namespace RenneRia
         }
 
         /// <summary>
-        /// Subscriptions are added on every connect and never removed, so each reconnect stacks
-        /// another set of handlers.
+        /// Subscriptions are removed and re-added on every connect, so each reconnect leaves a
+        /// single set of handlers.
         /// </summary>
         private void OnDeviceConnected(string comPort)
         {
@@ -67,10 +67,13 @@ namespace RenneRia
 
             // Reinitialize serial port when device connects
             ReinitializePort(comPort);
+            CommandBridge.FlightSim -= flightSimCheck;
             CommandBridge.FlightSim += flightSimCheck;
+            CommandBridge.AcquireControllerState -= AcquireState;
             CommandBridge.AcquireControllerState += AcquireState;
-            if (WASim.Instance != null) WASim.Instance.OnGameTimeChanged += AcquireOnRestart;
+            if (WASim.Instance != null) { WASim.Instance.OnGameTimeChanged -= AcquireOnRestart; WASim.Instance.OnGameTimeChanged += AcquireOnRestart; }
 
+            CommandBridge.ParkingBrakeOff -= ParkingBrakeState;
             CommandBridge.ParkingBrakeOff += ParkingBrakeState;
 
             // Give device time to initialize after USB connection
