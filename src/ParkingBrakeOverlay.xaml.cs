@@ -347,7 +347,7 @@ namespace RenneRia
             _countdownValue = 3;
             _connected = false;
             _isBrakeEngaged = false;
-            _isInSetupMode = false;
+            _isInSetupMode = MainPanel.Visibility == Visibility.Visible;
             _hasReceivedBrakeState = false;
             SetIndicatorState(IndicatorState.Idle);
             ProgressStack.Visibility = Visibility.Collapsed;
