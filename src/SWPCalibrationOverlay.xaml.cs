@@ -159,7 +159,7 @@ namespace RenneRia
             Dispatcher.BeginInvoke(() =>
             {
                 // Only advance if this is the currently highlighted switch.
-                if (_cycleIndex >= ButtonCycle.Length)
+                if (_cycleIndex >= ButtonCycle.Length || _confirmedCount >= ButtonCycle.Length)
                     return;
                 // Events for any switch other than the highlighted one are ignored, so pressing
                 // switches out of order never advances the cycle.
