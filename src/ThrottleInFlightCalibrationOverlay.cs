@@ -832,6 +832,7 @@ namespace RenneRia
             _step = CalibStep.Idle;
             _currentPass = 1;
             _pass1Complete = false;
+            ShowIntroPanel();
         }
 
         private void WizardActionButton_Click(object sender, RoutedEventArgs e)
