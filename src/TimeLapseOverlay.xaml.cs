@@ -44,11 +44,12 @@ namespace RenneRia
                 if (!s.Primary) { secondaryScreen = s; break; }
 
             var area = secondaryScreen.WorkingArea;
+            var dpi  = System.Windows.Media.VisualTreeHelper.GetDpi(this);
 
             // Places the window 14 units in from the right and top of the working area, which
             // excludes the taskbar.
-            Left = area.Right  - Width  - 14;
-            Top  = area.Top + 14;
+            Left = area.Right / dpi.DpiScaleX - Width  - 14;
+            Top  = area.Top / dpi.DpiScaleY + 14;
         }
 
         // ── Loaded ─────────────────────────────────────────────────────────────────
