@@ -100,6 +100,9 @@ namespace RenneRia
                     _actionTaken = true;
                     NextBtn.IsEnabled = _connected && _actionTaken;
                     
+                    // Send to device
+                    CommandBridge.TRWCalibrationValueSend("center", value);
+                    
                     SendTrimCommand("center", value);
                 }
             }
