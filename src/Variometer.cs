@@ -79,7 +79,7 @@ namespace RenneRia
             double deltaS = (current - lastFrameTime).TotalSeconds;
             lastFrameTime = current;
 
-            double factor = deltaS * 25; // Speed control.
+            double factor = Math.Min(deltaS * 25, 1.0); // Speed control.
 
             // Small threshold to avoid over-correcting tiny differences
             if (Math.Abs(targetAngle - NeedleTransform.Angle) > 0.001)
