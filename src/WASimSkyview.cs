@@ -178,11 +178,11 @@ namespace RenneRia
                 )
             );
 
-            // This request is typed as String, and the handler converts it to int.
+            // This request is typed as Integer, and the handler reads it as int.
             WASimClient.saveDataRequestAsync(new DataRequest // Engine combustion:1
                 (
                 6,
-                CalcResultType.String,
+                CalcResultType.Integer,
                 "(A:GENERAL ENG COMBUSTION:1, Bool)",
                 4294967293,
                 UpdatePeriod.Millisecond,
@@ -218,7 +218,7 @@ namespace RenneRia
             WASimClient.saveDataRequestAsync(new DataRequest // Lighting panel 2
                 (
                 9,
-                CalcResultType.String,
+                CalcResultType.Integer,
                 "(L:LIGHTING_PANEL_2, Number)",
                 4294967293,
                 UpdatePeriod.Millisecond,
@@ -230,7 +230,7 @@ namespace RenneRia
             WASimClient.saveDataRequestAsync(new DataRequest // Lighting potentiometer 5
                 (
                 10,
-                CalcResultType.String,
+                CalcResultType.Integer,
                 "(L:LIGHTING_POTENTIOMETER_5, Number)",
                 4294967293,
                 UpdatePeriod.Millisecond,
@@ -242,7 +242,7 @@ namespace RenneRia
             WASimClient.saveDataRequestAsync(new DataRequest // Lighting panel 1
                 (
                 11,
-                CalcResultType.String,
+                CalcResultType.Integer,
                 "(L:LIGHTING_PANEL_1, Number)",
                 4294967293,
                 UpdatePeriod.Millisecond,
@@ -254,7 +254,7 @@ namespace RenneRia
             WASimClient.saveDataRequestAsync(new DataRequest // Lighting potentiometer 4
                 (
                 12,
-                CalcResultType.String,
+                CalcResultType.Integer,
                 "(L:LIGHTING_POTENTIOMETER_4, Number)",
                 4294967293,
                 UpdatePeriod.Millisecond,
