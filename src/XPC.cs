@@ -53,8 +53,8 @@ namespace RenneRia
         }
 
         /// <summary>
-        /// Stop is given 5000 as its wait argument before Dispose. The Connector property keeps
-        /// pointing at the disposed object, so the null check in Connect does not rebuild it.
+        /// Stop is given 5000 as its wait argument before Dispose. The Connector property is then
+        /// cleared, so the null check in Connect rebuilds it.
         /// </summary>
         public void CloseConnection()
         {
@@ -62,6 +62,7 @@ namespace RenneRia
             {
                 Connector.Stop(5000);
                 Connector.Dispose();
+                Connector = null;
             }
         }
 
