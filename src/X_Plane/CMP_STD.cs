@@ -69,7 +69,7 @@ namespace RenneRia.X_Plane
         private void OnDeviceConnected(string comPort)
         {
             ReinitializePort(comPort);
-            AvionicsBatchUpdate(100);
+            AvionicsBatchUpdate(1);
 
             // Subscribe to simulator events
             WASim.Instance.OnCompassChanged += CompassBatchUpdate;
