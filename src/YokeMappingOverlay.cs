@@ -65,8 +65,9 @@ namespace RenneRia
                 if (!s.Primary) { screen = s; break; }
             }
             var wa = screen.WorkingArea;
-            Left = wa.Right - Width - 20;
-            Top = wa.Bottom - Height - 20;
+            var dpi = VisualTreeHelper.GetDpi(this);
+            Left = wa.Right / dpi.DpiScaleX - Width - 20;
+            Top = wa.Bottom / dpi.DpiScaleY - Height - 20;
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
@@ -132,14 +133,14 @@ namespace RenneRia
                     // Snapshots the range at the moment Next is pressed. Readings that arrive
                     // later keep changing _rollMin and _rollMax, but they cannot change what gets
                     // saved.
-                    _capturedRollMin = _rollMin;
-                    _capturedRollMax = _rollMax;
+                    _capturedRollMin = _rollMin <= _rollMax ? _rollMin : Settings.Default.SmallestRoll;
+                    _capturedRollMax = _rollMin <= _rollMax ? _rollMax : Settings.Default.LargestRoll;
                     _currentStep = MappingStep.Pitch;
                     break;
 
                 case MappingStep.Pitch:
-                    _capturedPitchMin = _pitchMin;
-                    _capturedPitchMax = _pitchMax;
+                    _capturedPitchMin = _pitchMin <= _pitchMax ? _pitchMin : Settings.Default.SmallestPitch;
+                    _capturedPitchMax = _pitchMin <= _pitchMax ? _pitchMax : Settings.Default.LargestPitch;
                     _currentStep = MappingStep.Center;
                     break;
 
