@@ -73,8 +73,9 @@ namespace RenneRia
                 if (!s.Primary) { screen = s; break; }
 
             var area = screen.WorkingArea;
-            Left = area.Left + (area.Width  - Width)  / 2.0;
-            Top  = area.Top  + (area.Height - Height) / 2.0;
+            var dpi = VisualTreeHelper.GetDpi(this);
+            Left = area.Left / dpi.DpiScaleX + (area.Width  / dpi.DpiScaleX - Width)  / 2.0;
+            Top  = area.Top  / dpi.DpiScaleY + (area.Height / dpi.DpiScaleY - Height) / 2.0;
         }
 
         // ── Populate ─────────────────────────────────────────────────

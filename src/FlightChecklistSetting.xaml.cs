@@ -79,8 +79,9 @@ namespace RenneRia
             foreach (var s in Forms.Screen.AllScreens)
                 if (!s.Primary) { primary = s; break; }
             var wa = primary.WorkingArea;
-            Left = wa.Right - Width - 20;
-            Top = wa.Bottom - Height - 20;
+            var dpi = VisualTreeHelper.GetDpi(this);
+            Left = wa.Right / dpi.DpiScaleX - Width - 20;
+            Top = wa.Bottom / dpi.DpiScaleY - Height - 20;
         }
 
         // ── Group helpers ─────────────────────────────────────────────────────

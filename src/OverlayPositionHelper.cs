@@ -17,8 +17,9 @@ namespace RenneRia
             var screen = Screen.PrimaryScreen;
             foreach (var s in Screen.AllScreens) { if (!s.Primary) { screen = s; break; } }
             var area = screen!.WorkingArea;
-            window.Left = area.Right - window.Width - margin;
-            window.Top = area.Bottom - window.Height - margin;
+            var dpi = System.Windows.Media.VisualTreeHelper.GetDpi(window);
+            window.Left = area.Right / dpi.DpiScaleX - window.Width - margin;
+            window.Top = area.Bottom / dpi.DpiScaleY - window.Height - margin;
         }
     }
 }

@@ -49,13 +49,14 @@ namespace RenneRia
             }
 
             var workingArea = targetScreen.WorkingArea;
+            var dpi = VisualTreeHelper.GetDpi(this);
 
             // Center the window using its Width/Height
-            Left = workingArea.Left + (workingArea.Width - this.Width) / 2;
+            Left = workingArea.Left / dpi.DpiScaleX + (workingArea.Width / dpi.DpiScaleX - this.Width) / 2;
             // Width and Height come from the XAML (420 x 280), so on a 1920 x 1080 working area at
             // 0,0 this gives Left 750 and Top 400. Multi-monitor working areas can have negative
             // origins, which is why Left and Top are added.
-            Top = workingArea.Top + (workingArea.Height - this.Height) / 2;
+            Top = workingArea.Top / dpi.DpiScaleY + (workingArea.Height / dpi.DpiScaleY - this.Height) / 2;
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e)

@@ -239,8 +239,9 @@ namespace RenneRia
                 if (!s.Primary) { primary = s; break; }
 
             var wa = primary.WorkingArea;
-            Left = wa.Right - Width - 20;
-            Top = wa.Bottom - Height - 20;
+            var dpi = VisualTreeHelper.GetDpi(this);
+            Left = wa.Right / dpi.DpiScaleX - Width - 20;
+            Top = wa.Bottom / dpi.DpiScaleY - Height - 20;
         }
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {

@@ -634,8 +634,9 @@ namespace RenneRia
             // sits 20 px in from the bottom-right of that screen's working area.
             foreach (var s in allScreens) if (!s.Primary) { targetScreen = s; break; }
             var workingArea = targetScreen.WorkingArea;
-            Left = workingArea.Right - Width - 20;
-            Top = workingArea.Bottom - Height - 20;
+            var dpi = VisualTreeHelper.GetDpi(this);
+            Left = workingArea.Right / dpi.DpiScaleX - Width - 20;
+            Top = workingArea.Bottom / dpi.DpiScaleY - Height - 20;
         }
 
         // ── Overlay events ───────────────────────────────────────────────────────

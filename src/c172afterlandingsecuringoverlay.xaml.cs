@@ -197,8 +197,9 @@ namespace RenneRia
             foreach (var s in System.Windows.Forms.Screen.AllScreens)
                 if (!s.Primary) { daldatroScreen = s; break; }
             var workArea = daldatroScreen.WorkingArea;
-            Left = workArea.Right - this.Width - 20;
-            Top = workArea.Bottom - this.Height - 20;
+            var dpi = VisualTreeHelper.GetDpi(this);
+            Left = workArea.Right / dpi.DpiScaleX - this.Width - 20;
+            Top = workArea.Bottom / dpi.DpiScaleY - this.Height - 20;
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e)

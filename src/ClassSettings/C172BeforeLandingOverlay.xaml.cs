@@ -148,8 +148,9 @@ namespace RenneRia.ClassSettings
                 if (!screen.Primary) { secondary = screen; break; }
             }
             var area = secondary.WorkingArea;
-            Left = area.Right - Width - 20;
-            Top = area.Bottom - Height - 20;
+            var dpi = VisualTreeHelper.GetDpi(this);
+            Left = area.Right / dpi.DpiScaleX - Width - 20;
+            Top = area.Bottom / dpi.DpiScaleY - Height - 20;
         }
 
         // ════════════════════════════════════════════════════════════════════

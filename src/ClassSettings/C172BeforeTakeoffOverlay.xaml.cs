@@ -127,8 +127,9 @@ namespace RenneRia.ClassSettings
                 if (!s.Primary) { screen = s; break; }
 
             var workArea = screen.WorkingArea;
-            Left = workArea.Right - Width - 20;
-            Top = workArea.Bottom - Height - 20;
+            var dpi = VisualTreeHelper.GetDpi(this);
+            Left = workArea.Right / dpi.DpiScaleX - Width - 20;
+            Top = workArea.Bottom / dpi.DpiScaleY - Height - 20;
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e)

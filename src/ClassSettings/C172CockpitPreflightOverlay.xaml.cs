@@ -238,10 +238,11 @@ namespace RenneRia.ClassSettings
                 if (!s.Primary) { screen = s; break; }
 
             var workArea = screen.WorkingArea;
+            var dpi = VisualTreeHelper.GetDpi(this);
             // Keeps a 20 px gap from the working area's corner. With a 1920×1040 working area and
             // the 380×640 window, Left is 1520 and Top is 380.
-            Left = workArea.Right - Width - 20;
-            Top = workArea.Bottom - Height - 20;
+            Left = workArea.Right / dpi.DpiScaleX - Width - 20;
+            Top = workArea.Bottom / dpi.DpiScaleY - Height - 20;
         }
 
         // ── Build ordered tag list from XAML children ──

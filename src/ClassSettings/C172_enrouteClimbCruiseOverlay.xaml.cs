@@ -145,10 +145,11 @@ namespace RenneRia.ClassSettings
                 if (!s.Primary) { screen = s; break; }
 
             var workingArea = screen.WorkingArea;
+            var dpi = VisualTreeHelper.GetDpi(this);
             // Width and Height come from the XAML here, so the 20-pixel inset from the
             // bottom-right corner of the working area is measured with the designed size.
-            Left = workingArea.Right - Width - 20;
-            Top = workingArea.Bottom - Height - 20;
+            Left = workingArea.Right / dpi.DpiScaleX - Width - 20;
+            Top = workingArea.Bottom / dpi.DpiScaleY - Height - 20;
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e)

@@ -52,8 +52,9 @@ namespace RenneRia.ClassSettings
             foreach (var s in System.Windows.Forms.Screen.AllScreens)
                 if (!s.Primary) { screen = s; break; }
             var area = screen.WorkingArea;
-            Left = area.Right  - Width  - 20;
-            Top  = area.Bottom - Height - 20;
+            var dpi = VisualTreeHelper.GetDpi(this);
+            Left = area.Right  / dpi.DpiScaleX - Width  - 20;
+            Top  = area.Bottom / dpi.DpiScaleY - Height - 20;
         }
 
         // ── Window lifecycle ──────────────────────────────────────────────────

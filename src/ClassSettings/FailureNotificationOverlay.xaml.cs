@@ -74,10 +74,11 @@ namespace RenneRia.ClassSettings
                 if (!s.Primary) { secondary = s; break; }
 
             var wa = secondary.WorkingArea;
+            var dpi = VisualTreeHelper.GetDpi(this);
             // Width is the fixed 260 from XAML; Height is not used because SizeToContent grows the
             // window down from Top as rows are added.
-            Left = (wa.Right - Width) - 14;
-            Top = wa.Top + 14;
+            Left = (wa.Right / dpi.DpiScaleX - Width) - 14;
+            Top = wa.Top / dpi.DpiScaleY + 14;
         }
 
         // ── Loaded ────────────────────────────────────────────────────────────

@@ -123,8 +123,9 @@ namespace RenneRia.ClassSettings
             foreach (var s in System.Windows.Forms.Screen.AllScreens)
                 if (!s.Primary) { screen = s; break; }
             System.Drawing.Rectangle area = screen.WorkingArea;
-            Left = area.Right  - Width  - 20;
-            Top  = area.Bottom - Height - 20;
+            var dpi = VisualTreeHelper.GetDpi(this);
+            Left = area.Right  / dpi.DpiScaleX - Width  - 20;
+            Top  = area.Bottom / dpi.DpiScaleY - Height - 20;
         }
 
         private void LoadSettings()

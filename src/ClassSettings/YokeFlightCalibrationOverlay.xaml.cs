@@ -113,8 +113,9 @@ namespace RenneRia.ClassSettings
                 }
 
             var wa = screen.WorkingArea;
-            Left = wa.Right - Width - 20;
-            Top = wa.Bottom - Height - 20;
+            var dpi = VisualTreeHelper.GetDpi(this);
+            Left = wa.Right / dpi.DpiScaleX - Width - 20;
+            Top = wa.Bottom / dpi.DpiScaleY - Height - 20;
         }
 
         // ================================================================

@@ -133,8 +133,9 @@ namespace RenneRia.ClassSettings
             // working area.
             foreach (var s in System.Windows.Forms.Screen.AllScreens) if (!s.Primary) { screen = s; break; }
             var bounds = screen.WorkingArea;
-            Left = bounds.Right - Width - 20;
-            Top = bounds.Bottom - Height - 20;
+            var dpi = VisualTreeHelper.GetDpi(this);
+            Left = bounds.Right / dpi.DpiScaleX - Width - 20;
+            Top = bounds.Bottom / dpi.DpiScaleY - Height - 20;
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
