@@ -99,9 +99,9 @@ namespace RenneRia
             lastFrameTime = now;
 
             // Fraction of the remaining gap closed per frame. At 60 fps, delta is about 0.0167 s,
-            // giving about 0.42. A frame gap over 40 ms gives a factor above 1, which overshoots
-            // the target.
-            double animationFactor = deltaTime * 25;
+            // giving about 0.42. A frame gap over 40 ms caps the factor at 1, so the needle moves
+            // straight to the target.
+            double animationFactor = Math.Min(deltaTime * 25, 1.0);
 
             // Animate the airspeed needle
             if (Math.Abs(targetAngle - ASNRotation.Angle) > 0.001)

@@ -98,7 +98,7 @@ namespace RenneRia
 
             // With no snap in Lerp, easing only stops once the gap falls under 0.001 degrees in
             // the checks below.
-            double animationFactor = deltaTime * 25;
+            double animationFactor = Math.Min(deltaTime * 25, 1.0);
 
             // Animate the airspeed needle
             if (Math.Abs(targetAngle - ASNRotation.Angle) > 0.001)

@@ -150,7 +150,7 @@ namespace RenneRia
             lastFrameTime = now;
 
             // Speed Factor
-            double speed = deltaTime * 25;
+            double speed = Math.Min(deltaTime * 25, 1.0);
 
             // Smooth Interpolation
             _hundred.Angle = LerpAngle(_hundred.Angle, targetHundredAngle, speed);
@@ -356,7 +356,7 @@ namespace RenneRia
             lastFrameTime = now;
 
             // Speed Factor
-            double speed = deltaTime * 25;
+            double speed = Math.Min(deltaTime * 25, 1.0);
 
             // Smooth Interpolation
             _hundred.Angle = LerpAngle(_hundred.Angle, targetHundredAngle, speed);

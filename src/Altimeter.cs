@@ -115,8 +115,8 @@ namespace RenneRia
             double deltaTime = (now - lastFrameTime).TotalSeconds;
             lastFrameTime = now;
 
-            // As with airspeed, a factor above 1 from a long frame gap overshoots the target.
-            double animationFactor = deltaTime * 25; // Adjust speed
+            // As with airspeed, a long frame gap caps the factor at 1 instead of overshooting.
+            double animationFactor = Math.Min(deltaTime * 25, 1.0); // Adjust speed
 
             // Smoothly animate the hundred turn
             _hundred.Angle = LerpAngle(_hundred.Angle, targetHundredAngle, animationFactor);

@@ -312,7 +312,7 @@ namespace RenneRia
             lastFrameTime = now;
 
             // Speed Factor
-            double speed = deltaTime * 10;
+            double speed = Math.Min(deltaTime * 10, 1.0);
 
             // Smooth Interpolation
             AIRotation.Angle = Lerp(AIRotation.Angle, targetAngle, speed);

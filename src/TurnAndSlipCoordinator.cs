@@ -107,9 +107,9 @@ namespace RenneRia
             double deltaS = (current - lastFrameTime).TotalSeconds;
             lastFrameTime = current;
 
-            // At 60 frames per second the factor is about 0.42. A frame gap over 0.04 s makes it
-            // exceed 1 and overshoot.
-            double factor = deltaS * 25; // Speed control.
+            // At 60 frames per second the factor is about 0.42. A frame gap over 0.04 s caps it
+            // at 1, so the plane moves straight to the target.
+            double factor = Math.Min(deltaS * 25, 1.0); // Speed control.
 
             // This skips the rotation once it is within 0.001 degrees. The slip lines below have
             // no such threshold.
