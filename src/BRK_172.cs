@@ -118,8 +118,8 @@ namespace RenneRia
 
         /// <summary>
         /// Opens the port, asks the panel for its switch states, and subscribes to simulator
-        /// breaker events. Every call adds another subscription to each event, so a repeated
-        /// connect makes each handler run once more per event.
+        /// breaker events. Each handler is removed before it is added, so a repeated connect keeps
+        /// one subscription per event.
         /// </summary>
         private void OnDeviceConnected(string comPort)
         {
@@ -127,46 +127,81 @@ namespace RenneRia
             CommandBridge.DeviceConnectionStatusSend("BRK-STD", true);
             SendCommandToPort("Acquire");
 
+            CommandBridge.BreakerCalibration -= OnBreakerCalibration;
             CommandBridge.BreakerCalibration += OnBreakerCalibration;
             // Each breaker event is wired to the handler that stores its state and lights its
             // panel bit. The mapping to bit positions lives in the handlers below.
+            WASim.Instance.OnGameTimeChanged -= AcquireOnRestart;
             WASim.Instance.OnGameTimeChanged += AcquireOnRestart;
+            WASim.Instance.OnBreakerAltFldChanged -= AltFieldUpdate;
             WASim.Instance.OnBreakerAltFldChanged += AltFieldUpdate;
+            WASim.Instance.OnBreakerWarnChanged -= WarnUpdate;
             WASim.Instance.OnBreakerWarnChanged += WarnUpdate;
+            WASim.Instance.OnBreakerFuelPumpChanged -= FuelPumpUpdate;
             WASim.Instance.OnBreakerFuelPumpChanged += FuelPumpUpdate;
+            WASim.Instance.OnBreakerBcnLtChanged -= BeaconLightsUpdate;
             WASim.Instance.OnBreakerBcnLtChanged += BeaconLightsUpdate;
+            WASim.Instance.OnBreakerLandLtChanged -= LandingLightsUpdate;
             WASim.Instance.OnBreakerLandLtChanged += LandingLightsUpdate;
+            WASim.Instance.OnBreakerLtsPwrChanged -= CabinLightsUpdate;
             WASim.Instance.OnBreakerLtsPwrChanged += CabinLightsUpdate;
+            WASim.Instance.OnBreakerFlapChanged -= FlapsUpdate;
             WASim.Instance.OnBreakerFlapChanged += FlapsUpdate;
+            WASim.Instance.OnBreakerAvn1Changed -= Avn1Update;
             WASim.Instance.OnBreakerAvn1Changed += Avn1Update;
+            WASim.Instance.OnBreakerPitotHeatChanged -= PitotHeatUpdate;
             WASim.Instance.OnBreakerPitotHeatChanged += PitotHeatUpdate;
+            WASim.Instance.OnBreakerNavLtsChanged -= NavLightsUpdate;
             WASim.Instance.OnBreakerNavLtsChanged += NavLightsUpdate;
+            WASim.Instance.OnBreakerRecogChanged -= TaxiLightsUpdate;
             WASim.Instance.OnBreakerRecogChanged += TaxiLightsUpdate;
+            WASim.Instance.OnBreakerStrobeLtsChanged -= StrobeLightsUpdate;
             WASim.Instance.OnBreakerStrobeLtsChanged += StrobeLightsUpdate;
+            WASim.Instance.OnBreakerPanelsLtsChanged -= PanelLightsUpdate;
             WASim.Instance.OnBreakerPanelsLtsChanged += PanelLightsUpdate;
+            WASim.Instance.OnBreakerAvn2Changed -= Avn2Update;
             WASim.Instance.OnBreakerAvn2Changed += Avn2Update;
+            WASim.Instance.OnBreakerEssPfdChanged -= PFDUpdate;
             WASim.Instance.OnBreakerEssPfdChanged += PFDUpdate;
+            WASim.Instance.OnBreakerEssAdcChanged -= ADCUpdate;
             WASim.Instance.OnBreakerEssAdcChanged += ADCUpdate;
+            WASim.Instance.OnBreakerEssNav1Changed -= NAV1ENG1Update;
             WASim.Instance.OnBreakerEssNav1Changed += NAV1ENG1Update;
+            WASim.Instance.OnBreakerEssComm1Changed -= COMM1Update;
             WASim.Instance.OnBreakerEssComm1Changed += COMM1Update;
+            WASim.Instance.OnBreakerEssStbyIndChanged -= STDBY_IND_LTSUpdate;
             WASim.Instance.OnBreakerEssStbyIndChanged += STDBY_IND_LTSUpdate;
+            WASim.Instance.OnBreakerEssStbyBattChanged -= STDBY_BATTUpdate;
             WASim.Instance.OnBreakerEssStbyBattChanged += STDBY_BATTUpdate;
+            WASim.Instance.OnBreakerAvn1PfdChanged -= PFD2Update;
             WASim.Instance.OnBreakerAvn1PfdChanged += PFD2Update;
+            WASim.Instance.OnBreakerAvn1AdcChanged -= ADC2Update;
             WASim.Instance.OnBreakerAvn1AdcChanged += ADC2Update;
+            WASim.Instance.OnBreakerAvn1Nav1Changed -= NAV1ENG2Update;
             WASim.Instance.OnBreakerAvn1Nav1Changed += NAV1ENG2Update;
+            WASim.Instance.OnBreakerAvn1FisChanged -= FISUpdate;
             WASim.Instance.OnBreakerAvn1FisChanged += FISUpdate;
+            WASim.Instance.OnBreakerAvn2MfdChanged -= MFDUpdate;
             WASim.Instance.OnBreakerAvn2MfdChanged += MFDUpdate;
+            WASim.Instance.OnBreakerXpndrChanged -= XPNDRUpdate;
             WASim.Instance.OnBreakerXpndrChanged += XPNDRUpdate;
+            WASim.Instance.OnBreakerAvn2Nav2Changed -= Nav2Update;
             WASim.Instance.OnBreakerAvn2Nav2Changed += Nav2Update;
+            WASim.Instance.OnBreakerAvn2Comm2Changed -= COMM2Update;
             WASim.Instance.OnBreakerAvn2Comm2Changed += COMM2Update;
+            WASim.Instance.OnBreakerAvn2AudioChanged -= AudioUpdate;
             WASim.Instance.OnBreakerAvn2AudioChanged += AudioUpdate;
+            WASim.Instance.OnBreakerAvn2AutopilotChanged -= AutoPilotUpdate;
             WASim.Instance.OnBreakerAvn2AutopilotChanged += AutoPilotUpdate;
+            WASim.Instance.OnAltStaticChanged -= AltStaticChange;
             WASim.Instance.OnAltStaticChanged += AltStaticChange;
             // Replays the current simulator values so the panel lights match the simulator
             // straight after connecting, without waiting for the next change.
             WASim.Instance.RetriggerEvents();
-            // These bridge subscriptions are also added again on each connect.
+            // These bridge subscriptions are also removed before they are added.
+            CommandBridge.AcquireControllerState -= acquireBRKState;
             CommandBridge.AcquireControllerState += acquireBRKState;
+            CommandBridge.FlightSim -= flightSimCheck;
             CommandBridge.FlightSim += flightSimCheck;
         }
 

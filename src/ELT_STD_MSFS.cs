@@ -66,7 +66,9 @@ namespace RenneRia
             // state right after connecting.
             WASim.Instance.RetriggerEvents();
 
+            CommandBridge.FlightSim -= flightSimCheck;
             CommandBridge.FlightSim += flightSimCheck;
+            CommandBridge.ELTLightSwitch -= ELTLightStatus;
             CommandBridge.ELTLightSwitch += ELTLightStatus;
 
         }

@@ -50,8 +50,10 @@ namespace RenneRia
         {
             ReinitializePort(comPort);
             SendCommandToPort("Acquire");
+            CommandBridge.FlightSim -= flightSimCheck;
             CommandBridge.FlightSim += flightSimCheck;
 
+            CommandBridge.AcquireControllerState -= AcquireState;
             CommandBridge.AcquireControllerState += AcquireState;
             CommandBridge.DeviceConnectionStatusSend("FTS-STD", true);
             CommandBridge.DeviceReadySend();

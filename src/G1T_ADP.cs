@@ -82,7 +82,9 @@ namespace RenneRia
             // acquire message and the first light state would have nowhere to go.
             ReinitializePort(comPort);
 
+            CommandBridge.AudioPanelLightSwitch -= AudioPanelSwitch;
             CommandBridge.AudioPanelLightSwitch += AudioPanelSwitch;
+            CommandBridge.AudioPanelCalibration -= OnAudioPanelCalibration;
             CommandBridge.AudioPanelCalibration += OnAudioPanelCalibration;
             CommandBridge.DeviceConnectionStatusSend("G1T-ADP", true);            
             CommandBridge.DeviceReadySend();
@@ -106,14 +108,23 @@ namespace RenneRia
             WASim.Instance.OnISAChanged += OnISAChanged;
             WASim.Instance.OnADFChanged += OnADFChanged;
 
+            WASim.Instance.OnCom3MicValueChanged -= OnCom3MicChanged;
             WASim.Instance.OnCom3MicValueChanged += OnCom3MicChanged;
+            WASim.Instance.OnCom3ValueChanged -= OnCom3Changed;
             WASim.Instance.OnCom3ValueChanged += OnCom3Changed;
+            WASim.Instance.OnSwapComModeChanged -= OnSwapmComChanged;
             WASim.Instance.OnSwapComModeChanged += OnSwapmComChanged;
+            WASim.Instance.OnTelComModeChanged -= OnComTelChanged;
             WASim.Instance.OnTelComModeChanged += OnComTelChanged;
+            WASim.Instance.OnPAComModeChanged -= OnComPAChanged;
             WASim.Instance.OnPAComModeChanged += OnComPAChanged;
+            WASim.Instance.OnAuxChanged -= OnAuxChanged;
             WASim.Instance.OnAuxChanged += OnAuxChanged;
+            WASim.Instance.OnIsaCoChanged -= OnIsaCoChanged;
             WASim.Instance.OnIsaCoChanged += OnIsaCoChanged;
+            WASim.Instance.OnManSqChanged -= OnManSQChanged;
             WASim.Instance.OnManSqChanged += OnManSQChanged;
+            WASim.Instance.OnPlayChanged -= OnPlayChanged;
             WASim.Instance.OnPlayChanged += OnPlayChanged;
 
             // Force the module to republish its current variables

@@ -69,8 +69,8 @@ namespace RenneRia
         }
 
         /// <summary>
-        /// Each call adds the event handlers again, and C# events keep duplicates. A second connect
-        /// without a matching removal makes each handler run twice per event.
+        /// C# events keep duplicates, so each handler that disconnect does not remove is removed
+        /// here before it is added again.
         /// </summary>
         private void OnDeviceConnected(string comPort)
         {
@@ -78,17 +78,21 @@ namespace RenneRia
             ReinitializePort(comPort);
             CommandBridge.DeviceConnectionStatusSend("G1T-XFD", true);
 
+            CommandBridge.G1000Calibration2 -= OnG1000Calibration;
             CommandBridge.G1000Calibration2 += OnG1000Calibration;
             if (_isSubscribed)
             {
                 _isSubscribed2 = false;
             }
             CommandBridge.CommandReceived7 += ReceiveCommand;
+            WASim.Instance.OnLight5Changed -= AvionicsBatchUpdate;
             WASim.Instance.OnLight5Changed += AvionicsBatchUpdate;
             // The saved swap setting replaces the field's default of 1, so routing in
             // ProcessMessage follows the stored value from the first connect onward.
             XFDRole = Properties.Settings.Default.XFDSwapValue;
+            CommandBridge.G1000Calibration -= XFDCalibration;
             CommandBridge.G1000Calibration += XFDCalibration;
+            CommandBridge.XFDLightSwitch -= XFDLightSwitch;
             CommandBridge.XFDLightSwitch += XFDLightSwitch;
 
 

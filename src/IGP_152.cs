@@ -64,16 +64,26 @@ namespace RenneRia
             Debug.WriteLine($"IGP_152 Connected on port: " + comPort);
             // Like the other subscriptions in this method, this one is added on every connect and
             // never removed.
+            CommandBridge.IGP152Switch -= ReceiveCommand;
             CommandBridge.IGP152Switch += ReceiveCommand;
 
+            WASim.Instance.OnLineBreakerCbnChanged -= CabinLightsUpdate;
             WASim.Instance.OnLineBreakerCbnChanged += CabinLightsUpdate;
+            WASim.Instance.OnLineBreakerFlpChanged -= FlapsUpdate;
             WASim.Instance.OnLineBreakerFlpChanged += FlapsUpdate;
+            WASim.Instance.OnLineBreakerInstChanged -= InstrumentsUpdate;
             WASim.Instance.OnLineBreakerInstChanged += InstrumentsUpdate;
+            WASim.Instance.OnLineBreakerBus1Changed -= Bus1Update;
             WASim.Instance.OnLineBreakerBus1Changed += Bus1Update;
+            WASim.Instance.OnLineBreakerBus2Changed -= Bus2Update;
             WASim.Instance.OnLineBreakerBus2Changed += Bus2Update;
+            WASim.Instance.OnLineBreakerTurnChanged -= TurnUpdate;
             WASim.Instance.OnLineBreakerTurnChanged += TurnUpdate;
+            WASim.Instance.OnLineBreakerInstLtsChanged -= InstLightsUpdate;
             WASim.Instance.OnLineBreakerInstLtsChanged += InstLightsUpdate;
+            WASim.Instance.OnLineBreakerWarnChanged -= WarningUpdate;
             WASim.Instance.OnLineBreakerWarnChanged += WarningUpdate;
+            WASim.Instance.OnLineBreakerAltFldChanged -= AltFieldUpdate;
             WASim.Instance.OnLineBreakerAltFldChanged += AltFieldUpdate;
 
             // Retrigger all events

@@ -63,7 +63,9 @@ namespace RenneRia
             ReinitializePort(comPort);
             SendCommandToPort("Acquire");
 
+            CommandBridge.RudderCalibration -= Calibration;
             CommandBridge.RudderCalibration += Calibration;
+            WASim.Instance.OnAltitudeChanged -= AltitudeChangeValue;
             WASim.Instance.OnAltitudeChanged += AltitudeChangeValue;
         }
 

@@ -99,9 +99,11 @@ namespace RenneRia
         {
             ReinitializePort(comPort);
             SendCommandToPort("Acquire");
+            CommandBridge.AcquireControllerState -= AcquireState;
             CommandBridge.AcquireControllerState += AcquireState;
+            CommandBridge.FlightSim -= flightSimCheck;
             CommandBridge.FlightSim += flightSimCheck;
-            CommandBridge.AcquireControllerState += AcquireState;
+            CommandBridge.SWPCalibration -= OnSWPCalibration;
             CommandBridge.SWPCalibration += OnSWPCalibration;
             Debug.WriteLine("Flight sim is " + flightSim);
         }

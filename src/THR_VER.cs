@@ -51,7 +51,9 @@ namespace RenneRia
             ReinitializePort(comPort);
             SendCommandToPort("Acquire");
             CommandBridge.AcquireControllerStateSend("Acquire");
+            CommandBridge.ThrottleCalibration -= Calibration;
             CommandBridge.ThrottleCalibration += Calibration;
+            CommandBridge.AcquireControllerState -= AcquireState;
             CommandBridge.AcquireControllerState += AcquireState;
             CommandBridge.DeviceConnectionStatusSend("THR-STD", true);
         }

@@ -47,6 +47,7 @@ namespace RenneRia
         {
             ReinitializePort(comPort);
             SendCommandToPort("Acquire");
+            CommandBridge.YokeCalibration -= Calibration;
             CommandBridge.YokeCalibration += Calibration;
         }
 

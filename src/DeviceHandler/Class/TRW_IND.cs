@@ -68,8 +68,9 @@ namespace RenneRia.DeviceHandler.Class
         {
             ReinitializePort(comPort);
             SendCommandToPort("Acquire");
-            // This subscribes again on every connect, and Cleanup never removes it. After repeated
-            // reconnects, each servo command is sent once per subscription.
+            // Removed before it is added, so repeated reconnects keep one subscription and each
+            // servo command is sent once.
+            CommandBridge.MoveTrimServo -= moveTrimIndicator2;
             CommandBridge.MoveTrimServo += moveTrimIndicator2;
             // The indicator servo follows the simulator's elevator trim.
             WASim.Instance.OnTrimIndicatorChanged += moveTrimIndicator;
