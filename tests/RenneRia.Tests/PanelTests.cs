@@ -39,6 +39,23 @@ namespace RenneRia.Tests
 
             sim.Reports(3, 1);
             Assert.True(WaitUntil(() => panel.Port.Received.Contains("{\"Hobbs\":\"On\"}")));
+
+            // Unpausing with the engine off keeps the meter off.
+            sim.Reports(3, 0);
+            sim.Pauses(true);
+            panel.Port.Clear();
+            sim.Pauses(false);
+            Assert.True(WaitUntil(() => panel.Port.Received.Contains("{\"Hobbs\":\"Off\"}")));
+            Assert.DoesNotContain("On", panel.Port.Received);
+
+            // After a reconnect each engine change reaches the meter once.
+            panel.Device.HandleDisconnect();
+            panel.Device.UpdateCOMPort(panel.Port.SlavePath);
+            Assert.True(WaitUntil(() => panel.Port.Received.Contains("Acquire")));
+            panel.Port.Clear();
+            sim.Reports(3, 1);
+            Assert.True(WaitUntil(() => panel.Port.Received.Contains("{\"Hobbs\":\"On\"}")));
+            Assert.False(WaitUntil(() => panel.Port.Received.Split("On").Length > 2, 500));
         }
 
         [Fact]
@@ -195,6 +212,7 @@ namespace RenneRia.Tests
             using var sim = new Simulator();
             using var heading = new Recorder<float>(h => CommandBridge.CompassHeading += h, h => CommandBridge.CompassHeading -= h);
             using var panel = new Panel("CMP", "DED8", d => new CMP_STD(d, null));
+            Assert.True(WaitUntil(() => panel.Port.Received.Contains("{\"AVIONICS\":100.0}")));
             panel.Port.Clear();
 
             sim.Reports(51, 90);

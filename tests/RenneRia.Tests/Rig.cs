@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using Microsoft.FlightSimulator.SimConnect;
 using RenneRia.DataHandler;
 using RenneRia.DeviceHandler;
 using WASimCommander.CLI.Client;
@@ -68,6 +69,11 @@ namespace RenneRia.Tests
 
         /// <summary>The simulator version MainWindow reports once it has found the simulator.</summary>
         public void Runs(string version) => CommandBridge.flightSimChecker(version);
+
+        /// <summary>The pause state SimConnect reports to MSFSManager (event 1).</summary>
+        public void Pauses(bool paused) =>
+            typeof(MSFSManager).GetMethod("OnRecvEvent", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(MSFSManager.Instance, new object[] { null, new SIMCONNECT_RECV_EVENT { uEventID = 1, dwData = paused ? 1u : 0u } });
 
         /// <summary>A value the simulator reports for one of WASim's data requests.</summary>
         public void Reports(uint requestId, object value) => Client.SimulateData(requestId, value);
