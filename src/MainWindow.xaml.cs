@@ -1,624 +1,1193 @@
 using System;
-using System.Collections.Concurrent;
+using System.ComponentModel;
 using System.Diagnostics;
-using System.Net.Http;
-using System.Net.Sockets;
-using System.Windows;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Threading;
-using Microsoft.FlightSimulator.SimConnect;
-using SharpDX.DirectInput;
-using WASimCommander.CLI;
+using System.Windows.Media;
+using Forms = System.Windows.Forms;
 using WASimCommander.CLI.Enums;
-using WASimCommander.CLI.Client;
+using RenneRia.ClassSettings;
+using RenneRia.DeviceHandler;
+using RenneRia.DeviceHandler.Class;
+using RenneRia.DataHandler;
+using RenneRia.X_Plane;
 using XPlaneConnector;
-using XPlaneConnector.DataRefs;
+using DeviceProfile_Rudder = RenneRia.DeviceProfile.Rudder;
+using DeviceProfile_Yoke = RenneRia.DeviceProfile.Yoke;
+using DeviceProfile_ThrottleSetting = RenneRia.DeviceProfile.ThrottleSetting;
+using DeviceProfile_FlapsPanel = RenneRia.DeviceProfile.FlapsPanel;
+using DeviceProfile_TrimWheel = RenneRia.DeviceProfile.TrimWheel;
+using System.Net.NetworkInformation;
+using System.Net.Http;
+
+using System.Collections.Generic;
+using System.Windows;
+using WASimCommander.CLI;
+using WASimCommander.CLI.Structs;
+
+using WpfApp = System.Windows.Application;
+using WpfMessageBox = System.Windows.MessageBox;
+using WpfMouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
+using WpfMouseEventArgs = System.Windows.Input.MouseEventArgs;
+using WpfKeyEventArgs = System.Windows.Input.KeyEventArgs;
+using WinForms = System.Windows.Forms;
+using WinIO = System.IO;
+using WinMedia = System.Windows.Media;
+using WinShapes = System.Windows.Shapes;
+using System.Windows.Threading;
 
 
 namespace RenneRia
 {
-    /// <summary>
-    /// Interaction logic for JoystickCalibration.xaml
-    /// </summary>
-    public partial class JoystickCalibration : Window
+    public partial class MainWindow : Window
     {
-        private JoystickManager joystickManager;
-        private DispatcherTimer pollTimer;
-        private System.Windows.Forms.NotifyIcon notifyIcon;
-        private string flightSim;
+        public Device[] devices;
+        public object[] Handler;
+        public DeviceManager _deviceManager;
 
-        // Bound axis index (null = none bound)
-        private int? pot1Axis = null;
-        private int? pot2Axis = null;
-        private int? pot3Axis = null;
-        private int? pot4Axis = null;
+        public bool ConnectedToSim = false;
+        private string customInstallPath = "";
 
-        // Calibration range per pot
-        private int pot1Min = 0, pot1Max = 65535;
-        private int pot2Min = 0, pot2Max = 65535;
-        private int pot3Min = 0, pot3Max = 65535;
-        private int pot4Min = 0, pot4Max = 65535;
+        // Logo click → Developer Settings (3 clicks, each within 600 ms)
+        private int _logoClickCount = 0;
+        private DispatcherTimer? _logoClickTimer;
 
-        /// <summary>
-        /// Holds the pot number (1–4) while waiting for an axis click. Null means axis clicks do
-        /// nothing.
-        /// </summary>
-        private int? currentBindingTarget = null;
+        // Profile panel expanded state
+        private bool _profileExpanded = false;
+        private const string ProfileInputPlaceholder = "New profile name...";
 
-        public JoystickCalibration()
+        private bool _wasBelow5 = false;
+        private int messageCount = 0;
+
+        public MainWindow()
         {
             InitializeComponent();
-            // The bridge event can set or change the simulator version after construction. Values
-            // other than "2020" and "2024" are ignored, so the last good value stays.
-            CommandBridge.FlightSim += flightSimCheck;
-            InitializeTrayIcon();
-            LoadSettings();
-            InitializeJoystick();
-            // If both simulators are running, 2024 wins. If neither is running, flightSim stays
-            // null and every pot handler sends nothing until the FlightSim event supplies a
-            // version.
-            bool MSPF24 = System.Diagnostics.Process.GetProcessesByName("FlightSimulator2024").Length > 0;
-            if (System.Diagnostics.Process.GetProcessesByName("FlightSimulator").Length > 0 && MSPF24 == false)
-                flightSim = "2020"; //MSPF20
-            else if (MSPF24 == true)
-                flightSim = "2024"; //MSPF24
+
+            // The check runs before any event subscription or device monitoring starts, so an
+            // instance that is about to shut down never hooks into CommandBridge or the device
+            // manager. Shutdown does not end the constructor, so the return is what stops the rest
+            // of it from running.
+            if (IsAnotherInstanceRunning())
+            {
+                WpfMessageBox.Show(
+                    "Another instance of DaldaTro is already running. Please close the existing DaldaTro first before starting a new one.",
+                    "Multiple Instances Detected",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Warning);
+                WpfApp.Current.Shutdown();
+                return;
+            }
+
+            CommandBridge.CommandReceived27 += ReceiveCommand;
+
+            _deviceManager = new DeviceManager();
+            _deviceManager.StartMonitoring();
+
+            // Both arrays take their length from the device manager's key count. InitializeDevices
+            // writes fixed slots up to index 17, so this count must be at least 18.
+            int deviceCount = _deviceManager._devices.Keys.Count;
+            devices = new Device[deviceCount];
+            Handler = new object[deviceCount];
+
+            DaldatroProperties.PanelSkipEnabled = Properties.Settings.Default.PanelSkipEnabled;
+
+            // ── Profile ──────────────────────────────────────────────────────
+            LoadProfiles();
+            SetupProfileInputPlaceholder();
+
+            // Profile panel starts collapsed
+            _profileExpanded = false;
+            ProfileExpandSection.Visibility = Visibility.Collapsed;
+            ProfileSubLabel.Visibility = Visibility.Collapsed;
+            ChevronRotate.Angle = -90;
+
+            StartConnecting();
+
+            CommandBridge.Message += messageReceiver;
         }
 
         /// <summary>
-        /// Accepts only the two known version strings.
+        /// Returns true when this instance must stop. If the user agrees, the other DaldaTro process
+        /// is killed and the method returns false. It returns true if the user declines or if the
+        /// kill does not finish within 3 seconds.
         /// </summary>
-        private void flightSimCheck(string fsdata)
+        private bool IsAnotherInstanceRunning()
         {
-            if (fsdata == "2020") flightSim = "2020";
-            else if (fsdata == "2024") flightSim = "2024";
+            // The current process name is used for matching, so a renamed copy of the executable
+            // is not seen as another instance.
+            string mutexName = Process.GetCurrentProcess().ProcessName;
+            Process[] processes = Process.GetProcessesByName(mutexName);
+
+            // The list includes this process, so there is another instance only when it holds more
+            // than one entry.
+            if (processes.Length > 1)
+            {
+                Process currentProcess = Process.GetCurrentProcess();
+                Process? existingProcess = processes.FirstOrDefault(p => p.Id != currentProcess.Id);
+
+                if (existingProcess != null)
+                {
+                    MessageBoxResult result = WpfMessageBox.Show(
+                        $"Another DaldaTro instance is already running (PID: {existingProcess.Id}).\n\n" +
+                        $"Do you want to terminate the existing instance and start a new one?",
+                        "Multiple Instances Detected",
+                        MessageBoxButton.YesNo,
+                        MessageBoxImage.Warning);
+
+                    if (result == MessageBoxResult.Yes)
+                    {
+                        try
+                        {
+                            existingProcess.Kill();
+                            // Waits at most 3000 ms. HasExited below decides whether startup may
+                            // continue.
+                            existingProcess.WaitForExit(3000);
+
+                            if (!existingProcess.HasExited)
+                            {
+                                WpfMessageBox.Show(
+                                    "Failed to terminate the existing DaldaTro instance. Please close it manually.",
+                                    "Termination Failed",
+                                    MessageBoxButton.OK,
+                                    MessageBoxImage.Error);
+                                return true;
+                            }
+                            return false;
+                        }
+                        catch (Exception ex)
+                        {
+                            WpfMessageBox.Show(
+                                $"Failed to terminate existing instance: {ex.Message}",
+                                "Termination Error",
+                                MessageBoxButton.OK,
+                                MessageBoxImage.Error);
+                            return true;
+                        }
+                    }
+                    else
+                    {
+                        return true;
+                    }
+                }
+            }
+
+            return false;
         }
 
-        private void InitializeTrayIcon()
+        public void messageReceiver(string data)
         {
-            notifyIcon = new System.Windows.Forms.NotifyIcon
+            WpfMessageBox.Show("Eto ang mensaheng natanggap " + data);
+        }
+
+        // ═════════════════════════════════════════════════════════════════════
+        // PROFILE — collapsible panel
+        // ═════════════════════════════════════════════════════════════════════
+
+        // Toggle expand / collapse on header click
+        private void ProfileHeader_MouseLeftButtonDown(object sender, WpfMouseButtonEventArgs e)
+        {
+            // The animation on the angle overrides the -90 set at startup. After the first toggle,
+            // a collapsed panel shows the chevron at 0.
+            _profileExpanded = !_profileExpanded;
+
+            var anim = new System.Windows.Media.Animation.DoubleAnimation
             {
-                Icon = System.Drawing.SystemIcons.Application,
-                Visible = false,
-                Text = "Joystick Calibration"
+                To = _profileExpanded ? 180 : 0,
+                Duration = new System.Windows.Duration(TimeSpan.FromMilliseconds(200)),
+                EasingFunction = new System.Windows.Media.Animation.CubicEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseOut }
             };
-
-            notifyIcon.DoubleClick += (s, e) => ShowFromTray();
-
-            var contextMenu = new System.Windows.Forms.ContextMenuStrip();
-            contextMenu.Items.Add("Show", null, (s, e) => ShowFromTray());
-            contextMenu.Items.Add("Exit", null, (s, e) =>
+            ChevronRotate.BeginAnimation(System.Windows.Media.RotateTransform.AngleProperty, anim);
+            
+            if (_profileExpanded)
             {
-                // The icon is hidden before Close. The Closing handler still runs and saves
-                // settings.
-                notifyIcon.Visible = false;
-                this.Close();
-            });
-            notifyIcon.ContextMenuStrip = contextMenu;
-        }
-
-        public void ShowFromTray()
-        {
-            this.Show();
-            this.WindowState = WindowState.Normal;
-            this.Activate();
-            // The tray icon is shown only while the window is hidden.
-            notifyIcon.Visible = false;
-        }
-
-        private void MinimizeToTray()
-        {
-            // Hide removes the window from the taskbar. The tray icon is then the only way back.
-            this.Hide();
-            notifyIcon.Visible = true;
-            notifyIcon.ShowBalloonTip(2000, "Joystick Calibration",
-                "Minimized to tray. Double-click icon to restore.",
-                System.Windows.Forms.ToolTipIcon.Info);
-        }
-
-        private void MinimizeButton_Click(object sender, RoutedEventArgs e)
-        {
-            MinimizeToTray();
-        }
-
-        private void CloseButton_Click(object sender, RoutedEventArgs e)
-        {
-            // Settings are saved here and again in Window_Closing. Save writes the same values
-            // both times.
-            SaveSettings();
-            notifyIcon.Visible = false;
-            this.Close();
-        }
-
-        private void LoadSettings()
-        {
-            try
-            {
-                int p1 = RenneRia.Properties.Settings.Default.Pot1Axis;
-                int p2 = RenneRia.Properties.Settings.Default.Pot2Axis;
-                int p3 = RenneRia.Properties.Settings.Default.Pot3Axis;
-                int p4 = RenneRia.Properties.Settings.Default.Pot4Axis;
-
-                // A negative stored axis means unbound. SaveSettings writes -1 for null, so the
-                // two methods must agree on that sentinel.
-                if (p1 >= 0) { pot1Axis = p1; Pot1AxisText.Text = $"AXIS {pot1Axis}"; Pot1BindButton.Content = "REBIND"; }
-                else { pot1Axis = null; Pot1AxisText.Text = "NOT BOUND"; Pot1BindButton.Content = "BIND AXIS"; }
-
-                if (p2 >= 0) { pot2Axis = p2; Pot2AxisText.Text = $"AXIS {pot2Axis}"; Pot2BindButton.Content = "REBIND"; }
-                else { pot2Axis = null; Pot2AxisText.Text = "NOT BOUND"; Pot2BindButton.Content = "BIND AXIS"; }
-
-                if (p3 >= 0) { pot3Axis = p3; Pot3AxisText.Text = $"AXIS {pot3Axis}"; Pot3BindButton.Content = "REBIND"; }
-                else { pot3Axis = null; Pot3AxisText.Text = "NOT BOUND"; Pot3BindButton.Content = "BIND AXIS"; }
-
-                if (p4 >= 0) { pot4Axis = p4; Pot4AxisText.Text = $"AXIS {pot4Axis}"; Pot4BindButton.Content = "REBIND"; }
-                else { pot4Axis = null; Pot4AxisText.Text = "NOT BOUND"; Pot4BindButton.Content = "BIND AXIS"; }
-
-                pot1Min = RenneRia.Properties.Settings.Default.Pot1Min;
-                // A stored Max of 0 is read as "never saved" and replaced by the full 65535 range.
-                // Min is taken as stored.
-                pot1Max = RenneRia.Properties.Settings.Default.Pot1Max == 0 ? 65535 : RenneRia.Properties.Settings.Default.Pot1Max;
-                pot2Min = RenneRia.Properties.Settings.Default.Pot2Min;
-                pot2Max = RenneRia.Properties.Settings.Default.Pot2Max == 0 ? 65535 : RenneRia.Properties.Settings.Default.Pot2Max;
-                pot3Min = RenneRia.Properties.Settings.Default.Pot3Min;
-                pot3Max = RenneRia.Properties.Settings.Default.Pot3Max == 0 ? 65535 : RenneRia.Properties.Settings.Default.Pot3Max;
-                pot4Min = RenneRia.Properties.Settings.Default.Pot4Min;
-                pot4Max = RenneRia.Properties.Settings.Default.Pot4Max == 0 ? 65535 : RenneRia.Properties.Settings.Default.Pot4Max;
-
-                System.Diagnostics.Debug.WriteLine($"Settings loaded: P1={p1} P2={p2} P3={p3} P4={p4}");
+                ProfileExpandSection.Visibility = Visibility.Visible;
+                ProfileSubLabel.Visibility = Visibility.Visible;
             }
-            catch (Exception ex)
+            else
             {
-                System.Diagnostics.Debug.WriteLine("Failed to load settings: " + ex.Message);
+                ProfileExpandSection.Visibility = Visibility.Collapsed;
+                ProfileSubLabel.Visibility = Visibility.Collapsed;
             }
+
+            // Marked handled so the click does not bubble to parents of the header.
+            e.Handled = true; // prevent bubbling
         }
 
-        private void SaveSettings()
+        private void LoadProfiles()
         {
-            try
-            {
-                // Null bindings are saved as -1 because the settings hold plain ints. LoadSettings
-                // treats any negative value as unbound.
-                RenneRia.Properties.Settings.Default.Pot1Axis = pot1Axis ?? -1;
-                RenneRia.Properties.Settings.Default.Pot2Axis = pot2Axis ?? -1;
-                RenneRia.Properties.Settings.Default.Pot3Axis = pot3Axis ?? -1;
-                RenneRia.Properties.Settings.Default.Pot4Axis = pot4Axis ?? -1;
-
-                RenneRia.Properties.Settings.Default.Pot1Min = pot1Min;
-                RenneRia.Properties.Settings.Default.Pot1Max = pot1Max;
-                RenneRia.Properties.Settings.Default.Pot2Min = pot2Min;
-                RenneRia.Properties.Settings.Default.Pot2Max = pot2Max;
-                RenneRia.Properties.Settings.Default.Pot3Min = pot3Min;
-                RenneRia.Properties.Settings.Default.Pot3Max = pot3Max;
-                RenneRia.Properties.Settings.Default.Pot4Min = pot4Min;
-                RenneRia.Properties.Settings.Default.Pot4Max = pot4Max;
-
-                RenneRia.Properties.Settings.Default.Save();
-                System.Diagnostics.Debug.WriteLine(
-                    $"Settings saved: P1={pot1Axis ?? -1} P2={pot2Axis ?? -1} P3={pot3Axis ?? -1} P4={pot4Axis ?? -1}");
-            }
-            catch (Exception ex)
-            {
-                System.Diagnostics.Debug.WriteLine("Failed to save settings: " + ex.Message);
-            }
+            List<string> profiles = ProfileSettings.GetProfiles();
+            ProfileComboBox.ItemsSource = profiles;
+            // Selecting the active profile runs ProfileComboBox_SelectionChanged, which shows it.
+            string active = ProfileSettings.GetActiveProfile();
+            ProfileComboBox.SelectedItem = profiles.FirstOrDefault(p => p.Equals(active, StringComparison.OrdinalIgnoreCase));
         }
 
-        private void ResetAll_Click(object sender, RoutedEventArgs e)
+        /// <summary>
+        /// Whitespace-only names are ignored. The avatar uses the first letter of up to two words,
+        /// for example "alpha bravo charlie" gives "AB".
+        /// </summary>
+        private void UpdateProfileDisplay(string name)
         {
-            var result = MessageBox.Show(
-                "This will clear ALL bindings and calibration data for every potentiometer.\n\nAre you sure?",
-                "Reset All — Confirm",
-                MessageBoxButton.YesNo,
-                MessageBoxImage.Warning);
-
-            if (result != MessageBoxResult.Yes) return;
-
-            // Reset clears every binding and range in memory, the displays and any pending
-            // binding, then saves, so the cleared state survives a restart.
-            pot1Axis = null; pot2Axis = null; pot3Axis = null; pot4Axis = null;
-            pot1Min = 0; pot1Max = 65535;
-            pot2Min = 0; pot2Max = 65535;
-            pot3Min = 0; pot3Max = 65535;
-            pot4Min = 0; pot4Max = 65535;
-
-            Pot1AxisText.Text = "NOT BOUND"; Pot1BindButton.Content = "BIND AXIS";
-            Pot2AxisText.Text = "NOT BOUND"; Pot2BindButton.Content = "BIND AXIS";
-            Pot3AxisText.Text = "NOT BOUND"; Pot3BindButton.Content = "BIND AXIS";
-            Pot4AxisText.Text = "NOT BOUND"; Pot4BindButton.Content = "BIND AXIS";
-
-            Pot1Value.Text = "0"; Pot1Progress.Value = 0;
-            Pot2Value.Text = "0"; Pot2Progress.Value = 0;
-            Pot3Value.Text = "0"; Pot3Progress.Value = 0;
-            Pot4Value.Text = "0"; Pot4Progress.Value = 0;
-
-            currentBindingTarget = null;
-            BindingStatusText.Text = "READY";
-            BindingStatusText.Foreground = new System.Windows.Media.SolidColorBrush(
-                System.Windows.Media.Color.FromRgb(0x0A, 0x84, 0xFF));
-
-            SaveSettings();
-
-            MessageBox.Show("All bindings and calibration data have been cleared.",
-                "Reset Complete", MessageBoxButton.OK, MessageBoxImage.Information);
-            System.Diagnostics.Debug.WriteLine("All settings reset to defaults.");
-        }
-
-        private void InitializeJoystick()
-        {
-            try
-            {
-                joystickManager = new JoystickManager();
-                JoystickNameText.Text = joystickManager.Joystick.Information.ProductName;
-                StatusText.Text = "CONNECTED";
-                StatusIndicator.Fill = System.Windows.Media.Brushes.Lime;
-
-                pollTimer = new DispatcherTimer();
-                // 50 ms gives about 20 reads a second. Each tick also sends a command to the
-                // simulator for every bound pot, whether or not its value changed.
-                pollTimer.Interval = TimeSpan.FromMilliseconds(50);
-                pollTimer.Tick += PollTimer_Tick;
-                pollTimer.Start();
-            }
-            catch (Exception ex)
-            {
-                JoystickNameText.Text = "NO JOYSTICK DETECTED";
-                StatusText.Text = "DISCONNECTED";
-                StatusIndicator.Fill = System.Windows.Media.Brushes.Red;
-                System.Diagnostics.Debug.WriteLine("Failed to initialize joystick: " + ex.Message);
-            }
-        }
-
-        private void PollTimer_Tick(object sender, EventArgs e)
-        {
-            // The timer is created only after the manager is built, but this guard also covers a
-            // manager whose Joystick is null.
-            if (joystickManager?.Joystick == null)
+            if (string.IsNullOrWhiteSpace(name))
                 return;
 
-            // Any error during a poll is logged and the next tick tries again, so the window keeps
-            // running if the device goes away.
-            try
-            {
-                joystickManager.Joystick.Poll();
-                var state = joystickManager.Joystick.GetCurrentState();
-                UpdateAxisDisplays(state);
+            ProfileNameDisplay.Text = name;
 
-                if (pot1Axis.HasValue)
-                {
-                    int raw = GetAxisValue(state, pot1Axis.Value);
-                    int val = NormalizeValue(raw, pot1Min, pot1Max);
-                    Pot1Value.Text = val.ToString();
-                    Pot1Progress.Value = val;
-                    OnPot1ValueChanged(val);
-                }
-
-                if (pot2Axis.HasValue)
-                {
-                    int raw = GetAxisValue(state, pot2Axis.Value);
-                    int val = NormalizeValue(raw, pot2Min, pot2Max);
-                    Pot2Value.Text = val.ToString();
-                    Pot2Progress.Value = val;
-                    OnPot2ValueChanged(val);
-                }
-
-                if (pot3Axis.HasValue)
-                {
-                    int raw = GetAxisValue(state, pot3Axis.Value);
-                    int val = NormalizeValue(raw, pot3Min, pot3Max);
-                    Pot3Value.Text = val.ToString();
-                    Pot3Progress.Value = val;
-                    OnPot3ValueChanged(val);
-                }
-
-                if (pot4Axis.HasValue)
-                {
-                    int raw = GetAxisValue(state, pot4Axis.Value);
-                    int val = NormalizeValue(raw, pot4Min, pot4Max);
-                    Pot4Value.Text = val.ToString();
-                    Pot4Progress.Value = val;
-                    OnPot4ValueChanged(val);
-                }
-            }
-            catch (Exception ex)
-            {
-                System.Diagnostics.Debug.WriteLine("Polling error: " + ex.Message);
-            }
+            // Two-initials avatar
+            string[] words = name.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            ProfileAvatarText.Text = string.Concat(words.Take(2).Select(w => char.ToUpper(w[0]).ToString()));
         }
 
-        private void UpdateAxisDisplays(JoystickState state)
+        private void ProfileComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            Axis0Value.Text = state.X.ToString();
-            Axis1Value.Text = state.Y.ToString();
-            Axis2Value.Text = state.Z.ToString();
-            Axis3Value.Text = state.RotationX.ToString();
-            Axis4Value.Text = state.RotationY.ToString();
-            Axis5Value.Text = state.RotationZ.ToString();
+            string? selected = ProfileComboBox.SelectedItem?.ToString();
+            if (string.IsNullOrEmpty(selected))
+                return;
+
+            ProfileSettings.SetActiveProfile(selected);
+            UpdateProfileDisplay(selected);
+        }
+
+        private void AddProfileButton_Click(object sender, RoutedEventArgs e)
+        {
+            AddProfileFromInput();
+        }
+
+        private void NewProfileInput_KeyDown(object sender, WpfKeyEventArgs e)
+        {
+            if (e.Key == Key.Enter)
+                AddProfileFromInput();
+        }
+
+        private void AddProfileFromInput()
+        {
+            string raw = NewProfileInput.Text.Trim();
+            // The placeholder text is rejected, so it cannot be saved as a profile name.
+            if (string.IsNullOrEmpty(raw) || raw == ProfileInputPlaceholder)
+                return;
+
+            List<string> existing = ProfileSettings.GetProfiles();
+            // Duplicate names are rejected without case sensitivity, so "Default" and "default"
+            // cannot both exist.
+            if (existing.Any(p => p.Equals(raw, StringComparison.OrdinalIgnoreCase)))
+            {
+
+                return;
+            }
+
+            ProfileSettings.AddProfile(raw);
+            LoadProfiles();
+
+            // Runs only after a new profile is stored. Rejected input leaves calibration state
+            // alone.
+            CalibrationProfileStateStore.ResetCurrentProfile();
         }
 
         /// <summary>
-        /// Indexes 0–5 match the AXIS 0–5 buttons and UpdateAxisDisplays. Any other index reads as
-        /// 0.
+        /// The placeholder is the input's own text, shown greyed while the box is empty and has no
+        /// focus, which is why AddProfileFromInput refuses it as a name.
         /// </summary>
-        private int GetAxisValue(JoystickState state, int axisIndex)
+        private void SetupProfileInputPlaceholder()
         {
-            return axisIndex switch
+            NewProfileInput.Text = ProfileInputPlaceholder;
+            NewProfileInput.Foreground = WinMedia.Brushes.Gray;
+            NewProfileInput.GotFocus += (s, e) =>
             {
-                0 => state.X,
-                1 => state.Y,
-                2 => state.Z,
-                3 => state.RotationX,
-                4 => state.RotationY,
-                5 => state.RotationZ,
-                _ => 0
+                if (NewProfileInput.Text != ProfileInputPlaceholder) return;
+                NewProfileInput.Text = "";
+                NewProfileInput.ClearValue(ForegroundProperty);
+            };
+            NewProfileInput.LostFocus += (s, e) =>
+            {
+                if (!string.IsNullOrEmpty(NewProfileInput.Text)) return;
+                NewProfileInput.Text = ProfileInputPlaceholder;
+                NewProfileInput.Foreground = WinMedia.Brushes.Gray;
             };
         }
 
-        private int NormalizeValue(int rawValue, int min, int max)
+        private void DetectGameTime()
         {
-            // An empty or reversed range returns 0 instead of dividing by zero or a negative span.
-            // A calibration whose min and max captures were equal lands here, and the pot then
-            // always reads 0.
-            if (max <= min) return 0;
-            // Worked example: with min 1000, max 64000 and raw 32500, (31500 / 63000) * 100 gives
-            // 50. The cast truncates, so 99.9 becomes 99. A raw value below min gives a negative
-            // result and one above max gives more than 100, and the clamp pins both to the 0–100
-            // range.
-            int value = (int)(((double)(rawValue - min) / (max - min)) * 100);
-            return Math.Clamp(value, 0, 100);
+            WASim.Instance.OnGameTimeChanged += GameTimeChangedHandler;
         }
 
-        private void StartBinding(int potNumber)
+        /// <summary>
+        /// Two-step restart. A game time below 5 arms it and clears the persisted flag. The next
+        /// value above 10 then restarts the app once. Values from 5 to 10 change nothing. Example:
+        /// 2 → 7 → 12 restarts at 12, and a later 15 does nothing more because HasRestarted is
+        /// true.
+        /// </summary>
+        private void GameTimeChangedHandler(int gameTime)
         {
-            currentBindingTarget = potNumber;
-            BindingStatusText.Text = $"CLICK AN AXIS TO BIND POT {potNumber}";
-            BindingStatusText.Foreground = System.Windows.Media.Brushes.Orange;
-        }
-
-        private void BindAxisToPotentiometer(int potNumber, int axisIndex)
-        {
-            bool alreadyBound = false;
-
-            // Comparing a null int? with an int is false, so unbound pots never count as holding
-            // the axis. The pot being rebound is skipped, so it can take back its own axis.
-            if (potNumber != 1 && pot1Axis == axisIndex) alreadyBound = true;
-            if (potNumber != 2 && pot2Axis == axisIndex) alreadyBound = true;
-            if (potNumber != 3 && pot3Axis == axisIndex) alreadyBound = true;
-            if (potNumber != 4 && pot4Axis == axisIndex) alreadyBound = true;
-
-            // Saying yes leaves the other pot on the same axis too. Both then read the same input.
-            if (alreadyBound)
+            if (gameTime < 5)
             {
-                var result = MessageBox.Show(
-                    $"Axis {axisIndex} is already bound to another potentiometer. Do you want to reassign it?",
-                    "Axis Already Bound",
-                    MessageBoxButton.YesNo,
-                    MessageBoxImage.Question);
+                _wasBelow5 = true;
+                Properties.Settings.Default.HasRestarted = false;
+                Properties.Settings.Default.Save();
+            }
+            else if (gameTime > 10 && _wasBelow5 && !Properties.Settings.Default.HasRestarted)
+            {
+                _wasBelow5 = false;
+                // The flag is saved before the new process starts, so the relaunched instance does
+                // not restart again while game time stays above 10.
+                Properties.Settings.Default.HasRestarted = true;
+                Properties.Settings.Default.Save();
 
-                // Declining the reassignment also leaves binding mode, so a later axis click does
-                // not bind.
-                if (result != MessageBoxResult.Yes)
+                // The game-time event may fire off the UI thread, and Shutdown has to run on the
+                // dispatcher.
+                Dispatcher.Invoke(() =>
                 {
-                    currentBindingTarget = null;
-                    BindingStatusText.Text = "READY";
-                    BindingStatusText.Foreground = new System.Windows.Media.SolidColorBrush(
-                        System.Windows.Media.Color.FromRgb(0x0A, 0x84, 0xFF));
-                    return;
-                }
+                    string? exePath = Process.GetCurrentProcess().MainModule!.FileName;
+                    Process.Start(exePath);
+                    WpfApp.Current.Shutdown();
+                });
             }
-
-            // Binding always resets that pot's calibration to the full 0–65535 range, so an
-            // earlier calibration does not carry over to a new axis.
-            switch (potNumber)
-            {
-                case 1:
-                    pot1Axis = axisIndex;
-                    pot1Min = 0; pot1Max = 65535;
-                    Pot1AxisText.Text = $"AXIS {axisIndex}";
-                    Pot1BindButton.Content = "REBIND";
-                    break;
-                case 2:
-                    pot2Axis = axisIndex;
-                    pot2Min = 0; pot2Max = 65535;
-                    Pot2AxisText.Text = $"AXIS {axisIndex}";
-                    Pot2BindButton.Content = "REBIND";
-                    break;
-                case 3:
-                    pot3Axis = axisIndex;
-                    pot3Min = 0; pot3Max = 65535;
-                    Pot3AxisText.Text = $"AXIS {axisIndex}";
-                    Pot3BindButton.Content = "REBIND";
-                    break;
-                case 4:
-                    pot4Axis = axisIndex;
-                    pot4Min = 0; pot4Max = 65535;
-                    Pot4AxisText.Text = $"AXIS {axisIndex}";
-                    Pot4BindButton.Content = "REBIND";
-                    break;
-            }
-
-            currentBindingTarget = null;
-            BindingStatusText.Text = "BINDING COMPLETE";
-            BindingStatusText.Foreground = System.Windows.Media.Brushes.Lime;
-            // Each completed binding is saved right away, not only when the window closes.
-            SaveSettings();
-            System.Diagnostics.Debug.WriteLine($"Bound Pot{potNumber} to Axis{axisIndex}");
-        }
-
-        private void Pot1Bind_Click(object sender, RoutedEventArgs e) => StartBinding(1);
-        private void Pot2Bind_Click(object sender, RoutedEventArgs e) => StartBinding(2);
-        private void Pot3Bind_Click(object sender, RoutedEventArgs e) => StartBinding(3);
-        private void Pot4Bind_Click(object sender, RoutedEventArgs e) => StartBinding(4);
-
-        private void Axis0_Click(object sender, RoutedEventArgs e) { if (currentBindingTarget.HasValue) BindAxisToPotentiometer(currentBindingTarget.Value, 0); }
-        private void Axis1_Click(object sender, RoutedEventArgs e) { if (currentBindingTarget.HasValue) BindAxisToPotentiometer(currentBindingTarget.Value, 1); }
-        private void Axis2_Click(object sender, RoutedEventArgs e) { if (currentBindingTarget.HasValue) BindAxisToPotentiometer(currentBindingTarget.Value, 2); }
-        private void Axis3_Click(object sender, RoutedEventArgs e) { if (currentBindingTarget.HasValue) BindAxisToPotentiometer(currentBindingTarget.Value, 3); }
-        private void Axis4_Click(object sender, RoutedEventArgs e) { if (currentBindingTarget.HasValue) BindAxisToPotentiometer(currentBindingTarget.Value, 4); }
-        private void Axis5_Click(object sender, RoutedEventArgs e) { if (currentBindingTarget.HasValue) BindAxisToPotentiometer(currentBindingTarget.Value, 5); }
-
-        private void Pot1Calibrate_Click(object sender, RoutedEventArgs e)
-        {
-            if (!pot1Axis.HasValue)
-            { MessageBox.Show("Please bind an axis first.", "Info", MessageBoxButton.OK, MessageBoxImage.Information); return; }
-            CalibrateAxis(1);
-        }
-
-        private void Pot2Calibrate_Click(object sender, RoutedEventArgs e)
-        {
-            if (!pot2Axis.HasValue)
-            { MessageBox.Show("Please bind an axis first.", "Info", MessageBoxButton.OK, MessageBoxImage.Information); return; }
-            CalibrateAxis(2);
-        }
-
-        private void Pot3Calibrate_Click(object sender, RoutedEventArgs e)
-        {
-            if (!pot3Axis.HasValue)
-            { MessageBox.Show("Please bind an axis first.", "Info", MessageBoxButton.OK, MessageBoxImage.Information); return; }
-            CalibrateAxis(3);
-        }
-
-        private void Pot4Calibrate_Click(object sender, RoutedEventArgs e)
-        {
-            if (!pot4Axis.HasValue)
-            { MessageBox.Show("Please bind an axis first.", "Info", MessageBoxButton.OK, MessageBoxImage.Information); return; }
-            CalibrateAxis(4);
-        }
-
-        private void CalibrateAxis(int potNumber)
-        {
-            // Callers return early when the pot is unbound, so Value is present here. The 0 arm is
-            // reached only for a pot number outside 1–4.
-            int axisIndex = potNumber switch { 1 => pot1Axis!.Value, 2 => pot2Axis!.Value, 3 => pot3Axis!.Value, 4 => pot4Axis!.Value, _ => 0 };
-
-            var result = MessageBox.Show(
-                $"Move Potentiometer {potNumber} to MINIMUM position then click OK.",
-                "Calibration - Step 1 of 2",
-                MessageBoxButton.OKCancel, MessageBoxImage.Information);
-            if (result != MessageBoxResult.OK) return;
-
-            // This check comes after the first dialog. With no device, cancelling or missing
-            // hardware both leave the old calibration unchanged.
-            if (joystickManager?.Joystick == null) return;
-
-            // Poll is called before reading because the state is read once per dialog, outside the
-            // timer, and must reflect the knob position when OK is clicked.
-            joystickManager.Joystick.Poll();
-            var stateMin = joystickManager.Joystick.GetCurrentState();
-            int minValue = GetAxisValue(stateMin, axisIndex);
-
-            result = MessageBox.Show(
-                $"Move Potentiometer {potNumber} to MAXIMUM position then click OK.\n\n(Min captured: {minValue})",
-                "Calibration - Step 2 of 2",
-                MessageBoxButton.OKCancel, MessageBoxImage.Information);
-            if (result != MessageBoxResult.OK) return;
-
-            joystickManager.Joystick.Poll();
-            var stateMax = joystickManager.Joystick.GetCurrentState();
-            int maxValue = GetAxisValue(stateMax, axisIndex);
-
-            // Equal captures are still stored. NormalizeValue then returns 0 for every reading
-            // until the pot is recalibrated.
-            if (minValue == maxValue)
-            { MessageBox.Show("Warning: Min and Max values are identical. The potentiometer may not have moved.\nCalibration saved anyway.", "Calibration Warning", MessageBoxButton.OK, MessageBoxImage.Warning); }
-
-            // The stored range is always ascending. A knob whose raw value falls as it turns is
-            // not inverted: its output still rises with the raw value.
-            if (minValue > maxValue) { int tmp = minValue; minValue = maxValue; maxValue = tmp; }
-
-            switch (potNumber)
-            {
-                case 1: pot1Min = minValue; pot1Max = maxValue; break;
-                case 2: pot2Min = minValue; pot2Max = maxValue; break;
-                case 3: pot3Min = minValue; pot3Max = maxValue; break;
-                case 4: pot4Min = minValue; pot4Max = maxValue; break;
-            }
-
-            // Calibration is saved as soon as it is captured.
-            SaveSettings();
-            System.Diagnostics.Debug.WriteLine($"Pot{potNumber} calibrated: Min={minValue} Max={maxValue}");
-            MessageBox.Show($"Potentiometer {potNumber} calibrated and saved!\n\nMin: {minValue}\nMax: {maxValue}", "Calibration Complete", MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
         /// <summary>
-        /// The timer is stopped before the device is unacquired so that no tick polls a released
-        /// device. DirectInput is disposed after the joystick is unacquired.
+        /// Opens developer settings after three clicks. Each click restarts the 600 ms timer, so
+        /// the gap between any two clicks must stay under 600 ms. The whole sequence has no total
+        /// time limit.
         /// </summary>
-        private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
+        private void DaldatroLogo_MouseLeftButtonDown(object sender, WpfMouseButtonEventArgs e)
         {
-            SaveSettings();
-            pollTimer?.Stop();
-            joystickManager?.Joystick?.Unacquire();
-            joystickManager?.DirectInput?.Dispose();
+            _logoClickCount++;
 
-            // Hiding and disposing the tray icon stops it from staying in the notification area
-            // after the process exits.
-            if (notifyIcon != null)
+            if (_logoClickTimer == null)
             {
-                notifyIcon.Visible = false;
-                notifyIcon.Dispose();
+                _logoClickTimer = new DispatcherTimer
+                {
+                    Interval = TimeSpan.FromMilliseconds(600)
+                };
+                // When the timer fires, the click streak is over, so the counter resets.
+                _logoClickTimer.Tick += (s, args) =>
+                {
+                    _logoClickCount = 0;
+                    _logoClickTimer.Stop();
+                };
+            }
+            _logoClickTimer.Stop();
+            _logoClickTimer.Start();
+
+            // Resetting the count here means a fourth quick click starts a new streak instead of
+            // opening the dialog again.
+            if (_logoClickCount >= 3)
+            {
+                _logoClickCount = 0;
+                _logoClickTimer.Stop();
+                OpenDeveloperSettings();
             }
         }
 
-        private void Window_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        private void OpenDeveloperSettings()
         {
-            // The window has no system title bar, so dragging anywhere on it moves it.
-            if (e.ButtonState == MouseButtonState.Pressed) DragMove();
-        }
-
-        /// <summary>
-        /// Called on every poll tick with the normalized 0–100 value. The calculator code sent
-        /// depends on the detected simulator version.
-        /// </summary>
-        private void OnPot1ValueChanged(int value)
-        {
-            if (joystickManager?.Joystick != null && pot1Axis.HasValue && WASimSkyview.Instance?.WASimClient != null)
+            var prompt = new DevPasswordPrompt();
+            prompt.ShowDialog();
+            // The settings window opens only after the modal prompt closes with Authenticated set.
+            if (prompt.Authenticated)
             {
-                // For 2024 the value is written to a B: variable. For 2020 it is stored in
-                // register 0, written to an L: variable, then loaded again as the argument of a K:
-                // event that takes two parameters.
-                try { if (flightSim == "2024") WASim.Instance.WASimClient.executeCalculatorCode($"{value} (>B:LIGHTING_PANEL_1_Set)");
-                        else if (flightSim == "2020") WASim.Instance.WASimClient.executeCalculatorCode($"{value} s0 (>L:LIGHTING_POTENTIOMETER_3) \r\nl0 3 (>K:2:LIGHT_POTENTIOMETER_SET)");}
-                catch (Exception ex) { System.Diagnostics.Debug.WriteLine("Pot1 command error: " + ex.Message); }
+                var settings = new DeveloperSection();
+                settings.Show();
             }
         }
 
-        private void OnPot2ValueChanged(int value)
+        // ═════════════════════════════════════════════════════════════════════
+        // REFRESH — rotate icon then restart app
+        // ═════════════════════════════════════════════════════════════════════
+
+        private void RefreshButton_Click(object sender, RoutedEventArgs e)
         {
-            if (joystickManager?.Joystick != null && pot2Axis.HasValue && WASimSkyview.Instance?.WASimClient != null)
+            // Disabled so a second click during the spin cannot start a second relaunch.
+            RefreshButton.IsEnabled = false;
+
+            var template = RefreshButton.Template;
+            // RefreshPath lives inside the button's ControlTemplate, so it has to be found through
+            // the template and not by its name on the window.
+            var icon = template.FindName("RefreshPath", RefreshButton) as System.Windows.Shapes.Path;
+
+            if (icon != null)
             {
-                try {
-                    // For 2024 this pot writes both a B: and an L: variable with the same value.
-                    if (flightSim == "2024") {
-                        WASim.Instance.WASimClient.executeCalculatorCode($"{value} (>B:LIGHTING_PANEL_2_Set)");
-                        WASim.Instance.WASimClient.executeCalculatorCode($"{value} (>L:LIGHTING_PANEL_2)");
+                // A new transform is set on each run, so the spin always starts from 0 degrees.
+                var transform = new WinMedia.RotateTransform(0);
+                icon.RenderTransform = transform;
+                icon.RenderTransformOrigin = new System.Windows.Point(0.5, 0.5);
+
+                var spinAnim = new System.Windows.Media.Animation.DoubleAnimation
+                {
+                    From = 0,
+                    To = 360,
+                    Duration = new System.Windows.Duration(TimeSpan.FromSeconds(2)),
+                    AccelerationRatio = 0.2,
+                    DecelerationRatio = 0.4,
+                    EasingFunction = new System.Windows.Media.Animation.CubicEase
+                    {
+                        EasingMode = System.Windows.Media.Animation.EasingMode.EaseInOut
                     }
-                    else if (flightSim == "2020") WASim.Instance.WASimClient.executeCalculatorCode($"{value} s0 (>L:LIGHTING_PANEL_1) \r\nl0 1 (>K:2:PANEL_LIGHTS_POWER_SETTING_SET) \r\n1 l0 (>K:2:PANEL_LIGHTS_SET)");
-                }
-                catch (Exception ex) { System.Diagnostics.Debug.WriteLine("Pot2 command error: " + ex.Message); }
+                };
+
+                // The new process starts before this one shuts down, and only after the 2-second
+                // spin finishes.
+                spinAnim.Completed += (s, args) =>
+                {
+                    string? exePath = Process.GetCurrentProcess().MainModule!.FileName;
+                    Process.Start(exePath);
+                    WpfApp.Current.Shutdown();
+                };
+
+                transform.BeginAnimation(
+                    System.Windows.Media.RotateTransform.AngleProperty, spinAnim);
             }
         }
 
-        private void OnPot3ValueChanged(int value)
+        // ═════════════════════════════════════════════════════════════════════
+        // CONNECTION
+        // ═════════════════════════════════════════════════════════════════════
+
+        
+        private void StartConnecting()
         {
-            if (joystickManager?.Joystick != null && pot3Axis.HasValue && WASimSkyview.Instance?.WASimClient != null)
+            // Does nothing once connected, so Button_Click_1 cannot initialise MSFS, WASim or the
+            // device handlers twice.
+            if (!ConnectedToSim)
             {
-                // Register 0 holds the value across the lines of the 2020 string.
-                try { if (flightSim == "2024") WASim.Instance.WASimClient.executeCalculatorCode($"{value} (>B:LIGHTING_PEDESTRAL_1_Set)");
-                        else if (flightSim == "2020") WASim.Instance.WASimClient.executeCalculatorCode($"{value} s0 (>L:LIGHTING_PEDESTRAL_1) \r\nl0 1 (>K:2:PEDESTRAL_LIGHTS_POWER_SETTING_SET) \r\nl2 ! 1 l0 (>K:2:PEDESTRAL_LIGHTS_SET)");
+                try
+                {
+                    MSFSManager.Instance.InitializeMSFS();
+                    WASim.Instance.InitializeWASim();
+                    DetectGameTime();
+                    // InitializeDevices runs before the simulator check, so handlers exist even
+                    // when the method later reports that no simulator is running. In that case
+                    // ConnectedToSim stays false.
+                    InitializeDevices();
+
+                    string? simVersion = null;
+                    // Process names are checked first. Window titles are the fallback when neither
+                    // name matches.
+                    bool msfs2024Running = Process.GetProcessesByName("FlightSimulator2024").Length > 0;
+                    bool msfs2020Running = Process.GetProcessesByName("FlightSimulator").Length > 0;
+
+                    // If both simulators run, 2024 wins, because 2020 is chosen only when 2024 is
+                    // absent.
+                    if (msfs2020Running && !msfs2024Running) simVersion = "2020";
+                    else if (msfs2024Running) simVersion = "2024";
+                    else
+                    {
+                        Process[] allProcs = Process.GetProcesses().Where(p => !string.IsNullOrEmpty(p.MainWindowTitle)).ToArray();
+                        msfs2024Running = allProcs.Any(p => p.MainWindowTitle.Contains("Microsoft Flight Simulator 2024"));
+                        // The 2020 match excludes titles containing "2024", because the 2024 title
+                        // also contains the 2020 title text.
+                        msfs2020Running = allProcs.Any(p => p.MainWindowTitle.Contains("Microsoft Flight Simulator") && !p.MainWindowTitle.Contains("2024"));
+
+                        if (msfs2020Running && !msfs2024Running) simVersion = "2020";
+                        else if (msfs2024Running) simVersion = "2024";
+                        else
+                        {
+                            WpfMessageBox.Show("Failed to connect. Microsoft Flight Simulator is not running.",
+                                               "Connection Failed", MessageBoxButton.OK, MessageBoxImage.Error);
+                            return;
+                        }
+                    }
+
+                    CommandBridge.flightSimChecker(simVersion);
+                    CommandBridge.AcquireControllerStateSend("Acquire");
+                    // Set only after the version is sent to CommandBridge and the acquire request
+                    // goes out. Any exception leaves it false so a later attempt can retry.
+                    ConnectedToSim = true;
                 }
-                catch (Exception ex) { System.Diagnostics.Debug.WriteLine("Pot3 command error: " + ex.Message); }
+                catch (Exception ex)
+                {
+                    WpfMessageBox.Show($"Failed to connect to Microsoft Flight Simulator.\n\nError: {ex.Message}",
+                                       "Connection Failed", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
             }
         }
 
-        private void OnPot4ValueChanged(int value)
+        /// <summary>
+        /// Each device's place in the arrays follows the enumeration order of the manager's keys. A
+        /// handler therefore gets whatever device lands at its index, not a device chosen by PID.
+        /// </summary>
+        public void InitializeDevices()
         {
-            if (joystickManager?.Joystick != null && pot4Axis.HasValue && WASimSkyview.Instance?.WASimClient != null)
+            int i = 0;
+            foreach (string pId in _deviceManager._devices.Keys)
             {
-                // For 2020, the second argument before the K: event selects which potentiometer
-                // the event sets.
-                try { if (flightSim == "2024") WASim.Instance.WASimClient.executeCalculatorCode($"{value} (>B:LIGHTING_POTENTIOMETER_5_Set)");
-                        else if(flightSim == "2020") WASim.Instance.WASimClient.executeCalculatorCode($"{value} s0 (>L:LIGHTING_POTENTIOMETER_4) \r\nl0 4 (>K:2:LIGHT_POTENTIOMETER_SET)");
-                }
-                catch (Exception ex) { System.Diagnostics.Debug.WriteLine("Pot4 command error: " + ex.Message); }
+                devices[i] = _deviceManager.GetDeviceByPID(pId);
+                i++;
             }
+
+            // Slot 4 gets no handler and stays null, so code that walks Handler must allow null
+            // entries.
+            Handler[0] = new ELT_STD_MSFS(devices[0], this);
+            Handler[1] = new HBM_STD(devices[1], this);
+            Handler[2] = new PBK_PUL(devices[2], this);
+            Handler[3] = new FTS_STD(devices[3], this);
+            Handler[5] = new THR_VER(devices[5], this);
+            Handler[6] = new SWP_172(devices[6], this);
+            Handler[7] = new TRW_IND(devices[7], this);
+            Handler[8] = new G1T_ADP(devices[8], this);
+            // Slots 9 and 10 use the same handler type. Only the display role tells them apart.
+            Handler[9] = new G1T_XFD(devices[9], this, DisplayRole.PFD);
+            Handler[10] = new G1T_XFD(devices[10], this, DisplayRole.MFD);
+            Handler[11] = new RUD_STD(devices[11], this);
+            Handler[12] = new YOK_STD(devices[12], this);
+            Handler[13] = new FLP_STD(devices[13], this);
+            Handler[14] = new MIP_172D(devices[14], this);
+            Handler[15] = new CMP_STD(devices[15], this);
+            Handler[16] = new BRK_172(devices[16], this);
+            Handler[17] = new IGP_152(devices[17], this);
+        }
+
+        // ═════════════════════════════════════════════════════════════════════
+        // FILE UTILITIES
+        // ═════════════════════════════════════════════════════════════════════
+
+        private List<string> GetAllTargetPaths()
+        {
+            // The entries are relative to the roaming AppData folder. "..\Local" climbs to its
+            // sibling Local folder, and GetFullPath folds the ".." away.
+            string userPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            var targetPaths = new List<string>
+            {
+                @"..\Local\Packages\Microsoft.FlightSimulator_8wekyb3d8bbwe\LocalCache\Packages\Community",
+                @"Microsoft Flight Simulator\Packages\Community",
+                @"..\Local\MSFSPackages\Community",
+                @"..\Local\Packages\LocalCache\Packages",
+                @"Microsoft Flight Simulator 2024\Packages\Community",
+                @"..\Local\Packages\Microsoft.Limitless_8wekyb3d8bbwe\LocalCache\Packages\Community"
+            };
+
+            var resolvedPaths = targetPaths.Select(p => WinIO.Path.GetFullPath(WinIO.Path.Combine(userPath, p))).ToList();
+
+            // A folder chosen with Browse is added last, after the built-in locations, and is used
+            // by Insert, Verify and Remove alike. It lasts only for the life of this window.
+            if (!string.IsNullOrWhiteSpace(customInstallPath))
+                resolvedPaths.Add(customInstallPath);
+
+            return resolvedPaths;
+        }
+
+        // ═════════════════════════════════════════════════════════════════════
+        // COMMAND RECEIVER & LOGGING
+        // ═════════════════════════════════════════════════════════════════════
+
+        public async void ReceiveCommand(string name, string data)
+        {
+            Debug.WriteLine("Error Logs Section: " + name + " " + data);
+
+            if (name == "Error")
+            {
+                Dispatcher.Invoke(() => AddtoLogs(data));
+            }
+            else if (name == "ComNames")
+            {
+                // ComNames entries are logged 5 seconds late and without blocking the caller.
+                // Entries that arrive during that time can be written ahead of them.
+                await Task.Delay(5000);
+                Dispatcher.Invoke(() => AddtoLogs(data));
+            }
+            else if (name == "Skyview")
+            {
+                Dispatcher.Invoke(() => AddtoLogs(data));
+            }
+        }
+
+        /// <summary>
+        /// Each call reads the whole JSON array, appends one entry and rewrites the file. The cost
+        /// grows with the log size, and calls must not overlap or an entry can be lost. Any failure
+        /// is only written to debug output.
+        /// </summary>
+        public void AddtoLogs(string command)
+        {
+            try
+            {
+                string filePath = WinIO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "ErrorLogs.Json");
+                string? directoryPath = WinIO.Path.GetDirectoryName(filePath);
+
+                // The Data folder is created on first use, so a fresh install needs no setup step.
+                if (!Directory.Exists(directoryPath!))
+                    Directory.CreateDirectory(directoryPath!);
+
+                var logList = new List<string>();
+
+                if (File.Exists(filePath))
+                {
+                    string existingJson = File.ReadAllText(filePath);
+                    // An empty or whitespace file is treated as an empty log, not as a parse
+                    // error.
+                    if (!string.IsNullOrWhiteSpace(existingJson))
+                        logList = System.Text.Json.JsonSerializer.Deserialize<List<string>>(existingJson)!;
+                }
+
+                logList.Add(command);
+
+                string updatedJson = System.Text.Json.JsonSerializer.Serialize(logList, new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
+                File.WriteAllText(filePath, updatedJson);
+
+                Debug.WriteLine("Logs are " + command);
+
+                // The counter numbers only the messages shown in this run. It starts again at 1 on
+                // each launch even though the file keeps older entries.
+                messageCount++;
+                var textBlock = new TextBlock
+                {
+                    Text = $"{messageCount}: {command}",
+                    FontSize = 14,
+                    Foreground = new System.Windows.Media.SolidColorBrush(
+                        (WinMedia.Color)System.Windows.Media.ColorConverter.ConvertFromString("#EDEADE")),
+                    TextWrapping = TextWrapping.Wrap,
+                    MaxWidth = 900,
+                    Margin = new Thickness(0, 5, 0, 5),
+                    FontFamily = new System.Windows.Media.FontFamily("Arial"),
+                    FontStyle = System.Windows.FontStyles.Italic,
+                    FontWeight = System.Windows.FontWeights.Bold,
+                    FontStretch = System.Windows.FontStretches.Expanded
+                };
+
+                var logSection = new LogSection();
+                Dispatcher.Invoke(() => logSection.MessageList.Children.Add(textBlock));
+                Dispatcher.Invoke(() => logSection.MessageScrollViewer.ScrollToEnd());
+            }
+            catch (Exception ex)
+            {
+                Debug.WriteLine("Error writing to log file: " + ex.Message);
+            }
+        }
+
+        // ═════════════════════════════════════════════════════════════════════
+        // MSFS PLUGIN MANAGEMENT
+        // ═════════════════════════════════════════════════════════════════════
+
+        private void ComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            var comboBox = sender as ComboBox;
+            // The pattern match also stops a null SelectedItem, which is what the reset below
+            // sends back through this handler. That prevents a second dispatch.
+            if (comboBox!.SelectedItem is ComboBoxItem item)
+            {
+                string selectedValue = item.Content.ToString()!;
+
+                if (selectedValue == "Insert")
+                    InsertPlugin();
+                else if (selectedValue == "Remove")
+                    RemovePlugin();
+                else if (selectedValue == "Verify")
+                    VerifyPlugin();
+                else if (selectedValue == "Browse")
+                    BrowseCustomPath();
+                else if (selectedValue == "Logs")
+                    OpenLogs();
+
+                // Clearing the selection lets the same action be picked again, since choosing an
+                // item that is already selected raises no SelectionChanged.
+                comboBox.SelectedIndex = -1;
+            }
+        }
+
+        private void OpenLogs()
+        {
+            LogSection log = new LogSection();
+            log.Show();
+        }
+
+        private void BrowseCustomPath()
+        {
+            using var dialog = new WinForms.FolderBrowserDialog
+            {
+                Description = "Select Community folder for plugin installation",
+                ShowNewFolderButton = true
+            };
+
+            WinForms.DialogResult result = dialog.ShowDialog();
+            if (result == WinForms.DialogResult.OK)
+            {
+                customInstallPath = dialog.SelectedPath;
+                Debug.WriteLine("Custom installation path selected: " + customInstallPath);
+
+                WpfMessageBox.Show(
+                    $"Custom path set to:\n{customInstallPath}\n\nThe plugin will be installed to this location when you select 'Insert'.",
+                    "Custom Path Selected",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Information);
+            }
+        }
+
+        private void VerifyPlugin()
+        {
+            var targetPaths = GetAllTargetPaths();
+            var foundPaths = new List<string>();
+
+            foreach (var path in targetPaths)
+            {
+                string finalPath = WinIO.Path.Combine(path, "wasimcommander-module");
+                if (Directory.Exists(finalPath))
+                    foundPaths.Add(finalPath);
+            }
+
+            if (foundPaths.Count > 0)
+            {
+                string message = $"The Plugin was found in {foundPaths.Count} location(s):\n\n";
+                foreach (var path in foundPaths)
+                    message += $"• {path}\n";
+
+                WpfMessageBox.Show(message, "Verification", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            else
+            {
+                WpfMessageBox.Show(
+                    "The Plugin does not exist in any of the target directories.",
+                    "Verification",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Warning);
+            }
+        }
+
+        private void InsertPlugin()
+        {
+            string sourceFolder = WinIO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "wasimcommander-module");
+
+            if (!Directory.Exists(sourceFolder))
+            {
+                WpfMessageBox.Show(
+                    "Source plugin folder not found in the application directory.",
+                    "Insert Error",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Error);
+                return;
+            }
+
+            var targetPaths = GetAllTargetPaths();
+            int successCount = 0;
+            int failCount = 0;
+            var successPaths = new List<string>();
+            var failedPaths = new List<string>();
+
+            foreach (var basePath in targetPaths)
+            {
+                string destFolder = WinIO.Path.Combine(basePath, "wasimcommander-module");
+
+                try
+                {
+                    // Missing Community folders are created, so the plugin is copied to every
+                    // listed location even for a simulator that is not installed.
+                    if (!Directory.Exists(basePath))
+                        Directory.CreateDirectory(basePath);
+
+                    CopyDirectory(sourceFolder, destFolder);
+                    successCount++;
+                    successPaths.Add(destFolder);
+                }
+                catch (UnauthorizedAccessException)
+                {
+                    failCount++;
+                    failedPaths.Add(destFolder + " (Access Denied)");
+                }
+                catch (Exception ex)
+                {
+                    failCount++;
+                    failedPaths.Add(destFolder + " (" + ex.Message + ")");
+                }
+            }
+
+            // Success is reported when at least one copy worked. Failures are listed with it but
+            // do not change the title.
+            if (successCount > 0)
+            {
+                string message = $"Plugin successfully installed to {successCount} location(s):\n\n";
+                foreach (var path in successPaths)
+                    message += $"✓ {path}\n";
+
+                if (failCount > 0)
+                {
+                    message += $"\n\nFailed to install to {failCount} location(s):\n";
+                    foreach (var path in failedPaths)
+                        message += $"✗ {path}\n";
+                }
+
+                WpfMessageBox.Show(message, "Installation Complete", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            else
+            {
+                string message = "Plugin installation failed in all target directories:\n\n";
+                foreach (var path in failedPaths)
+                    message += $"✗ {path}\n";
+
+                WpfMessageBox.Show(message, "Installation Failed", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
+
+        /// <summary>
+        /// Recursive copy that overwrites files of the same name. Files already in the destination
+        /// that are not in the source stay where they are.
+        /// </summary>
+        private void CopyDirectory(string sourceDir, string destDir)
+        {
+            Directory.CreateDirectory(destDir);
+
+            foreach (string file in Directory.GetFiles(sourceDir))
+            {
+                string destFile = WinIO.Path.Combine(destDir, WinIO.Path.GetFileName(file));
+                File.Copy(file, destFile, true);
+            }
+
+            foreach (string directory in Directory.GetDirectories(sourceDir))
+            {
+                string destSubDir = WinIO.Path.Combine(destDir, WinIO.Path.GetFileName(directory));
+                CopyDirectory(directory, destSubDir);
+            }
+        }
+
+        private void RemovePlugin()
+        {
+            MessageBoxResult confirmResult = WpfMessageBox.Show(
+                "Are you sure you want to remove the plugin from all installations?\n\nThis action cannot be undone.",
+                "Confirm Removal",
+                MessageBoxButton.YesNo,
+                MessageBoxImage.Question);
+
+            if (confirmResult != MessageBoxResult.Yes)
+                return;
+
+            var targetPaths = GetAllTargetPaths();
+            int removedCount = 0;
+            int notFoundCount = 0;
+            var removedPaths = new List<string>();
+            var notFoundPaths = new List<string>();
+
+            // A path that throws is reported in its own dialog and counted as neither removed nor
+            // not found.
+            foreach (var path in targetPaths)
+            {
+                string finalPath = WinIO.Path.Combine(path, "wasimcommander-module");
+
+                try
+                {
+                    if (Directory.Exists(finalPath))
+                    {
+                        Directory.Delete(finalPath, true);
+                        removedCount++;
+                        removedPaths.Add(finalPath);
+                    }
+                    else
+                    {
+                        notFoundCount++;
+                        notFoundPaths.Add(finalPath);
+                    }
+                }
+                catch (UnauthorizedAccessException)
+                {
+                    WpfMessageBox.Show(
+                        $"Access denied when trying to delete:\n{finalPath}\n\nPlease run the application as administrator.",
+                        "Access Denied",
+                        MessageBoxButton.OK,
+                        MessageBoxImage.Warning);
+                }
+                catch (Exception ex)
+                {
+                    WpfMessageBox.Show(
+                        $"Failed to delete:\n{finalPath}\n\nError: {ex.Message}",
+                        "Deletion Error",
+                        MessageBoxButton.OK,
+                        MessageBoxImage.Error);
+                }
+            }
+
+            // The summary depends only on removedCount. If every attempt threw, the user still
+            // sees "not found" after the error dialogs.
+            if (removedCount > 0)
+            {
+                string message = $"Plugin successfully removed from {removedCount} location(s):\n\n";
+                foreach (var path in removedPaths)
+                    message += $"✓ {path}\n";
+
+                if (notFoundCount > 0)
+                    message += $"\n\nPlugin was not found in {notFoundCount} location(s).";
+
+                WpfMessageBox.Show(message, "Removal Complete", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            else
+            {
+                WpfMessageBox.Show(
+                    "The Plugin was not found in any of the target directories.",
+                    "Not Found",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Warning);
+            }
+        }
+
+        // ═════════════════════════════════════════════════════════════════════
+        // NAVIGATION
+        // ═════════════════════════════════════════════════════════════════════
+
+        private void Rectangle_MouseLeftButtonDown(object sender, WpfMouseButtonEventArgs e)
+        {
+            DeviceSection DeviceList = new DeviceSection();
+            DeviceList.Show();
+            Hide();
+        }
+
+        private void Rectangle_MouseLeftButtonDown_3(object sender, WpfMouseButtonEventArgs e) => OpenSkyview();
+
+        private void Rectangle_MouseLeftButtonDown_4(object sender, WpfMouseButtonEventArgs e)
+        {
+            WpfMessageBox.Show("Coming Soon!", "Information", MessageBoxButton.OK, MessageBoxImage.Information);
+        }
+            
+
+
+        private void Rectangle_MouseLeftButtonDown_5(object sender, WpfMouseButtonEventArgs e)
+        {
+            Properties.Settings.Default.FlightChecklistIsOpen = 1;
+            FlightChecklistSetting flightChecklistSection = new FlightChecklistSetting();
+            flightChecklistSection.Show();
+        }
+
+        private void Rectangle_MouseLeftButtonDown_6(object sender, WpfMouseButtonEventArgs e)
+        {
+            DeviceSection DeviceList = new DeviceSection();
+            DeviceList.Show();
+            Hide();
+        }
+
+        private void OpenSkyview()
+        {
+            SkyviewSection skyview = new SkyviewSection();
+            skyview.Show();
+        }
+
+        private void BackButtonOverlay_MouseLeftButtonDown(object sender, WpfMouseButtonEventArgs e)
+        {
+            MainFrame.Visibility = Visibility.Visible;
+            RestartAnimation("AnimateBox");
+            RestartAnimation("AnimateBox2");
+            RestartAnimation("AnimateBox3");
+            RestartAnimation("AnimateBox4");
+            RestartAnimation("AnimateBox5");
+        }
+
+        private void RestartAnimation(string storyboardName)
+        {
+            // A missing storyboard key is skipped instead of throwing.
+            var sb = Resources[storyboardName] as System.Windows.Media.Animation.Storyboard;
+            if (sb != null)
+                sb.Begin(this, true);
+        }
+
+        // ═════════════════════════════════════════════════════════════════════
+        // WINDOW LIFECYCLE
+        // ═════════════════════════════════════════════════════════════════════
+
+        private void Window_Loaded(object sender, RoutedEventArgs e)
+        {
+            DaldatroProperties.PanelSkipEnabled = Properties.Settings.Default.PanelSkipEnabled;
+            var sb = (System.Windows.Media.Animation.Storyboard)Resources["OpenAnimation"];
+            sb.Begin(this);
+        }
+
+        /// <summary>
+        /// Closing this window ends the application, including any windows it opened or that remain
+        /// after it was hidden.
+        /// </summary>
+        private void Window_Closing_1(object sender, CancelEventArgs e) => WpfApp.Current.Shutdown();
+
+        private void Image_MouseLeftButtonDown(object sender, WpfMouseButtonEventArgs e)
+        {
+            LogSection LogList = new LogSection();
+            LogList.Show();
+            Hide();
+        }
+
+        private void LockToggleButton_Click(object sender, RoutedEventArgs e)
+        {
+          
+        }
+
+
+        private void MinimizeButton_Click(object sender, RoutedEventArgs e) => WindowState = WindowState.Minimized;
+
+        private void MaximizeButton_Click(object sender, RoutedEventArgs e) => 
+            WindowState = WindowState == WindowState.Maximized ? WindowState.Normal : WindowState.Maximized;
+
+        private void CloseButton_Click(object sender, RoutedEventArgs e) => Close();
+
+
+        private void DeviceBackButtonOverlay_MouseLeftButtonDown(object sender, WpfMouseButtonEventArgs e)
+        {
+        }
+
+        private void Back_MouseLeftButtonDown(object sender, WpfMouseButtonEventArgs e)
+        {
+        }
+
+        private void Rudder_MouseLeftButtonDown(object sender, WpfMouseButtonEventArgs e) => MainFrame.Visibility = Visibility.Hidden;
+
+        private void Yoke_MouseLeftButtonDown(object sender, WpfMouseButtonEventArgs e) => MainFrame.Visibility = Visibility.Hidden;
+
+        private void Trim_MouseLeftButtonDown(object sender, WpfMouseButtonEventArgs e) => MainFrame.Visibility = Visibility.Hidden;
+
+        /// <summary>
+        /// Each settings dialog is modal and built new on every click, so no state carries over
+        /// between openings.
+        /// </summary>
+        private void RudderSetting(object sender, WpfMouseButtonEventArgs e) => new DeviceProfile_Rudder().ShowDialog();
+        private void TrimWheelSetting(object sender, WpfMouseButtonEventArgs e) => new DeviceProfile_TrimWheel().ShowDialog();
+        private void YokeSetting(object sender, WpfMouseButtonEventArgs e) => new DeviceProfile_Yoke().ShowDialog();
+        private void ThrottleSetting(object sender, WpfMouseButtonEventArgs e) => new DeviceProfile_ThrottleSetting().ShowDialog();
+        private void FlapsSetting(object sender, WpfMouseButtonEventArgs e) => new DeviceProfile_FlapsPanel().ShowDialog();
+
+        private void save(object sender, RoutedEventArgs e)
+        {
+
+        }
+
+        private void Window_Closing(object sender, CancelEventArgs e)
+        {
+
+        }
+
+        private void Button_Click_1(object sender, RoutedEventArgs e) => StartConnecting();
+
+        /// <summary>
+        /// The first Rectangle child is the coloured tile. The transparent hit rectangle comes
+        /// later in the XAML, so it is never recoloured.
+        /// </summary>
+        private void Device_MouseEnter(object sender, WpfMouseEventArgs e)
+        {
+            if (sender is Grid container)
+            {
+                WinShapes.Rectangle? blueRect = container.Children.OfType<WinShapes.Rectangle>().FirstOrDefault();
+                if (blueRect != null)
+                {
+                    blueRect.Fill = (System.Windows.Media.Brush)FindResource("HoverBlueWhiteGradientBrush");
+                    blueRect.Opacity = 0.7;
+                }
+            }
+        }
+
+        private void Device_MouseLeave(object sender, WpfMouseEventArgs e)
+        {
+            if (sender is Grid container)
+            {
+                WinShapes.Rectangle? blueRect = container.Children.OfType<WinShapes.Rectangle>().FirstOrDefault();
+                if (blueRect != null)
+                {
+                    blueRect.Fill = (System.Windows.Media.Brush)FindResource("BlueWhiteGradientBrush");
+                    blueRect.Opacity = 0.5;
+                }
+            }
+        }
+
+        /// <summary>
+        /// The prompt appears 3 seconds later without blocking the UI thread. The await resumes on
+        /// the UI thread, so OpenSkyview can create a window.
+        /// </summary>
+        private async void DelayedOpenSkyview()
+        {
+            await Task.Delay(3000);
+
+            WinForms.DialogResult result = WinForms.MessageBox.Show(
+                "Do you want to open Skyview?",
+                "Open Skyview",
+                WinForms.MessageBoxButtons.YesNo,
+                WinForms.MessageBoxIcon.Question);
+
+            if (result == WinForms.DialogResult.Yes)
+                OpenSkyview();
+        }
+
+        private void CopyToDaldatroInstallIfMissing()
+        {
+            string daldatroPath = @"C:\Program Files (x86)\MelveLin Inc\DALDATRO MELVELIN COMPATIBLE WITH MSFS";
+
+            // An existing folder, even an empty one, counts as installed, so nothing is copied.
+            if (Directory.Exists(daldatroPath))
+                return;
+
+            string currentDir = AppDomain.CurrentDomain.BaseDirectory;
+
+            try
+            {
+                Directory.CreateDirectory(daldatroPath);
+                
+                // Copies only top-level files, so subfolders of the application directory are not
+                // included.
+                foreach (string file in Directory.GetFiles(currentDir, "*", SearchOption.TopDirectoryOnly))
+                {
+                    string destFile = WinIO.Path.Combine(daldatroPath, WinIO.Path.GetFileName(file));
+                    File.Copy(file, destFile, true);
+                }
+                Debug.WriteLine("Daldatro install directory created at: " + daldatroPath);
+            }
+            catch (UnauthorizedAccessException)
+            {
+                WpfMessageBox.Show(
+                    $"Access denied when copying to:\n{daldatroPath}\n\nPlease run as Administrator.",
+                    "Copy Failed",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Warning);
+            }
+            catch (Exception ex)
+            {
+                Debug.WriteLine("Failed to populate Daldatro install directory: " + ex.Message);
+            }
+        }
+
+        private void Button_Click(object sender, RoutedEventArgs e)
+        {
+            CommandBridge.MessageSend("Hello world");
+        }
+
+        private void RegisterButton_Click(object sender, RoutedEventArgs e)
+        {
+            string tailNumber = RegistrationTailNumberInput.Text.Trim();
+            string password = RegistrationPasswordInput.Password;
+
+            // Tail number is trimmed but the password is not, so spaces around a password are
+            // kept.
+            if (string.IsNullOrEmpty(tailNumber))
+            {
+                RegistrationStatusText.Text = "Please enter a tail number.";
+                RegistrationStatusText.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(255, 102, 102));
+                return;
+            }
+
+            if (string.IsNullOrEmpty(password))
+            {
+                RegistrationStatusText.Text = "Please enter a password.";
+                RegistrationStatusText.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(255, 102, 102));
+                return;
+            }
+
+            RegistrationStatusText.Text = "Registration attempt for tail number: " + tailNumber;
+            RegistrationStatusText.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(232, 152, 32));
+            // The password box is cleared after a registration attempt, but the login path leaves
+            // it filled.
+            RegistrationPasswordInput.Clear();
+        }
+
+        private void LoginButton_Click(object sender, RoutedEventArgs e)
+        {
+            string tailNumber = RegistrationTailNumberInput.Text.Trim();
+            string password = RegistrationPasswordInput.Password;
+
+            if (string.IsNullOrEmpty(tailNumber))
+            {
+                RegistrationStatusText.Text = "Please enter a tail number.";
+                RegistrationStatusText.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(255, 102, 102));
+                return;
+            }
+
+            if (string.IsNullOrEmpty(password))
+            {
+                RegistrationStatusText.Text = "Please enter a password.";
+                RegistrationStatusText.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(255, 102, 102));
+                return;
+            }
+
+            RegistrationStatusText.Text = "Login attempt for tail number: " + tailNumber;
+            RegistrationStatusText.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(76, 175, 80));
         }
     }
 }
