@@ -19,11 +19,11 @@ namespace RenneRia
         public static event Action<float, string> CommandReceived2;
         public static event Action<float, string> CommandReceived3;
         public static event Action<float, string> CommandReceived4;
-        public static event Action<string> CommandReceived5;
+        public static event Action<string> TrimDirection;
         public static event Action<int> CommandReceived6;
-        public static event Action<int> CommandReceived7;
-        public static event Action<int> CommandReceived8;
-        public static event Action<string, string> CommandReceived27;
+        public static event Action<int> XFDSwap;
+        public static event Action<int> CompassValue;
+        public static event Action<string, string> LogEntry;
         public static event Action<string> FlightSim;
         public static event Action<string> FlightSimAcquire;
         public static event Action<int> HBMState;
@@ -609,9 +609,9 @@ namespace RenneRia
             CommandReceived4?.Invoke(command, data);
         }
 
-        public static void SendCommand5(string data)
+        public static void TrimDirectionSend(string data)
         {
-            CommandReceived5?.Invoke(data);
+            TrimDirection?.Invoke(data);
         }
 
         public static void SendCommand6(int data)
@@ -624,24 +624,24 @@ namespace RenneRia
         /// read of the event, so it can differ from who is actually called if a handler is added or
         /// removed in between.
         /// </summary>
-        public static void SendCommand7(int data)
+        public static void XFDSwapSend(int data)
         {
             Debug.WriteLine("DebugDebug");
 
-            var subscribers = CommandReceived7?.GetInvocationList();
+            var subscribers = XFDSwap?.GetInvocationList();
             Debug.WriteLine($"Subscribers count: {subscribers?.Length ?? 0}");
 
-            CommandReceived7?.Invoke(data);
+            XFDSwap?.Invoke(data);
         }
 
-        public static void SendCommand8(int data)
+        public static void CompassValueSend(int data)
         {
-            CommandReceived8?.Invoke(data);
+            CompassValue?.Invoke(data);
         }
 
-        public static void SendCommand27(string data, string data2)
+        public static void LogEntrySend(string name, string data)
         {
-            CommandReceived27?.Invoke(data, data2);
+            LogEntry?.Invoke(name, data);
         }
 
 

@@ -179,7 +179,7 @@ namespace RenneRia
             Debug.WriteLine("[G1000 PFD] SWITCH PFD/MFD button clicked");
 
             // Send command for SWITCH PFD/MFD button click (Command_7 value 1)
-            CommandBridge.SendCommand7(1);
+            CommandBridge.XFDSwapSend(1);
 
             // Visual feedback on button click
             Brush originalColor = SwitchPfdMfdBtn.Background;
@@ -220,7 +220,7 @@ namespace RenneRia
             if (_selectedMode == "G1000") return;
 
             // Send command for G1000 MODE button click (Command_7 value 1)
-            CommandBridge.SendCommand7(1);
+            CommandBridge.XFDSwapSend(1);
 
             // The mode is sent to both the PFD and MFD value channels so that both displays stay
             // in the same mode.
@@ -332,7 +332,7 @@ namespace RenneRia
             if (_selectedMode == "SixPack") return;
 
             // Send command for SIX PACK mode switch
-            CommandBridge.SendCommand7(0);
+            CommandBridge.XFDSwapSend(0);
 
             CommandBridge.G1000CalibrationValueSend2("SIX_PACK_MODE");
 

@@ -129,7 +129,7 @@ namespace RenneRia
             // of this handler and opens G1000CalibrationOverlay, passing along the same previous
             // overlay. Because of that, the flash and reset timers below may tick after the window
             // has closed.
-            CommandBridge.SendCommand7(1);
+            CommandBridge.XFDSwapSend(1);
 
             var originalColor = MapModeBtn.Background;
             MapModeBtn.Background = new SolidColorBrush(Color.FromArgb(255, 76, 175, 80));
@@ -198,8 +198,8 @@ namespace RenneRia
             TerrainModeBtn.IsEnabled = false;
             TrafficModeBtn.IsEnabled = true;
 
-            // SendCommand7 takes 1 for G1000 mode and 0 for Six Pack mode.
-            CommandBridge.SendCommand7(1);
+            // XFDSwapSend takes 1 for G1000 mode and 0 for Six Pack mode.
+            CommandBridge.XFDSwapSend(1);
 
             InstructionBody.Text = "Switching to G1000 Mode...";
             DispatcherTimer resetTimer = new DispatcherTimer
@@ -305,7 +305,7 @@ namespace RenneRia
             TrafficModeBtn.IsEnabled = false;
             TerrainModeBtn.IsEnabled = true;
 
-            CommandBridge.SendCommand7(0);
+            CommandBridge.XFDSwapSend(0);
 
             InstructionBody.Text = "Switching to Six Pack Mode...";
             DispatcherTimer resetTimer = new DispatcherTimer

@@ -84,7 +84,7 @@ namespace RenneRia
             {
                 _isSubscribed2 = false;
             }
-            CommandBridge.CommandReceived7 += ReceiveCommand;
+            CommandBridge.XFDSwap += ReceiveCommand;
             WASim.Instance.OnLight5Changed -= AvionicsBatchUpdate;
             WASim.Instance.OnLight5Changed += AvionicsBatchUpdate;
             // The saved swap setting replaces the field's default of 1, so routing in
@@ -104,7 +104,7 @@ namespace RenneRia
         /// </summary>
         private void OnDeviceDisconnected()
         {
-            CommandBridge.CommandReceived7 -= ReceiveCommand;
+            CommandBridge.XFDSwap -= ReceiveCommand;
 
             if (!_isSubscribed)
             {

@@ -128,7 +128,7 @@ namespace RenneRia
 
         /// <summary>
         /// async void: exceptions thrown after an await are caught here and reported through
-        /// SendCommand27. Acquire is sent twice, each time after a 2 s delay.
+        /// LogEntrySend. Acquire is sent twice, each time after a 2 s delay.
         /// </summary>
         private async void ReceiveCommand(int number)
         {
@@ -146,7 +146,7 @@ namespace RenneRia
             }
             catch (Exception ex)
             {
-                CommandBridge.SendCommand27("Error", "Error saving igp settings: " + ex.Message);
+                CommandBridge.LogEntrySend("Error", "Error saving igp settings: " + ex.Message);
             }
         }
 

@@ -23,7 +23,7 @@ namespace RenneRia
             InitializeComponent();
             // Subscribes before the file load, so live messages may arrive while the saved entries
             // are still being added.
-            CommandBridge.CommandReceived27 += ReceiveCommand;
+            CommandBridge.LogEntry += ReceiveCommand;
            
             LoadLogsFromFile();
         }

@@ -82,7 +82,7 @@ namespace RenneRia
                 return;
             }
 
-            CommandBridge.CommandReceived27 += ReceiveCommand;
+            CommandBridge.LogEntry += ReceiveCommand;
 
             _deviceManager = new DeviceManager();
             _deviceManager.StartMonitoring();

@@ -33,12 +33,12 @@ namespace RenneRia.ClassSettings
         {
             if (counter == 0)
             {
-                CommandBridge.SendCommand7(1);
+                CommandBridge.XFDSwapSend(1);
                 counter = 1;
             }
             else
             {
-                CommandBridge.SendCommand7(0);
+                CommandBridge.XFDSwapSend(0);
                 counter = 0;
             }
 

@@ -560,7 +560,7 @@ namespace RenneRia.DeviceHandler
         private void ErrorLogs(string message)
         {
             // Send Error Message to User that has error
-            CommandBridge.SendCommand27("Error", message);
+            CommandBridge.LogEntrySend("Error", message);
             // Goes three folders above the executable folder, so the log lands in a different Data
             // folder from the one Device.WriteToLogFile uses.
             projectRootPath = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"..\..\..\"));

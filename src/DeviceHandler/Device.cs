@@ -60,7 +60,7 @@ namespace RenneRia.DeviceHandler
         {
             ComNames = Name + " : " + PID + "'s CONNECTED " + comPort;
             WriteToLogFile(ComNames);
-            CommandBridge.SendCommand27("ComNames", ComNames);
+            CommandBridge.LogEntrySend("ComNames", ComNames);
             // The log line and UI message are sent before COMPort is set, but DeviceConnected
             // fires after it, so subscribers read the new port.
             COMPort = comPort;
@@ -76,7 +76,7 @@ namespace RenneRia.DeviceHandler
         {
             ComNames = Name + " : " + PID + "'s DISCONNECT " + COMPort;
             WriteToLogFile(ComNames);
-            CommandBridge.SendCommand27("ComNames", ComNames);
+            CommandBridge.LogEntrySend("ComNames", ComNames);
             // Set to null here; the disconnect line above was built from the old port.
             COMPort = null;
 

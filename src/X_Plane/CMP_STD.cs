@@ -169,7 +169,7 @@ namespace RenneRia.X_Plane
             // or the MFD.
             if (!_calibrationActive)
             {
-                CommandBridge.SendCommand8((int)Compass_Value);
+                CommandBridge.CompassValueSend((int)Compass_Value);
                 CommandBridge.CompassHeadingSend(Compass_Value);
             }
             System.Diagnostics.Debug.WriteLine($"[CMP_STD] Compass value from sim: {Compass_Value}° -> {Compass_Value2}");
@@ -210,9 +210,9 @@ namespace RenneRia.X_Plane
             if (!_calibrationActive)
             {
                 // Send heading update to simulator and MFD
-                CommandBridge.SendCommand8((int)Compass_Value);
+                CommandBridge.CompassValueSend((int)Compass_Value);
                 CommandBridge.CompassHeadingSend(Compass_Value);
-                CommandBridge.SendCommand27("COMPASS_MOVE", direction == 0 ? "RIGHT" : "LEFT");
+                CommandBridge.LogEntrySend("COMPASS_MOVE", direction == 0 ? "RIGHT" : "LEFT");
             }
             System.Diagnostics.Debug.WriteLine($"[CMP_STD] Compass updated to: {Compass_Value}° -> {Compass_Value2}");
         }
@@ -272,7 +272,7 @@ namespace RenneRia.X_Plane
                     if (!_calibrationActive)
                     {
                         // Send heading update to simulator and MFD
-                        CommandBridge.SendCommand8((int)Compass_Value);
+                        CommandBridge.CompassValueSend((int)Compass_Value);
                         CommandBridge.CompassHeadingSend(Compass_Value);
                     }
                     System.Diagnostics.Debug.WriteLine($"[CMP_STD] Hardware sent heading: {_currentHeading}°");

@@ -140,7 +140,7 @@ namespace RenneRia.Tests
             using var pfd = new Panel("PFD", "DED5", d => new G1T_XFD(d, null, DisplayRole.PFD));
             using var compass = new Panel("CMP", "DED8", d => new CMP_STD(d, null));
 
-            CommandBridge.SendCommand7(1);
+            CommandBridge.XFDSwapSend(1);
             Assert.Equal(1, Settings.Default.XFDSwapValue);
 
             compass.Port.Clear();
@@ -149,7 +149,7 @@ namespace RenneRia.Tests
             Assert.True(WaitUntil(() => compass.Port.Received.Contains("\"MOVE\":")));
             System.Threading.Thread.Sleep(100);
             Assert.Equal(1, Settings.Default.XFDSwapValue);
-            CommandBridge.SendCommand7(0);
+            CommandBridge.XFDSwapSend(0);
         }
     }
 }

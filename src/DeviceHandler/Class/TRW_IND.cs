@@ -178,7 +178,7 @@ namespace RenneRia.DeviceHandler.Class
             trimWheelValue = Math.Max(-1, Math.Min(1, trimWheelValue));
 
             // Forward the direction to other handlers
-            CommandBridge.SendCommand5(direction);
+            CommandBridge.TrimDirectionSend(direction);
         }
 
 
