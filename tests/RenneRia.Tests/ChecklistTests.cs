@@ -9,8 +9,8 @@ using Xunit;
 namespace RenneRia.Tests
 {
     /// <summary>
-    /// F1/F2: panels tick the cockpit preflight checklist through its item tags, and the summary's
-    /// session data follows each flight.
+    /// The flight checklists: panels tick the cockpit preflight checklist through its item tags,
+    /// and the summary's session data follows each flight.
     /// </summary>
     public class ChecklistTests
     {

@@ -9,7 +9,7 @@ using static RenneRia.Tests.PseudoTerminal;
 namespace RenneRia.Tests
 {
     /// <summary>
-    /// P1–P16: each panel's line reaches the simulator through its handler, and the simulator's
+    /// Each panel's line reaches the simulator through its handler, and the simulator's
     /// values reach the panel.
     /// </summary>
     public class PanelTests

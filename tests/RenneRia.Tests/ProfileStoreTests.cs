@@ -5,7 +5,7 @@ using Xunit;
 namespace RenneRia.Tests
 {
     /// <summary>
-    /// S5: the pilot profiles behind the main window's profile panel, kept in the real Settings.
+    /// The pilot profiles behind the main window's profile panel, kept in the real Settings.
     /// </summary>
     public class ProfileStoreTests
     {
