@@ -7,7 +7,7 @@ using Xunit;
 namespace RenneRia.Tests
 {
     /// <summary>
-    /// Calibration: the start and end messages of a calibration window put its panel's handler into and
+    /// The start and end messages of a calibration window put its panel's handler into and
     /// out of calibration mode: raw values go to the window while in it, and only to the
     /// simulator after it.
     /// </summary>
