@@ -316,9 +316,9 @@ namespace RenneRia.ClassSettings
         private void CalibrationControlValue(string control, int value)
         {
             var now = DateTime.UtcNow;
-            // Throttles input to one UI update per 32 ms per axis; a value arriving inside the window is
-            // dropped rather than queued, so the display shows the next value that arrives after
-            // the interval, not the latest value received.
+            // Throttles input to one UI update per 32 ms per axis; a value arriving inside the
+            // window is dropped rather than queued, so the display shows the next value that
+            // arrives after the interval, not the latest value received.
             var last = control == "rollValue" ? _lastRollCalibUIUpdate : _lastCalibUIUpdate;
             if ((now - last).TotalMilliseconds < CALIB_UI_INTERVAL_MS) return;
             if (control == "rollValue") _lastRollCalibUIUpdate = now; else _lastCalibUIUpdate = now;
