@@ -191,10 +191,10 @@ namespace RenneRia
         /// <summary>
         /// Unpausing replays the last engine status, which stays held back while crashed.
         /// </summary>
-        private void CheckPause(bool mesage)
+        private void CheckPause(bool paused)
         {
-            lastPauseValue = mesage;
-            if (mesage)
+            lastPauseValue = paused;
+            if (paused)
             {
                 SendToPort(new { Hobbs = "Off" });
             }
