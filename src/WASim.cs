@@ -828,27 +828,27 @@ namespace RenneRia
                     OnLineBreakerAltFldChanged?.Invoke(val);
                 }
 
-                // This second chain is independent of the first, not an else-branch of it. An id
-                // matched in both chains is processed twice.
-                if (dr.requestId == 1)
+                // This second chain, ids 74 to 81, is independent of the first, not an
+                // else-branch of it.
+                if (dr.requestId == 74)
                 {
                     float val; dr.tryConvert(out val);
                     _airValue = val;
                     OnAirspeedChanged?.Invoke(val);
                 }
-                else if (dr.requestId == 74)
+                else if (dr.requestId == 75)
                 {
                     float val; dr.tryConvert(out val);
                     _tacValue = val;
                     OnTrueAirspeedCalibrateChanged?.Invoke(val);
                 }
-               else if (dr.requestId == 75)
+               else if (dr.requestId == 76)
                 {
                     float val; dr.tryConvert(out val);
                     _barValue = val;
                     OnAttitudeBarsChanged?.Invoke(val);
                 }
-                else if (dr.requestId == 76)
+                else if (dr.requestId == 77)
                 {
                     float val; dr.tryConvert(out val);
                     _bankValue = val;

@@ -124,8 +124,16 @@ namespace RenneRia.Tests
             panel.Port.WriteLine("{\"Direction\":\"Up\"}");
             Assert.True(WaitUntil(() => sim.Code.Any(c => c.EndsWith(" (>K:ELEVATOR_TRIM_SET)"))));
 
+            using var airspeed = new Recorder<float>(h => WASim.Instance.OnAirspeedChanged += h, h => WASim.Instance.OnAirspeedChanged -= h);
+            using var bank = new Recorder<float>(h => WASim.Instance.OnAttitudeBankChanged += h, h => WASim.Instance.OnAttitudeBankChanged -= h);
             sim.Reports(1, 0);
             Assert.True(WaitUntil(() => panel.Port.Received.Contains("{\"TargetValue\":855}")));
+
+            // The trim indicator is request 1; airspeed and bank are requests 74 and 77.
+            sim.Reports(74, 95f);
+            sim.Reports(77, 0.5f);
+            Assert.Equal(new[] { 95f }, airspeed.Seen);
+            Assert.Equal(new[] { 0.5f }, bank.Seen);
         }
 
         [Fact]
