@@ -555,8 +555,7 @@ namespace RenneRia
         private void AutoPilotUpdate(int value)
         {
             fAutoPilot = value;
-            // This handler writes bit 32, while the SW31 press writes bit 31.
-            SendCommand(32, value);
+            SendCommand(31, value);
         }
 
         /// <summary>
@@ -1215,7 +1214,7 @@ namespace RenneRia
                     CommandBridge.RaiseBreakerToggled("SW31", fAutoPilot == 1f);
 
                     // Unlike the other breakers, this sends under both simulator versions, so
-                    // under 2024 the AutoPilotUpdate event that follows also writes bit 32.
+                    // under 2024 the AutoPilotUpdate event that follows writes bit 31 again.
                     SendCommand(31, (int)fAutoPilot);
                     break;
 

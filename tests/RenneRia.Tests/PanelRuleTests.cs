@@ -83,6 +83,12 @@ namespace RenneRia.Tests
             System.Threading.Thread.Sleep(300);
             string last = panel.Port.Received.Split('\n', StringSplitOptions.RemoveEmptyEntries).Last().Trim();
             Assert.EndsWith("1\"", last);
+
+            // The autopilot breaker (request 50) lights bit 31, the bit its SW31 press uses.
+            sim.Reports(50, 1);
+            System.Threading.Thread.Sleep(300);
+            last = panel.Port.Received.Split('\n', StringSplitOptions.RemoveEmptyEntries).Last().Trim();
+            Assert.Equal((1u << 30) | 1u, Convert.ToUInt32(last.Trim('"'), 2));
         }
 
         [Fact]
