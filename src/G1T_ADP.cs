@@ -409,14 +409,13 @@ namespace RenneRia
 
                 if (direction1 == "COM3_SW")
                 {
-                    // B: input events take 1 as the trigger value. The name sent to the sim is
-                    // what decides the effect, not the button label.
-                    WASim.Instance.WASimClient.executeCalculatorCode("1 (>B:AS1000_COM_3_MIC_MIDCOM_TOGGLE)");
+                    // B: input events take 1 as the trigger value.
+                    WASim.Instance.WASimClient.executeCalculatorCode("1 (>B:AS1000_COM_3_MIDCOM_TOGGLE)");
                 }
 
                 if (direction1 == "COM3_MIC_SW")
                 {
-                    WASim.Instance.WASimClient.executeCalculatorCode("1 (>B:AS1000_COM_3_MIDCOM_TOGGLE)");
+                    WASim.Instance.WASimClient.executeCalculatorCode("1 (>B:AS1000_COM_3_MIC_MIDCOM_TOGGLE)");
                 }
 
                 if (direction1 == "COM12_SW")

@@ -144,6 +144,9 @@ namespace RenneRia.Tests
 
             panel.Port.WriteLine("{\"ButtonName\":\"COM1_MIC_SW\",\"ButtonState\":\"On\"}");
             Assert.True(WaitUntil(() => sim.Code.Contains("0 (>K:PILOT_TRANSMITTER_SET)")));
+
+            panel.Port.WriteLine("{\"ButtonName\":\"COM3_MIC_SW\",\"ButtonState\":\"On\"}");
+            Assert.True(WaitUntil(() => sim.Code.Contains("1 (>B:AS1000_COM_3_MIC_MIDCOM_TOGGLE)")));
         }
 
         [Fact]
