@@ -255,8 +255,8 @@ namespace RenneRia.X_Plane
                         ? receivedData["heading"].Value<float>()
                         : receivedData["angle"].Value<float>();
 
-                    // Validate heading range (0-360)
-                    if (headingValue > 360 && receivedData.ContainsKey("angle"))
+                    // An angle is the motor position, on the same 0-512 scale as MOVE
+                    if (!receivedData.ContainsKey("heading"))
                     {
                         // Convert from 0-512 scale to 0-360
                         headingValue = mapValue(headingValue, 0, 512, 0, 359);

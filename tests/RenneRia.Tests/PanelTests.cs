@@ -231,6 +231,9 @@ namespace RenneRia.Tests
 
             panel.Port.WriteLine("{\"heading\":180}");
             Assert.True(WaitUntil(() => heading.Seen.Contains(180f)));
+
+            panel.Port.WriteLine("{\"angle\":256}");
+            Assert.True(WaitUntil(() => heading.Seen.Contains(179.5f)));
         }
 
         [Fact]
