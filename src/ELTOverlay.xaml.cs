@@ -215,7 +215,8 @@ namespace RenneRia
 
             bool newArmed = !_isArmed;
             SetArmed(newArmed);
-            int val = newArmed ? 1 : 0;
+            // 2 is armed standby; only 1, the activation value, means transmitting.
+            int val = newArmed ? 2 : 0;
             CommandBridge.ELTStateChecker(val);
             _actionTaken = true;
             NextBtn.IsEnabled = true;
