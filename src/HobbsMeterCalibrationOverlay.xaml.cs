@@ -408,7 +408,7 @@ namespace RenneRia
             ProgressLabel.Text = "0%";
             InstructionGlow.Opacity = 0;
             GlowBrush.Color = Color.FromArgb(21, 100, 181, 246);
-            NextBtn.IsEnabled = true;
+            NextBtn.IsEnabled = false;
         }
 
         private void ShowProgressBar()
