@@ -592,11 +592,19 @@ namespace RenneRia
             sb.AppendLine();
             sb.AppendLine("=========================================");
 
-            // Clipboard.SetText can throw when another process holds the clipboard. Nothing here
-            // catches that.
-            System.Windows.Clipboard.SetText(sb.ToString());
-            ExportBtn.Content    = "Copied!";
-            ExportBtn.Foreground = new SolidColorBrush(Green);
+            // Clipboard.SetText throws when another process holds the clipboard; the button
+            // then says so, and the timer below restores it as well.
+            try
+            {
+                System.Windows.Clipboard.SetText(sb.ToString());
+                ExportBtn.Content    = "Copied!";
+                ExportBtn.Foreground = new SolidColorBrush(Green);
+            }
+            catch (System.Runtime.InteropServices.ExternalException)
+            {
+                ExportBtn.Content    = "Copy failed";
+                ExportBtn.Foreground = new SolidColorBrush(Orange);
+            }
 
             var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
             timer.Tick += (_, __) =>
