@@ -235,10 +235,7 @@ namespace RenneRia.DeviceHandler
         }
         public Device GetDeviceByName(string Name)                      // To get the Device From Using the Name of the device 
         {
-            if (_devices.ContainsKey(Name))
-                return _devices[Name];
-
-            return null;
+            return _devices.Values.FirstOrDefault(d => d.Name == Name);
         }
 
         // #Get The COM Port of the device
